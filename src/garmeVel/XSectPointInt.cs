@@ -1,11 +1,9 @@
 using cosmo;
-using cosmo.CrossSection;
-using Globals;
+using static cosmo.CrossSection;
 using gsSS3DCommon;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using gsSS3DCommon.Annotations;
 
 namespace garmeVel
 {

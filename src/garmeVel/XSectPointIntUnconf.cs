@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using cosmo;
+using static cosmo.CrossSection;
 using gsSS3DCommon;
-using gsSS3DCommon.Annotations;
 
 namespace garmeVel
 {

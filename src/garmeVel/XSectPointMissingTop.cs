@@ -7,7 +7,7 @@ using ControlPoint = cosmo.Boundary.ControlPoint;
 
 namespace garmeVel
 {
-    public class XSectPointMissingTop : XSectPoint, IXSectPointMissingTop
+    public class XSectPointMissingTop : XSectPoint, IXSectPointMissingTop, IMbObserver
     {
         MissingTop _missingTop;
         XSectPointWelltop _linkedTop;
@@ -327,7 +327,7 @@ namespace garmeVel
     /// point, or the set of nearby control points attached by attachBndryConstraints, and it
     /// observes each of them so that deletions shrink _cPnts.
     /// </summary>
-    public class XSectPointIntBOP : XSectPointInt, IXSectPointIntBOP
+    public class XSectPointIntBOP : XSectPointInt, IXSectPointIntBOP, IMbObserver
     {
         Faulting _hfPair;
         DelegateMbObserver _hfPairObserver;

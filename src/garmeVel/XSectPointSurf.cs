@@ -1,4 +1,3 @@
-using gsSS3DCommon.Annotations;
 
 namespace garmeVel
 {

@@ -257,7 +257,7 @@ namespace garmeVel
                 var coords = _annotation.getBaseCoords();
                 // An annotation with no points, or whose first point has moved off this slice, no
                 // longer belongs here and disposes itself.
-                if (coords.Count > 0)
+                if (coords.Length > 0)
                     {
                     if (!_slice.isPntOnSlice(coords[0].ToPoint2()))
                         {

@@ -308,7 +308,7 @@ namespace garmeVel
                         // For the right neighbour the offset comes from the shared transform point
                         // cache rather than the neighbour's slice cache, so it is removed only if
                         // that point has already been hung.
-                        if (tranPnts.contains(firstNeiPnt, ref z))
+                        if (tranPnts.contains(firstNeiPnt, out z))
                         {
                             firstNeiPntTranDepth -= z;
                         }
@@ -491,7 +491,7 @@ namespace garmeVel
             // If this point was already hung, its stored offset is removed first. This makes
             // offset2 relative to the untransformed depth, and repeated passes do not stack
             // offsets.
-            if (tranPnts.contains(pnt, ref tOffset))
+            if (tranPnts.contains(pnt, out tOffset))
             {
                 tFinal.z -= tOffset;
             }

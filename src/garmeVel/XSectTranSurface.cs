@@ -6,7 +6,7 @@ using gsSS3DCommon;
 
 namespace garmeVel
 {
-    public abstract class XSectTranSurface : XSectTransform
+    public abstract class XSectTranSurface : XSectTransform, IXSectTransform
     {
         internal class SurfTransformData : ITransformData
         {
@@ -374,7 +374,7 @@ namespace garmeVel
 
         private void _transformSurfCrvs(XSectSlice slice, TransformPointCache tranPnts, XSectTranSurface.SurfTransformData data)
         {
-            var surfaceCrvs = slice.findIntersectionCrvs();
+            IList<IXSectSliceSurfCurve> surfaceCrvs = slice.findIntersectionCrvs();
 
             surfaceCrvs = orderSurfaceCurves(surfaceCrvs);
 
@@ -440,7 +440,7 @@ namespace garmeVel
 
                         for (var addedIndex = 0; addedIndex < addedPnts.Count; addedIndex++)
                         {
-                            var newPnt = addedPnts[addedIndex].Clone();
+                            Point3 newPnt = addedPnts[addedIndex].Clone();
 
                             // We need to convert them back to xsection space so that when we apply the transforms
                             // to them again everything works correctly.
@@ -527,7 +527,7 @@ namespace garmeVel
 
                         for (var addedIndex = 0; addedIndex < hangPnts.Count; addedIndex++)
                         {
-                            var newPnt = hangPnts[addedIndex].Clone();
+                            Point3 newPnt = hangPnts[addedIndex].Clone();
 
                             // We need to convert them back to xsection space so that when we apply the transforms
                             // to them again everything works correctly.
@@ -700,7 +700,7 @@ namespace garmeVel
             {
                 var currPatch = surfPatch as XSectSlicePatch;
                 var transFillPnts = currPatch.getTransFillPolygon();
-                for (int index = 0; index < transFillPnts.Count; index++)
+                for (int index = 0; index < transFillPnts.Length; index++)
                 {
                     Point3 pnt = transFillPnts[index].Clone();
 
@@ -721,7 +721,7 @@ namespace garmeVel
 
                     // Need to find out if there are points between the hanging positions and interpolate the
                     // hang MD while adding the points
-                    if (index == transFillPnts.Count - 1)
+                    if (index == transFillPnts.Length - 1)
                     {
                         var addedPnts = _findHangPntsBetween(pnt, transFillPnts[0].Clone(), data);
 

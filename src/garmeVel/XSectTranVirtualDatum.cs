@@ -12,7 +12,7 @@ namespace garmeVel
     /// move.  This allows the left and right edges of an XSectSlice to all be
     /// aligned to the virtual datum.
     /// </summary>
-    public class XSectTranVirtualDatum : XSectTransform
+    public class XSectTranVirtualDatum : XSectTransform, IXSectTransform
     {
         /// <summary>
         /// Enumeration for determining the SliceType

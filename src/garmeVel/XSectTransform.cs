@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using cosmo;
 
 using ClassLib;
+using ClassLib.EventLogger;
 using gsSS3DCommon;
 
 namespace garmeVel
@@ -233,7 +234,7 @@ namespace garmeVel
         public void addPoint(IXSectTransformablePoint pnt, double offset)
             {
             double val = 0;
-            if (!contains(pnt, ref val))
+            if (!contains(pnt, out val))
                 {
                 _points[pnt] = new PointInfo(pnt, offset);
                 }
@@ -242,10 +243,10 @@ namespace garmeVel
         public bool contains(IXSectTransformablePoint pnt)
             {
             double val=0;
-            return contains(pnt, ref val);
+            return contains(pnt, out val);
             }
 
-        public bool contains(IXSectTransformablePoint pnt, ref double offset)
+        public bool contains(IXSectTransformablePoint pnt, out double offset)
             {
             PointInfo info;
             if (_points.TryGetValue(pnt, out info))
@@ -255,6 +256,7 @@ namespace garmeVel
                 }
             else
                 {
+                offset = 0;
                 return false;
                 }
             }

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using cosmo;
 using gsSS3DCommon;
-using gsSS3DCommon.Annotations;
 using ggx.Infrastructure.Shared;
 
 namespace garmeVel

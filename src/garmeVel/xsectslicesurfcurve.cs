@@ -8,7 +8,6 @@ namespace garmeVel
     using ClassLib;
     using cosmo;
     using gsSS3DCommon;
-    using gsSS3DCommon.commands;
     using ConvCommand = garmeVel.XSectEventHandler;
     using ConvArguments = garmeVel.XSectEventArgs;
     using System.Collections;

@@ -1,4 +1,4 @@
-namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
+namespace garmeVel
 {
     /// <summary>
     /// Signals that a section object changed; target is the changed object, passed to the base.

@@ -1,0 +1,281 @@
+// Stand-in for the cosmo modelling kernel (not the real kernel): wells as polylines of Point3MD,
+// their tops, missing tops and restored tops.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace cosmo
+{
+    public class Well : ModelObject
+    {
+        private readonly List<Point3MD> _path;
+        private readonly List<WellTop> _tops = new List<WellTop>();
+
+        internal Well(Project project, string name, IList<Point3MD> path) : base(project, name)
+        {
+            _path = path.Select(p => p.Clone()).ToList();
+        }
+
+        public IList<Point3> getWellPath() { return _path.Select(p => (Point3)p.Clone()).ToList(); }
+        public IEnumerable<Point3MD> getWellPathMD() { return _path.Select(p => p.Clone()).ToList(); }
+
+        /// <summary>True when the path leaves the plan position of its head.</summary>
+        public bool isDeviated()
+        {
+            return _path.Any(p => p.ToPoint2().distanceSquared(_path[0].ToPoint2()) > 1e-12);
+        }
+
+        public bool findWellHead(ref Point3 head)
+        {
+            if (_path.Count == 0)
+                return false;
+            head = _path[0].Clone();
+            return true;
+        }
+
+        /// <summary>The MD of the bore point nearest to p.</summary>
+        public double findMDOfPoint(Point3 p)
+        {
+            return closestOnBore(p).md;
+        }
+
+        public bool findClosestPntOnWellbore(ref Point3 p)
+        {
+            if (_path.Count == 0)
+                return false;
+            p = closestOnBore(p);
+            return true;
+        }
+
+        /// <summary>The bore point nearest to p, with its interpolated MD.</summary>
+        internal Point3MD closestOnBore(Point3 p)
+        {
+            if (_path.Count == 1)
+                return _path[0].Clone();
+            int seg = 0;
+            double u = 0, d2 = 0;
+            p.findClosestPointOnPolygon(_path.Cast<Point3>().ToList(), 0, ref seg, ref u, ref d2);
+            Point3MD a = _path[seg], b = _path[seg + 1];
+            return new Point3MD(a + u * (b - a), a.md + u * (b.md - a.md));
+        }
+
+        /// <summary>The bore point at an MD, clamped to the path.</summary>
+        internal Point3MD pointAtMD(double md)
+        {
+            if (md <= _path[0].md)
+                return _path[0].Clone();
+            for (int i = 0; i + 1 < _path.Count; i++)
+            {
+                Point3MD a = _path[i], b = _path[i + 1];
+                if (md <= b.md)
+                {
+                    double u = b.md > a.md ? (md - a.md) / (b.md - a.md) : 0;
+                    return new Point3MD(a + u * (b - a), md);
+                }
+            }
+            return _path[_path.Count - 1].Clone();
+        }
+
+        public IList<WellTop> getWellTops() { return _tops.ToList(); }
+        public IList<WellTop> getWellTops(Surface surf) { return _tops.Where(t => t.getSurface() == surf).ToList(); }
+
+        /// <summary>A top where the bore passes nearest to coord.</summary>
+        public WellTop makeWellTop(Point3 coord, Surface surf)
+        {
+            return makeWellTop(closestOnBore(coord), surf);
+        }
+
+        /// <summary>A top at the given MD on the bore.</summary>
+        public WellTop makeWellTop(Point3MD coord, Surface surf)
+        {
+            var top = _project.add(new WellTop(_project, this, surf, pointAtMD(coord.md)));
+            _tops.Add(top);
+            fireGeometryChanged();
+            surf.fireGeometryChanged();
+            return top;
+        }
+
+        internal void removeTop(WellTop top) { _tops.Remove(top); }
+
+        /// <summary>Sorts the tops by MD after one was made or moved.</summary>
+        public void reorderWellTop(WellTop top)
+        {
+            var sorted = _tops.OrderBy(t => t.hasMeasuredDepth() ? t.getMeasuredDepth() : findMDOfPoint(t.getCoords())).ToList();
+            _tops.Clear();
+            _tops.AddRange(sorted);
+        }
+
+        /// <summary>Each place where the bore crosses the surface, with the top of that surface there, if any.</summary>
+        public IEnumerable<WellSurfaceIntersection> intersectSurface(Surface surf)
+        {
+            var ret = new List<WellSurfaceIntersection>();
+            foreach (var p in surf.intersectCurve(getWellPath()))
+            {
+                WellTop top = getWellTops(surf).FirstOrDefault(t => t.getCoords().distanceSquared(p) < 1e-6);
+                ret.Add(new WellSurfaceIntersection(top, p));
+            }
+            return ret;
+        }
+
+        public IEnumerable<MissingTop> getMissingTops()
+        {
+            return _tops.SelectMany(t => t.getMissingTop()).ToList();
+        }
+    }
+
+    /// <summary>A place where a well crosses a surface.</summary>
+    public class WellSurfaceIntersection
+    {
+        private readonly WellTop _top;
+        private readonly Point3 _coords;
+
+        internal WellSurfaceIntersection(WellTop top, Point3 coords)
+        {
+            _top = top;
+            _coords = coords.Clone();
+        }
+
+        public WellTop getTop() { return _top; }
+        public Point3 getCoords() { return _coords.Clone(); }
+    }
+
+    /// <summary>A top of a surface on a well bore.</summary>
+    public class WellTop : Point
+    {
+        private readonly Well _well;
+        private double _md = double.NaN;
+        private double _verticalSeparation = double.NaN;
+        private double _missingSection = double.NaN;
+        private readonly List<MissingTop> _missingTops = new List<MissingTop>();
+
+        internal WellTop(Project project, Well well, Surface surface, Point3MD coord) : base(project, surface, coord)
+        {
+            _well = well;
+            _md = coord.md;
+        }
+
+        public Well getWell() { return _well; }
+
+        public override Point3 getCoords()
+        {
+            return hasMeasuredDepth() ? _well.pointAtMD(_md) : base.getCoords();
+        }
+
+        /// <summary>Moves the top to the bore point nearest to coords; a set MD follows.</summary>
+        public override void setCoords(Point3 coords)
+        {
+            Point3MD onBore = _well.closestOnBore(coords);
+            if (hasMeasuredDepth())
+                _md = onBore.md;
+            base.setCoords(onBore);
+            _well.fireGeometryChanged();
+        }
+
+        public bool hasMeasuredDepth() { return !double.IsNaN(_md); }
+        public double getMeasuredDepth() { return _md; }
+
+        public void setMeasuredDepth(double md)
+        {
+            _md = md;
+            _coords = _well.pointAtMD(md);
+            fireGeometryChanged();
+            _well.fireGeometryChanged();
+        }
+
+        public void clearMeasuredDepth() { _md = double.NaN; }
+
+        public double getVerticalSeparation() { return _verticalSeparation; }
+        public void setVerticalSeparation(double value) { _verticalSeparation = value; }
+        public void removeVerticalSeparationValue() { _verticalSeparation = double.NaN; }
+        public double getMissingSection() { return _missingSection; }
+        public void setMissingSection(double value) { _missingSection = value; }
+        public void removeMissingSectionValue() { _missingSection = double.NaN; }
+
+        public MissingTop makeMissingTop(Horizon surf, double percentGap)
+        {
+            var missing = _project.add(new MissingTop(_project, this, surf, percentGap));
+            _missingTops.Add(missing);
+            fireGeometryChanged();
+            return missing;
+        }
+
+        internal void removeMissingTop(MissingTop missing) { _missingTops.Remove(missing); }
+
+        public IList<MissingTop> getMissingTop() { return _missingTops.ToList(); }
+
+        public override void deleteFromModel()
+        {
+            foreach (var missing in _missingTops.ToList())
+                missing.deleteFromModel();
+            _well.removeTop(this);
+            base.deleteFromModel();
+            _well.fireGeometryChanged();
+        }
+    }
+
+    /// <summary>A horizon missing at a well top, with the share of the gap it takes.</summary>
+    public class MissingTop : ModelObject
+    {
+        private WellTop _linkedTop;
+        private readonly Horizon _surface;
+        private double _percentGap;
+
+        internal MissingTop(Project project, WellTop linkedTop, Horizon surface, double percentGap) : base(project, "missing top")
+        {
+            _linkedTop = linkedTop;
+            _surface = surface;
+            _percentGap = percentGap;
+        }
+
+        public Surface getSurface() { return _surface; }
+        public Well getWell() { return _linkedTop.getWell(); }
+        public WellTop getLinkedWellTop() { return _linkedTop; }
+
+        public void setLinkedWellTop(WellTop top)
+        {
+            _linkedTop.removeMissingTop(this);
+            _linkedTop = top;
+            fireGeometryChanged();
+        }
+
+        public double getPercentGap() { return _percentGap; }
+
+        public void setPercentGap(double percentGap)
+        {
+            _percentGap = percentGap;
+            fireGeometryChanged();
+        }
+
+        /// <summary>
+        /// The restored top: where the missing horizon stands above the linked top's plan
+        /// position, raised by its share of the gap between the linked top and that horizon.
+        /// </summary>
+        public IList<RestoredTop> getRestoredTops()
+        {
+            var ret = new List<RestoredTop>();
+            Point3 at = _linkedTop.getCoords();
+            double z = _surface.zAt(at.ToPoint2());
+            if (!double.IsNaN(z))
+                ret.Add(new RestoredTop(_project, this, new Point3(at.x, at.y, at.z + _percentGap * (z - at.z))));
+            return ret;
+        }
+
+        public override void deleteFromModel()
+        {
+            _linkedTop.removeMissingTop(this);
+            base.deleteFromModel();
+        }
+    }
+
+    public class RestoredTop : Point
+    {
+        private readonly MissingTop _missingTop;
+
+        internal RestoredTop(Project project, MissingTop missingTop, Point3 coords) : base(project, missingTop.getSurface(), coords)
+        {
+            _missingTop = missingTop;
+        }
+
+        public MissingTop getMissingTop() { return _missingTop; }
+    }
+}
