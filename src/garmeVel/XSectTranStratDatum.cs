@@ -518,9 +518,8 @@ namespace garmeVel
                 if (o is XSectDefObjPoint || o is XSectDefObjWellPoint)
                 {
                     Point2[] coords = o.getPath();
-                    // Only paths with at least two points are used, and the surface depth is
-                    // sampled at the first point.
-                    if (coords.Length >= 2)
+                    // The surface depth is sampled at the path's point.
+                    if (coords.Length >= 1)
                     {
                         IList<double> zVals = _surf.getZValues(coords[0]);
                         if (zVals.Count > 0)

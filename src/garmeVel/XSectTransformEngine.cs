@@ -293,6 +293,7 @@ namespace garmeVel
 
         public List<Point3> getCompositeOffsetData()
         {
+            transformModel();
             List<Point3> comp = new List<cosmo.Point3>();
             // Each slice's data is appended in slice-index order. An entry left null by
             // initCompositeData would fail here.
@@ -328,6 +329,7 @@ namespace garmeVel
 
         public List<Point3> getCompositeOffsetData( IXSectSlice slice )
         {
+            transformModel();
             // The slice is expected to be an XSectSlice; any other type gives a null reference
             // here.
             int idx = ( slice as XSectSlice ).getSliceIdx();

@@ -40,10 +40,13 @@ namespace cosmo
             fireGeometryChanged();
         }
 
+        /// <summary>False when unset; an unset bound gives out the project's z extent.</summary>
         public bool getZRange(out double minZ, out double maxZ)
         {
-            minZ = _minZ;
-            maxZ = _maxZ;
+            Point3 min = null, max = null;
+            _project.getMinMaxBox(ref min, ref max);
+            minZ = double.IsNaN(_minZ) ? min.z : _minZ;
+            maxZ = double.IsNaN(_maxZ) ? max.z : _maxZ;
             return !double.IsNaN(_minZ) && !double.IsNaN(_maxZ);
         }
 

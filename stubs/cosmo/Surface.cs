@@ -290,10 +290,14 @@ namespace cosmo
             return true;
         }
 
-        /// <summary>The outline point nearest to the segment p1..p2.</summary>
+        /// <summary>The point of the outline's edges nearest to the segment p1..p2.</summary>
         public bool getClosestBoundaryPointToSegment(Point3 p1, Point3 p2, ref Point3 pnt)
         {
-            return getClosestBoundaryPointToCurve(new List<Point3> { p1, p2 }, ref pnt);
+            var pair = new MathUtilities().polygonMinimumDistance(boundary(), new List<Point3> { p1, p2 }, 0, double.MaxValue, false).FirstOrDefault();
+            if (pair == null)
+                return false;
+            pnt = pair.getPolygon1Coords();
+            return true;
         }
     }
 
