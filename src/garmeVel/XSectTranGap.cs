@@ -1,9 +1,10 @@
 using System;
-using System.Collections;
-using DORRORIA.smartSECTION3D.ZalveRen.Common;
-using mbCommonObjects;
+using System.Collections.Generic;
+using cosmo;
+using cosmo.MathUtils;
+using gsSS3DCommon;
 
-namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
+namespace garmeVel
 {
 	/// <summary>
 	/// Gap transform: each registered property map names a surface, and the map value along that
@@ -14,8 +15,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 	{
 		#region Private Members
 
-		private bool Draw = false;
-		private ArrayList _propMaps = new ArrayList();
+		// Lets a point on the surface itself still count as below it.
+		private const double _mediumTol = 1e-6;
+		private List<PropertyMap> _propMaps = new List<PropertyMap>();
 		private SortCacheValues _sorter = new SortCacheValues();
 
 		#region GapTransformData class
@@ -26,9 +28,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		/// </summary>
 		private class GapTransformData : ITransformData
 		{
-			public ArrayList surfOffsets;
-			public double[] sliceStPnt;
-			public double[] sliceEndPnt;
+			public List<SurfaceOffsetInfo> surfOffsets;
+			public Point2 sliceStPnt;
+			public Point2 sliceEndPnt;
 			private XSectSlice _slice;
 			
 			public XSectSlice Slice { get { return _slice; } }
@@ -44,7 +46,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			/// True when the surface has an entry in surfOffsets, meaning a gap is opened along it
 			/// in this slice.
 			/// </summary>
-			public bool surfHasOffsetData(mbSurfaceFeature surf)
+			public bool surfHasOffsetData(Surface surf)
 			{
 				foreach(SurfaceOffsetInfo offsetInfo in surfOffsets)
 				{
@@ -58,98 +60,70 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			}
 
 			/// <summary>
-			/// Tells whether a point on surf's curve needs special handling. Another offsetting
-			/// surface that the intersection point also lies on takes precedence and clears
-			/// discPoly. Otherwise, a discontinuity of surf's own map at this point is reported
-			/// through discPoly.
+			/// Tells whether a point on surf's curve also lies on another offsetting surface, which
+			/// is then returned in offsettingSurf.
 			/// </summary>
-			internal bool intPntHasOtherOffsetData(IXSectPoint pnt, mbSurfaceFeature surf, 
-											ref mbSurfaceFeature offsettingSurf, ref mbPolyline discPoly) 
+			internal bool intPntHasOtherOffsetData(IXSectPoint pnt, Surface surf, 
+											ref Surface offsettingSurf) 
 			{
 				XSectPointInt intPnt = pnt as XSectPointInt;
-				bool addedCrvIsDisc = false;
-				mbPolyline tempDiscPoly = null;
 				
 				foreach(SurfaceOffsetInfo offsetInfo in surfOffsets)
 				{
-					if (offsetInfo.surface == surf && offsetInfo.pntIsDiscontinuity(pnt, out tempDiscPoly))
-					{
-						addedCrvIsDisc = true;
-					}
-					else if (offsetInfo.surface != surf && intPnt != null && intPnt.includesSurface(offsetInfo.surface))
+					if (offsetInfo.surface != surf && intPnt != null && intPnt.includesSurface(offsetInfo.surface))
 					{
 						offsettingSurf = offsetInfo.surface;
-						discPoly = null;
 						return true;
 					}
 				}
-				if (addedCrvIsDisc)
-				{
-					discPoly = tempDiscPoly;
-					return true;
-				}
 	
-				discPoly = null;
 				return false;
 			}
 
 			/// <summary>
-			/// Works on a flat x,y,z array. The first point is appended again so the list is closed
+			/// Works on a closed polygon. The first point is appended again so the list is closed
 			/// during insertion, and that closing copy is dropped from the result. Every index
 			/// recorded in addedPnts refers to the returned array.
 			/// </summary>
-			internal double[] addExtremePoints(TransformPointCache tranPnts, double[] curve, mbIntVector addedPnts) 
+			internal Point3[] addExtremePoints(TransformPointCache tranPnts, Point3[] curve, List<int> addedPnts) 
 			{
 				// Array may be empty
-				if (curve == null || curve.Length < 3)
+				if (curve == null || curve.Length < 1)
 				{
 					return curve;
 				}
 				
 				XSection section = Slice.CrossSection as XSection;
 				XSectTransformEngine engine = section.getTransformEngine();
-				ArrayList pntList = new ArrayList();
-				double[] scratch = new double[3];
+				List<XSectPoint> pntList = new List<XSectPoint>();
+				Point3 scratch;
 								
-				for (int idx = 0; idx < curve.Length; idx+=3)
+				for (int idx = 0; idx < curve.Length; idx++)
 				{
-					for (int crd = 0; crd < 3; crd++)
-					{
-						scratch[crd] = curve[idx + crd];
-					}
+					scratch = curve[idx].Clone();
 					// The soft point needs base coordinates for later reverse mapping, so the
 					// transformed coordinates are mapped back through this transform. The
 					// transformed copy is then restored onto the point.
-					engine.revTransPointFromTransform(Transform, Slice, ref scratch[0], ref scratch[1], ref scratch[2]);
-					XSectPointSoft pnt = new XSectPointSoft(section, null, null, scratch[0], scratch[1], scratch[2]);
+					engine.revTransPointFromTransform(Transform, Slice, ref scratch);
+					XSectPointSoft pnt = new XSectPointSoft(section, null, null, scratch);
 
-					for (int crd = 0; crd < 3; crd++)
-					{
-						pnt.getTransCoords()[crd] = curve[idx + crd];
-					}
+					pnt.getTransCoords().Assign(curve[idx]);
 					pntList.Add(pnt);
 				}
-				for (int crd = 0; crd < 3; crd++)
-				{
-					scratch[crd] = curve[crd];
-				}
-					engine.revTransPointFromTransform(Transform, Slice, ref scratch[0], ref scratch[1], ref scratch[2]);
-				XSectPointSoft firstPnt = new XSectPointSoft(section, null, null, scratch[0], scratch[1], scratch[2]);
-				for (int crd = 0; crd < 3; crd++)
-				{
-					firstPnt.getTransCoords()[crd] = curve[crd];
-				}
+				scratch = curve[0].Clone();
+				engine.revTransPointFromTransform(Transform, Slice, ref scratch);
+				XSectPointSoft firstPnt = new XSectPointSoft(section, null, null, scratch);
+				firstPnt.getTransCoords().Assign(curve[0]);
 				pntList.Add(firstPnt);
 
 				addExtremePoints(tranPnts, pntList, null, addedPnts);
 
 				// The last list entry is the closing duplicate of the first point and is left out.
 				// Any points inserted before it are kept.
-				double[] retCurve = new double[(pntList.Count - 1) * 3];
+				Point3[] retCurve = new Point3[pntList.Count - 1];
 				for (int idx = 0; idx < pntList.Count - 1; idx++)
 				{
-					double[] base3dCrds = (pntList[idx] as XSectPointSoft).getTransCoords();
-					base3dCrds.CopyTo(retCurve, idx * 3);
+					retCurve[idx] = pntList[idx].getTransCoords().Clone();
 				}
 
 				return retCurve;
@@ -157,36 +131,36 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
 			/// <summary>
 			/// Inserts points into surfCurve just before and just after each place where another
-			/// offsetting surface's curve starts, ends or breaks. This lets the gap step happen
-			/// across a short segment instead of being smeared over a long one. The surface's own
-			/// offset entry is skipped. The curve and ptDistsSq are kept in step, index for index.
+			/// offsetting surface's curve starts or ends. This lets the gap step happen across a
+			/// short segment instead of being smeared over a long one. The surface's own offset
+			/// entry is skipped. The curve and ptDistsSq are kept in step, index for index.
 			/// </summary>
-			internal void addExtremePoints(TransformPointCache tranPnts, ArrayList surfCurve, 
-										mbSurfaceFeature surf, mbIntVector addedPnts) 
+			internal void addExtremePoints(TransformPointCache tranPnts, List<XSectPoint> surfCurve, 
+										Surface surf, List<int> addedPnts) 
 			{
 				// We need to find some extreme values
 				// First, find the distances from the surface to the curves
-				mbDoubleVector ptDistsSq = new mbDoubleVector();
+				List<double> ptDistsSq = new List<double>();
 				int pnt;
 				for (pnt = 0; pnt < surfCurve.Count; pnt++)
 				{
-					ptDistsSq.Add(mbMathUtils.segLengthSq(2, sliceStPnt, (surfCurve[pnt] as IXSectTransformablePoint).getTransCoords()));
+					ptDistsSq.Add(sliceStPnt.distanceSquared(surfCurve[pnt].getTransCoords().ToPoint2()));
 				}
-				double inSurfDistSq = mbMathUtils.segLengthSq(2, sliceStPnt, sliceEndPnt);
+				double inSurfDistSq = sliceStPnt.distanceSquared(sliceEndPnt);
 				
 				XSection section = Slice.CrossSection as XSection;
 				XSectTransformEngine engine = section.getTransformEngine();
 				
 				// first add points in order; We hope we don't find too many...
-				double psTol = mbMathUtils.segLength(2, sliceStPnt, sliceEndPnt);
+				double psTol = sliceStPnt.distance(sliceEndPnt);
 				// The tolerance scales with slice length: a 1000-unit slice gives psTol = 0.001.
 				// Points are placed this far before and this far after a break.
 				psTol = psTol * 0.000001;
 				
-				double[] scratch = new double[3];
+				Point3 scratch;
 
-				mbDoubleVector positiveDistsSq = new mbDoubleVector();
-				mbDoubleVector negativeDistsSq = new mbDoubleVector();								
+				List<double> positiveDistsSq = new List<double>();
+				List<double> negativeDistsSq = new List<double>();                                
 
 				foreach (SurfaceOffsetInfo offset in surfOffsets)
 				{
@@ -195,16 +169,13 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 						continue;
 					}
 					
-					double[] breakPnts = offset.getSurfaceBreakPoints();
-					int breakPnts_len = breakPnts.Length;
-					for (int pt = 0; pt < breakPnts_len; pt+=3)
+					List<Point3> breakPnts = offset.getSurfaceBreakPoints();
+					int breakPnts_len = breakPnts.Count;
+					for (int pt = 0; pt < breakPnts_len; pt++)
 					{
-						for (int crd = 0; crd < 3; crd++)
-						{
-							scratch[crd] = breakPnts[pt + crd];
-						}
+						scratch = breakPnts[pt];
 						
-						double distSq = mbMathUtils.segLengthSq(2, sliceStPnt, scratch);
+						double distSq = sliceStPnt.distanceSquared(scratch.ToPoint2());
 						// Breaks exactly at the slice start or end would split nothing, so they
 						// are skipped.
 						if (distSq == 0.0 || distSq == inSurfDistSq)
@@ -235,7 +206,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			/// Compares squared distances with an absolute tolerance of 1e-3, so the matching
 			/// window in plain distance gets tighter as distance grows.
 			/// </summary>
-			private bool containsDistToTol(mbDoubleVector dists, double testDist)
+			private bool containsDistToTol(List<double> dists, double testDist)
 			{
 				foreach(double obj in dists)
 				{
@@ -253,14 +224,14 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			/// 'offset' in plain distance. j is advanced past each inserted point so the same break
 			/// is not inserted again.
 			/// </summary>
-			private void insertIntersectPnts(TransformPointCache tranPnts, ArrayList surfCurve,
-										mbSurfaceFeature surf, XSection section,
-										XSectTransformEngine engine, mbDoubleVector distsSq,
-										double targetDistSq, double[] intPnt, double offset,
-										mbIntVector addedPnts) 
+			private void insertIntersectPnts(TransformPointCache tranPnts, List<XSectPoint> surfCurve,
+										Surface surf, XSection section,
+										XSectTransformEngine engine, List<double> distsSq,
+										double targetDistSq, Point3 intPnt, double offset,
+										List<int> addedPnts) 
 			{
-				double[] scratch = new double[3];
-				double[] scratch2 = new double[3];
+				Point3 scratch;
+				Point3 scratch2;
 
 				for (int j = 1; j < distsSq.Count; j++)
 				{
@@ -270,27 +241,27 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 						 (targetDistSq == distsSq[j-1] || targetDistSq == distsSq[j]))
 					{
 						// Found a match, insert the points
-						IXSectTransformablePoint pnt1 = surfCurve[j-1] as IXSectTransformablePoint;
-						IXSectTransformablePoint pnt2 = surfCurve[j] as IXSectTransformablePoint;
+						XSectPoint pnt1 = surfCurve[j-1];
+						XSectPoint pnt2 = surfCurve[j];
 						
-						double[] p1 = pnt1.getTransCoords();
-						double[] p2 = pnt2.getTransCoords();
+						Point3 p1 = pnt1.getTransCoords();
+						Point3 p2 = pnt2.getTransCoords();
 
-						double segLength = mbMathUtils.segLength(2, p1, p2);
-						double legLength = mbMathUtils.segLength(2, intPnt, p1);
+						double segLength = p1.ToPoint2().distance(p2.ToPoint2());
+						double legLength = intPnt.ToPoint2().distance(p1.ToPoint2());
 
 						double zOffsetVal = 0;
 						// Points that are already shifted have their earlier z offset removed, so
 						// interpolation happens on the unshifted geometry.
 						if (tranPnts.contains(pnt1, out zOffsetVal))
 						{
-							p1 = pnt1.getTransCoords().Clone() as double[];
-							p1[2] -= zOffsetVal;
+							p1 = pnt1.getTransCoords().Clone();
+							p1.z -= zOffsetVal;
 						}
 						if (tranPnts.contains(pnt2, out zOffsetVal))
 						{
-							p2 = pnt2.getTransCoords().Clone() as double[];
-							p2[2] -= zOffsetVal;
+							p2 = pnt2.getTransCoords().Clone();
+							p2.z -= zOffsetVal;
 						}
 
 						double percOffset = 0;
@@ -376,33 +347,23 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 							}
 
 							// create a new point
-							for (int c = 0; c < 3; c++)
-							{
-								scratch[c] = p1[c] + (p2[c] - p1[c]) * percOffset;
-							}
-							scratch.CopyTo(scratch2, 0);
-							engine.revTransPointFromTransform(Transform, Slice, ref scratch[0], ref scratch[1], ref scratch[2]);
-							XSectPointSoft pnt = new XSectPointSoft(section, surf, null, scratch[0], scratch[1], scratch[2]);
-							scratch2.CopyTo(pnt.getTransCoords(), 0);
+							scratch = p1 + percOffset * (p2 - p1);
+							scratch2 = scratch.Clone();
+							engine.revTransPointFromTransform(Transform, Slice, ref scratch);
+							XSectPointSoft pnt = new XSectPointSoft(section, surf, null, scratch);
+							pnt.getTransCoords().Assign(scratch2);
 
-							// scratch2 is changed here but nothing reads it again before the next
-							// overwrite.
-							section.Project.getCoordSystem().toModelSpace3(scratch2);
 							surfCurve.Insert(j, pnt);
 							distsSq.Insert(j, targetDistSq);
 
 							if (insert2)
 							{
-								for (int c = 0; c < 3; c++)
-								{
-									scratch[c] = p1[c] + (p2[c] - p1[c]) * percOffset2;
-								}
-								scratch.CopyTo(scratch2, 0);
-								engine.revTransPointFromTransform(Transform, Slice, ref scratch[0], ref scratch[1], ref scratch[2]);
-								XSectPointSoft pnt2nd = new XSectPointSoft(section, surf, null, scratch[0], scratch[1], scratch[2]);
-								scratch2.CopyTo(pnt2nd.getTransCoords(), 0);
+								scratch = p1 + percOffset2 * (p2 - p1);
+								scratch2 = scratch.Clone();
+								engine.revTransPointFromTransform(Transform, Slice, ref scratch);
+								XSectPointSoft pnt2nd = new XSectPointSoft(section, surf, null, scratch);
+								pnt2nd.getTransCoords().Assign(scratch2);
 
-								section.Project.getCoordSystem().toModelSpace3(scratch2);
 								surfCurve.Insert(segOffset, pnt2nd);
 								distsSq.Insert(segOffset, targetDistSq);
 							}
@@ -426,75 +387,55 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		/// </summary>
 		private struct SurfaceOffsetInfo
 		{
-			public mbSurfaceFeature surface;
-			public ArrayList cacheData;
+			public Surface surface;
+			public List<CachePoint> cacheData;
 			public PropertyMap propMap;
-			private double[] _surfCrv;
-			internal double[] getSurfaceCurve()
+			private List<Point3> _surfCrv;
+			internal List<Point3> getSurfaceCurve()
 			{
 				if (_surfCrv == null)
 				{
 					int num = cacheData.Count;
-					_surfCrv = new double[num * 3];
+					_surfCrv = new List<Point3>(num);
 				
 					for (int idx = 0; idx < num; idx++)
 					{
-						CachePoint pnt = cacheData[idx] as CachePoint;
-						_surfCrv[idx*3] = pnt.realX;
-						_surfCrv[idx*3 + 1] = pnt.realY;
-						_surfCrv[idx*3 + 2] = pnt.realZ;
+						CachePoint pnt = cacheData[idx];
+						_surfCrv.Add(new Point3(pnt.realX, pnt.realY, pnt.realZ));
 					}
 				}
 				return _surfCrv;
 			}
-			internal double[] getSurfaceBreakPoints()
+			internal List<Point3> getSurfaceBreakPoints()
 			{
-				// a break point is a first or last point, or a discontinuity point
-				ArrayList breakPnts = new ArrayList();
+				// a break point is a first or last point
+				List<CachePoint> breakPnts = new List<CachePoint>();
 				// A single-point curve yields no break points.
 				if (cacheData.Count > 1)
 				{
 					for (int i = 0; i < cacheData.Count; i++)
 					{
-						if (i == 0 || i == cacheData.Count - 1 || ((cacheData[i] as CachePoint).DiscPoly != null))
+						if (i == 0 || i == cacheData.Count - 1)
 						{
 							breakPnts.Add(cacheData[i]);
 						}
 					}
 				}
 	
-				double[] retVal = new double[breakPnts.Count * 3];
-				int idx = 0;
+				List<Point3> retVal = new List<Point3>(breakPnts.Count);
 				foreach(CachePoint pnt in breakPnts)
 				{
-					retVal[idx++] = pnt.realX;
-					retVal[idx++] = pnt.realY;
-					retVal[idx++] = pnt.realZ;
+					retVal.Add(new Point3(pnt.realX, pnt.realY, pnt.realZ));
 				}
 				
 				return retVal;
-			}
-
-			internal bool pntIsDiscontinuity(IXSectPoint pnt, out mbPolyline discPoly) 
-			{
-				foreach(CachePoint value in cacheData)
-				{
-					if (value.Point == pnt && value.DiscPoly != null)
-					{
-						discPoly = value.DiscPoly;
-						return true;
-					}
-				}
-				discPoly = null;
-				return false;
 			}
 		}
 		#endregion // SurfaceOffsetInfo struct
 		#region CachePoint struct
 		/// <summary>
-		/// One property-map sample on a surface's slice curve. 'offset' is the gap value, and at a
-		/// map discontinuity it holds the value before the jump while afterVal holds the value
-		/// after it. currZ is the surface z with this transform's own earlier shift removed.
+		/// One property-map sample on a surface's slice curve. 'offset' is the gap value. currZ is
+		/// the surface z with this transform's own earlier shift removed.
 		/// </summary>
 		private class CachePoint
 		{
@@ -502,8 +443,6 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			public double offset;
 			public double realX, realY, realZ;
 			public double currZ;
-			public mbPolyline DiscPoly;
-			public double afterVal;	// used only with DiscPolys
 			public IXSectPoint Point;
 	
 			public CachePoint(IXSectPoint pnt, double inDist, double inOffset, double inRealX, 
@@ -517,29 +456,18 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 				realZ = inRealZ;
 				currZ = inCurrZ;
 			}
-			
-			public void setDiscPnt(mbPolyline inDiscPoly, double beforeVal, double inAfterVal) 
-			{
-				DiscPoly = inDiscPoly;
-				offset = beforeVal;
-				afterVal = inAfterVal;
-			}
-
 		}
 		#endregion // CachePoint struct
 
 		/// <summary>
-		/// Orders CachePoint entries by distance along the slice. Any non-CachePoint compares as
-		/// equal.
+		/// Orders CachePoint entries by distance along the slice. A null entry compares as equal.
 		/// </summary>
-		class SortCacheValues : IComparer
+		class SortCacheValues : IComparer<CachePoint>
 		{
 			#region IComparer Members
 
-			public int Compare(object x, object y)
+			public int Compare(CachePoint pnt1, CachePoint pnt2)
 			{
-				CachePoint pnt1 = x as CachePoint;
-				CachePoint pnt2 = y as CachePoint;
 				if (pnt1 != null && pnt2 != null)
 				{
 					if (pnt1.dist < pnt2.dist) return -1;
@@ -548,6 +476,24 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 				return 0;
 			}
 			#endregion
+		}
+
+		/// <summary>
+		/// A place where a well curve comes within tolerance of a surface curve: the well curve
+		/// segment, the weight along it and the coordinates.
+		/// </summary>
+		private class PlgPlgIntPnt
+		{
+			public int SegIdx;
+			public double Weight;
+			public Point3 IntCoords;
+
+			public PlgPlgIntPnt(ClosePointPair3 pair)
+			{
+				SegIdx = pair.getPolygon1SegmentIndex();
+				Weight = pair.getPolygon1Weight();
+				IntCoords = pair.getPolygon1Coords();
+			}
 		}
 		#endregion // Private
 
@@ -597,9 +543,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			}
 		}
 		/// <summary>
-		/// Difference between the gap offsets at two depths at one x,y position, in the order
-		/// given, with the lower depth's offset minus the upper depth's. A slice without a cache
-		/// gives 0.
+		/// Distance lying in gaps between two depths at one x,y position, in either order: the
+		/// upper depth's offset minus the lower depth's. A slice without a cache gives 0.
 		/// </summary>
 		internal double findDistInGaps(XSectSlice slice, double x, double y,
 			double wellZ, double intZ)
@@ -613,15 +558,15 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 				return 0;
 			}
 			
-			double[] pnt = { x, y, topVal };
+			Point3 pnt = new Point3(x, y, topVal);
 			
 			double offsetVal = findZOffset(dataCache, pnt);
 			
-			pnt[2] = bottomVal;
+			pnt.z = bottomVal;
 			
 			double offsetVal2 = findZOffset(dataCache, pnt);
 
-			return offsetVal2 - offsetVal;
+			return offsetVal - offsetVal2;
 		}
 
 		/// <summary>
@@ -645,7 +590,6 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			_transformTrimCrvs(slice, tranPnts, gapCache);
 			_transformSurfCrvs(slice, tranPnts, gapCache);
 			_transformPatches(slice, tranPnts, gapCache);
-			_transformFaultConeCurves(slice, tranPnts, gapCache);
 			_transformWellCurves(slice, tranPnts, gapCache);
 			_transformExcludedWellTops(slice, tranPnts, gapCache);
 			_transformAnnotationObjects(slice, tranPnts, gapCache);
@@ -667,31 +611,24 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
 		/// <summary>
 		/// Samples each property map at the base coordinates of its surface's slice intersection
-		/// points. Points where the map cannot be evaluated are skipped. The unsafe context is
-		/// needed for the pointer-based toModelSpace3 call.
+		/// points. Points where the map cannot be evaluated are skipped.
 		/// </summary>
-		internal override unsafe ITransformData createCache(XSectSlice slice, TransformPointCache tranPnts)
+		internal override ITransformData createCache(XSectSlice slice, TransformPointCache tranPnts)
 		{
 			GapTransformData transformCache = new GapTransformData(slice, this);
-			transformCache.surfOffsets = new ArrayList();
+			transformCache.surfOffsets = new List<SurfaceOffsetInfo>();
 	
 			transformCache.sliceStPnt = slice.findStartPoint();
 			transformCache.sliceEndPnt = slice.findEndPoint();
 	
-			mbCoordSystem crdSys = slice.CrossSection.Project.getCoordSystem();
-	
-			ArrayList currCrvPnts = new ArrayList();
+			List<List<XSectPoint>> currCrvPnts = new List<List<XSectPoint>>();
 			foreach (PropertyMap propMap in _propMaps)
 			{
-				mbSurfaceFeature surf = propMap.Surface;
-				XSectSliceSurfCurve surfCrv = slice.findIntersectionCrv(surf) as XSectSliceSurfCurve;
+				Surface surf = propMap.Surface;
+				XSectSliceSurfCurve surfCrv = slice.findIntersectionCrv(surf.getSystemId()) as XSectSliceSurfCurve;
 				if (surfCrv == null)
 				{
 					continue;
-				}
-				if (Draw)
-				{
-					surfCrv.draw(new mbViewer());
 				}
 				
 				currCrvPnts.Clear();
@@ -705,28 +642,26 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 				SurfaceOffsetInfo currOffsetInfo = new SurfaceOffsetInfo();
 				currOffsetInfo.surface = surfCrv.Surface;
 				currOffsetInfo.propMap = propMap;
-				currOffsetInfo.cacheData = new ArrayList();
+				currOffsetInfo.cacheData = new List<CachePoint>();
 				transformCache.surfOffsets.Add(currOffsetInfo);
 					
-				foreach (ArrayList subCrv in currCrvPnts)
+				foreach (List<XSectPoint> subCrv in currCrvPnts)
 				{
-					double[] prevPnt = null;
 					for (int i = 0; i < subCrv.Count; i++)
 					{
-						IXSectTransformablePoint intPnt = subCrv[i] as IXSectTransformablePoint;
-						double[] intCoords = intPnt.getBaseCoords();
+						XSectPoint intPnt = subCrv[i];
+						Point3 intCoords = intPnt.getBaseCoords();
 						double offsetDist = 0;
-						if (!propMap.eval(intCoords[0], intCoords[1], intCoords[2], out offsetDist))
+						if (!propMap.eval(intCoords.x, intCoords.y, intCoords.z, out offsetDist))
 						{
 							continue;
 						}
 	
-						double[] currCoords = intPnt.getTransCoords();
-						double intCurrZ = currCoords[2];
+						Point3 currCoords = intPnt.getTransCoords();
+						double intCurrZ = currCoords.z;
 						double zOffsetVal = 0;
 						// The stored z leaves out any shift already applied to this point, so the
-						// comparison with afterVal in _findZOffset uses the unshifted surface
-						// depth.
+						// comparison in _findZOffset uses the unshifted surface depth.
 						if (tranPnts.contains(intPnt, out zOffsetVal))
 						{
 							intCurrZ -= zOffsetVal;
@@ -735,86 +670,44 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 						// Distance along the slice is measured only after the point is projected
 						// onto the slice line, so it stays consistent with the distance used for
 						// query points.
-						slice.projectPntToSlice(ref intCoords[0], ref intCoords[1], false);
+						slice.projectPntToSlice(ref intCoords.x, ref intCoords.y);
 						
 						CachePoint pnt = new CachePoint(intPnt,
-													mbMathUtils.segLength(2, 
-													transformCache.sliceStPnt, 
-													intCoords),
+													intCoords.ToPoint2().distance(
+													transformCache.sliceStPnt),
 													offsetDist,
-													intCoords[0],
-													intCoords[1],
-													intCoords[2],
+													intCoords.x,
+													intCoords.y,
+													intCoords.z,
 													intCurrZ);
 
 						currOffsetInfo.cacheData.Add(pnt);
-					
-						// Check for a discontinuity
-						double realX = intCoords[0];
-						double realY = intCoords[1];
-						double realZ = intCoords[2];
-						crdSys.toModelSpace3(&realX, &realY, &realZ);
-						// The discontinuity lookup works in model space, with a tolerance of 0.01.
-						mbPolyline discPoly = propMap.PropMap.isOnDiscontinuity(realX, realY, realZ, 0.01);
-						if (!discPoly.isNull())
-						{
-							// The first point of a sub-curve has no previous point, so the
-							// direction is taken from the next point instead.
-							if (prevPnt == null && i < subCrv.Count - 1)
-							{
-								// Use the next pnt in curve
-								IXSectTransformablePoint nextIntPnt = subCrv[i+1] as IXSectTransformablePoint;
-								prevPnt = nextIntPnt.getBaseCoords();
-							}
-	
-							if (prevPnt != null)
-							{
-								double[] surfDir = new double[3];
-								mbVecUtils.xVecSub(intCoords, prevPnt, surfDir);
-								mbVecUtils.xVecNormalizeSelf(surfDir);
-								double beforeVal = 0;
-								propMap.eval(discPoly, intCoords[0], intCoords[1], intCoords[2], 
-									surfDir[0], surfDir[1], surfDir[2], out beforeVal);
-								double afterVal = 0;
-								// Evaluating on each side of the discontinuity along the surface
-								// direction gives the value before the jump and the value after
-								// it.
-								mbVecUtils.xVecNegSelf(surfDir);
-								propMap.eval(discPoly, intCoords[0], intCoords[1], intCoords[2], 
-									surfDir[0], surfDir[1], surfDir[2], out afterVal);
-								pnt.setDiscPnt(discPoly, beforeVal, afterVal);
-							}
-						}
-	
-						prevPnt = intCoords;
-					}	// found curve pnts
+					}    // found curve pnts
 				}
 				// The sort by distance is required by the binary search in _findOffsetForCurve.
 				// Sub-curves are merged into a single sorted list here.
 				currOffsetInfo.cacheData.Sort(_sorter);
-			}	// propMaps
+			}    // propMaps
 			
 			return transformCache;
 		}
 
-		internal override double findZOffset(ITransformData data, double[] pnt)
+		internal override double findZOffset(ITransformData data, Point3 pnt)
 		{
 			GapTransformData gapData = data as GapTransformData;
 			
-			return _findZOffset(gapData, pnt, null, null);
+			return _findZOffset(gapData, pnt);
 		}
 		
 		/// <summary>
 		/// Sums the negated gap of every surface that lies at or above pnt at pnt's slice distance,
 		/// so points below a surface move down by its gap. Surfaces in excludeSurfs are skipped.
-		/// With discPoly set, the value is evaluated on the discontinuity in surfDir and subtracted
-		/// for all surfaces, without the depth test.
 		/// </summary>
-		private double _findZOffset(GapTransformData data, double[] pnt, 
-			mbPolyline discPoly, double[] surfDir, params mbSurfaceFeature[] excludeSurfs)
+		private double _findZOffset(GapTransformData data, Point3 pnt, 
+			params Surface[] excludeSurfs)
 		{
 			double offset = 0;
-			double currDist = mbMathUtils.segLength(2, pnt, data.sliceStPnt);
+			double currDist = pnt.ToPoint2().distance(data.sliceStPnt);
 			double beforeVal = 0;
 			double afterVal = 0;
 			
@@ -823,7 +716,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 				bool includeSurf = true;
 				if (excludeSurfs != null)
 				{
-					foreach(mbSurfaceFeature surfToExclude in excludeSurfs)
+					foreach(Surface surfToExclude in excludeSurfs)
 					{
 						if (offsetInfo.surface == surfToExclude)
 						{
@@ -834,17 +727,10 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 				}
 				if (includeSurf)
 				{
-					if (discPoly != null)
+					if (_findOffsetForCurve(offsetInfo.propMap, offsetInfo.cacheData, currDist, 
+						out beforeVal, out afterVal))
 					{
-						offsetInfo.propMap.eval(
-							discPoly, pnt[0], pnt[1], pnt[2],
-							surfDir[0], surfDir[1], surfDir[2],
-							out beforeVal);
-					}
-					else if (_findOffsetForCurve(offsetInfo.propMap, offsetInfo.cacheData, currDist, 
-						surfDir, out beforeVal, out afterVal))
-					{
-						if (pnt[2] <= afterVal)
+						if (pnt.z <= afterVal)
 						{
 							offset -= beforeVal;
 						}
@@ -855,14 +741,14 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		}
 		
 		/// <summary>
-		/// Same as _findZOffset but limited to one surface. Its depth test allows
-		/// MB_DOUBLE_MEDIUM_TOL, so a point on the surface itself still counts as below it.
+		/// Same as _findZOffset but limited to one surface. Its depth test allows _mediumTol, so a
+		/// point on the surface itself still counts as below it.
 		/// </summary>
-		private double _findZOffsetForSurface(GapTransformData data, double[] pnt, 
-			mbPolyline discPoly, double[] surfDir, mbSurfaceFeature surfToInclude)
+		private double _findZOffsetForSurface(GapTransformData data, Point3 pnt, 
+			Surface surfToInclude)
 		{
 			double offset = 0;
-			double currDist = mbMathUtils.segLength(2, pnt, data.sliceStPnt);
+			double currDist = pnt.ToPoint2().distance(data.sliceStPnt);
 
 			double beforeVal = 0;
 			double afterVal = 0;
@@ -874,15 +760,10 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 					continue;
 				}
 
-				if (discPoly != null)
+				if (_findOffsetForCurve(offsetInfo.propMap, offsetInfo.cacheData, currDist, 
+					out beforeVal, out afterVal))
 				{
-					offsetInfo.propMap.eval(discPoly, pnt[0], pnt[1], pnt[2],
-						surfDir[0], surfDir[1], surfDir[2], out beforeVal);
-				}
-				else if (_findOffsetForCurve(offsetInfo.propMap, offsetInfo.cacheData, currDist, 
-					surfDir, out beforeVal, out afterVal))
-				{
-					if (pnt[2] <= afterVal + mbMathUtils.MB_DOUBLE_MEDIUM_TOL)
+					if (pnt.z <= afterVal + _mediumTol)
 					{
 						offset -= beforeVal;
 					}
@@ -895,21 +776,21 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		/// Gap size (negated map value) of one surface at an x,y position. It is 0 when the surface
 		/// has no offset data or the position lies outside its curve.
 		/// </summary>
-		private double _findSurfGap(GapTransformData data, mbSurfaceFeature surf, double xCoord,
-			double yCoord, double[] surfDir)
+		private double _findSurfGap(GapTransformData data, Surface surf, double xCoord,
+			double yCoord)
 		{
 			foreach(SurfaceOffsetInfo offsetInfo in data.surfOffsets)
 			{
 				if (offsetInfo.surface == surf)
 				{
-					double[] pnt = { xCoord, yCoord };
+					Point2 pnt = new Point2(xCoord, yCoord);
 			
-					double currDist = mbMathUtils.segLength(2, pnt, data.sliceStPnt);
+					double currDist = pnt.distance(data.sliceStPnt);
 					double beforeVal = 0;
 					double afterVal = 0;
 					
 					if (_findOffsetForCurve(offsetInfo.propMap, offsetInfo.cacheData, currDist, 
-							surfDir, out beforeVal, out afterVal))
+							out beforeVal, out afterVal))
 						return beforeVal * -1;
 	
 					return 0;
@@ -921,12 +802,11 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
 		/// <summary>
 		/// Looks up the map value on a surface curve at a slice distance, and returns false outside
-		/// the sampled range. An exact hit uses the cached value and, at a discontinuity, picks the
-		/// before or after value by surfDir. Between samples, the 3D position is interpolated and
-		/// the map is evaluated there.
+		/// the sampled range. An exact hit uses the cached value. Between samples, the 3D position
+		/// is interpolated and the map is evaluated there.
 		/// </summary>
-		private bool _findOffsetForCurve(PropertyMap propMap, ArrayList crv, double dist, 
-			double[] surfDir, out double offset, out double currZ)
+		private bool _findOffsetForCurve(PropertyMap propMap, List<CachePoint> crv, double dist, 
+			out double offset, out double currZ)
 		{
 			CachePoint currPnt = new CachePoint(null, dist, 0, 0, 0, 0, 0);
 			int idx = crv.BinarySearch(currPnt, _sorter);
@@ -934,7 +814,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			if (idx >= 0)
 			{
 				// found the exact entry in the table
-				CachePoint cachedPnt = crv[idx] as CachePoint;
+				CachePoint cachedPnt = crv[idx];
 				if (idx == 0 && cachedPnt.dist > dist)
 				{
 					// Return false to indicate outside of range of curve
@@ -943,26 +823,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 					return false;
 				}
 
-				bool useAfterVal = false;
-				if (cachedPnt.DiscPoly != null && surfDir != null)
-				{
-					// The neighbouring sample gives the curve's direction at this point, using the
-					// next sample or the previous one at the end of the list. A positive dot
-					// product with surfDir means the query is heading past the discontinuity.
-					int prevIdx = (idx + 1 < crv.Count) ? idx + 1 : idx - 1;
-					CachePoint prevPnt = crv[prevIdx] as CachePoint;
-					
-					double[] pnt1 = { cachedPnt.realX, cachedPnt.realY };
-					double[] pnt2 = { prevPnt.realX, prevPnt.realY };
-					double[] diffVec = new double[2];
-					mbVecUtils.xVecSub(pnt2, pnt1, diffVec);
-					double dot = mbVecUtils.xVecDot(diffVec, surfDir);
-					if ((dot > 0 && prevIdx == idx + 1) || (dot < 0 && prevIdx == idx - 1)) 
-					{
-						useAfterVal = true;
-					}
-				}
-				offset = useAfterVal ? cachedPnt.afterVal : cachedPnt.offset;
+				offset = cachedPnt.offset;
 				currZ = cachedPnt.currZ;
 			}
 			else
@@ -979,8 +840,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 					return false;
 				}
 
-				CachePoint pnt1 = crv[idx - 1] as CachePoint;
-				CachePoint pnt2 = crv[idx] as CachePoint;
+				CachePoint pnt1 = crv[idx - 1];
+				CachePoint pnt2 = crv[idx];
 
 				double totDist = pnt2.dist - pnt1.dist;
 				double currPercDist = dist - pnt1.dist;
@@ -1002,70 +863,62 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
 		#region _transformTrimCrvs
 		/// <summary>
-		/// Trim curves are not registered in tranPnts, so every vertex takes the full offset.
+		/// Trim curves are not registered in tranPnts, so every vertex takes the full offset. The
+		/// slice hands out copies of its trim curves, so the moved ones are installed back.
 		/// </summary>
 		private void _transformTrimCrvs(XSectSlice currSlice, TransformPointCache tranPnts, GapTransformData data)
 		{
-			ArrayList trimCurves = new ArrayList();
+			List<XSectSliceTrimCurve> trimCurves = new List<XSectSliceTrimCurve>();
 			if (currSlice.getUpperTrimCurve() != null)
 			{
-				trimCurves.Add(currSlice.getUpperTrimCurve());
+				trimCurves.Add(currSlice.getUpperTrimCurve() as XSectSliceTrimCurve);
 			}
 			if (currSlice.getLowerTrimCurve() != null)
 			{
-				trimCurves.Add(currSlice.getLowerTrimCurve());
+				trimCurves.Add(currSlice.getLowerTrimCurve() as XSectSliceTrimCurve);
 			}
 			if (trimCurves.Count == 0)
 			{
 				return;
 			}
 
-			double[] pnt = new double[3];
 			foreach (XSectSliceTrimCurve trimCrv in trimCurves)
 			{
-				double[][] crvs = trimCrv.getTransTrimCrvs();
-				bool isUpper = trimCrv.IsUpperTrimCurve;
+				List<List<Point3>> crvs = trimCrv.getTransTrimCrvs();
 	
-				foreach (double[] crv in crvs)
+				foreach (List<Point3> crv in crvs)
 				{
-					for (int pt = 0; pt < crv.Length; pt+=3)
+					for (int pt = 0; pt < crv.Count; pt++)
 					{
-						for (int idx = 0; idx < 3; idx++)
-						{
-							pnt[idx] = crv[pt + idx];
-						}
-	
-						crv[pt + 2] += _findZOffset(data, pnt, null, null);
+						crv[pt].z += _findZOffset(data, crv[pt]);
 					}
 				}
+				trimCrv.installTranIntersectionCrvs(crvs);
 			}
 		}
 		#endregion
 		#region _transformSurfCrvs
 		/// <summary>
 		/// Moves each surface curve's points down by the gaps of the surfaces above them, and
-		/// builds one gap polygon per sub-curve for surfaces that have their own gap. This runs
-		/// twice per surface: for the intersection curves and for the missing-section curves.
+		/// builds a gap polygon for surfaces that have their own gap. This runs twice per surface:
+		/// for the intersection curves and for the missing-section curves.
 		/// </summary>
 		private void _transformSurfCrvs(XSectSlice slice, TransformPointCache tranPnts, GapTransformData data)
 		{
 			IXSectSliceSurfCurve[] surfCrvs = slice.findIntersectionCrvs();
 
-			ArrayList surfSubCrvs = new ArrayList();
-			ArrayList newTransGaps = new ArrayList();
-			ArrayList newGapCurve = null;
-			ArrayList newTransCrv = new ArrayList();
-			ArrayList subCurveCache = new ArrayList();
-			ArrayList restoredTops = new ArrayList();
+			List<List<XSectPoint>> surfSubCrvs = new List<List<XSectPoint>>();
+			List<List<XSectPointGap>> newTransGaps = new List<List<XSectPointGap>>();
+			List<XSectPointGap> newGapCurve = null;
+			List<List<XSectPoint>> subCurveCache = new List<List<XSectPoint>>();
+			List<RTopData> restoredTops = new List<RTopData>();
 
-			double[] scratch1 = new double[3];
-			double[] scratch2 = new double[3];
+			Point3 scratch1;
+			Point3 scratch2;
 
 			foreach(IXSectSliceSurfCurve surfCrv in surfCrvs)
 			{
 				XSectSliceSurfCurve currSurfCurve = surfCrv as XSectSliceSurfCurve;
-
-				string surfName = currSurfCurve.Surface.getName();
 
 				for (int crvCount = 0; crvCount < 2; crvCount++)
 				{
@@ -1080,86 +933,78 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 					}
 
 					bool hasPatch = data.surfHasOffsetData(currSurfCurve.Surface);
-					ArrayList patchCrv = hasPatch ? new ArrayList() : null;
+					List<XSectPoint> patchCrv = hasPatch ? new List<XSectPoint>() : null;
 
 					subCurveCache.Clear();
 
-					foreach (ArrayList subCrv in surfSubCrvs)
+					foreach (List<XSectPoint> subCrv in surfSubCrvs)
 					{
 						// Extra points are added at other surfaces' breaks, so the curve steps
 						// sharply where those gaps begin or end.
 						data.addExtremePoints(tranPnts, subCrv, currSurfCurve.Surface, null);
-						ArrayList currTransSubCurve = new ArrayList();
+						List<XSectPoint> currTransSubCurve = new List<XSectPoint>();
 						subCurveCache.Add(currTransSubCurve);
 
 						for (int i = 0; i < subCrv.Count; i++)
 						{
-							IXSectTransformablePoint pnt = subCrv[i] as IXSectTransformablePoint;
+							XSectPoint pnt = subCrv[i];
 
-							double[] currPnt = pnt.getTransCoords();
-							mbSurfaceFeature offsettingSurf = null;
-							mbPolyline discPoly = null;
+							Point3 currPnt = pnt.getTransCoords();
+							Surface offsettingSurf = null;
 							bool addedCrvIsIntPnt = data.intPntHasOtherOffsetData(pnt, 
-								currSurfCurve.Surface, ref offsettingSurf, ref discPoly);
+								currSurfCurve.Surface, ref offsettingSurf);
 
 							if (addedCrvIsIntPnt)
 							{
-								double[] prevPnt = null;
-								double[] nextPnt = null;
+								Point3 prevPnt = null;
+								Point3 nextPnt = null;
 								// The first point borrows its second point as the neighbour, and
 								// then scratch2 matches scratch1, so the test is one-sided.
 								int prevIdx = (i == 0 && subCrv.Count > 1) ? 1 : i-1; 
 								if (prevIdx >= 0)
 								{
-									IXSectTransformablePoint prevIntPnt = subCrv[prevIdx] as IXSectTransformablePoint;
-									prevPnt = prevIntPnt.getTransCoords().Clone() as double[];
+									XSectPoint prevIntPnt = subCrv[prevIdx];
+									prevPnt = prevIntPnt.getTransCoords().Clone();
 									double zOffsetVal = 0;
 									if (tranPnts.contains(prevIntPnt, out zOffsetVal))
 									{
-										prevPnt[2] -= zOffsetVal;
+										prevPnt.z -= zOffsetVal;
 									}
 								}
 
 								double zOffsetVal2 = 0;
 								if (tranPnts.contains(pnt, out zOffsetVal2))
 								{
-									nextPnt = currPnt.Clone() as double[];
-									nextPnt[2] -= zOffsetVal2;
+									nextPnt = currPnt.Clone();
+									nextPnt.z -= zOffsetVal2;
 								}
 								else
 								{
 									nextPnt = currPnt;
 								}
 	
-								for (int coords = 0; coords < 3; coords++)
+								// Probe points 1% of the way toward and away from the
+								// neighbour test which side of the crossing surface's gap each
+								// lies on.
+								scratch1 = nextPnt + .01 * (prevPnt - nextPnt);
+								if (prevIdx < i)
 								{
-									// Probe points 1% of the way toward and away from the
-									// neighbour test which side of the crossing surface's gap each
-									// lies on.
-									scratch1[coords] = nextPnt[coords] + .01 * (prevPnt[coords] - nextPnt[coords]);
-									if (prevIdx < i)
-									{
-										scratch2[coords] = nextPnt[coords] - .01 * (prevPnt[coords] - nextPnt[coords]);
-									}
-									else
-									{
-										scratch2[coords] = scratch1[coords];
-									}
+									scratch2 = nextPnt - .01 * (prevPnt - nextPnt);
+								}
+								else
+								{
+									scratch2 = scratch1;
 								}
 								
 								bool isSameAsSurf1 = _hasOffsetFromSurf(data, offsettingSurf, scratch1);
 								bool isSameAsSurf2 = _hasOffsetFromSurf(data, offsettingSurf, scratch2);
-								
-								double[] surfDir = new double[3];
-								mbVecUtils.xVecSub(scratch1, currPnt, surfDir);
-								mbVecUtils.xVecNormalizeSelf(surfDir);
 	
 								XSectPointTransform transPnt = null;
-								double[] transCoords = null;
+								Point3 transCoords = null;
 								if (isSameAsSurf1)
 								{
-									transPnt = new XSectPointTransform(slice, pnt as XSectPoint);
-									transCoords = pnt.getTransCoords().Clone() as double[];
+									transPnt = new XSectPointTransform(slice, pnt);
+									transCoords = pnt.getTransCoords().Clone();
 									transPnt.setTransformedCoords(transCoords);
 									currTransSubCurve.Add(transPnt);
 									
@@ -1169,13 +1014,13 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 									// its own surface.
 									if (tranPnts.contains(pnt))
 									{
-										zOffset = _findZOffsetForSurface(data, transCoords, discPoly, surfDir, offsettingSurf);
+										zOffset = _findZOffsetForSurface(data, transCoords, offsettingSurf);
 									}
 									else
 									{
-										zOffset = _findZOffset(data, transCoords, discPoly, surfDir, currSurfCurve.Surface);
+										zOffset = _findZOffset(data, transCoords, currSurfCurve.Surface);
 									}
-									transCoords[2] += zOffset;
+									transCoords.z += zOffset;
 
 									// An inner point where the gap starts also begins a new
 									// sub-curve, so the curve splits cleanly at the gap.
@@ -1185,7 +1030,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 										// as a hidden trick to a more accurate intersection at this
 										// pnt when projected to the thickness face. Not needed other
 										// than to avoid tan lines
-										currTransSubCurve = new ArrayList();
+										currTransSubCurve = new List<XSectPoint>();
 										subCurveCache.Add(currTransSubCurve);
 
 										currTransSubCurve.Add(pnt);
@@ -1200,18 +1045,18 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 									{
 										if (isSameAsSurf2)
 										{
-											transPnt = new XSectPointTransform(slice, pnt as XSectPoint);
-											transCoords = pnt.getTransCoords().Clone() as double[];
+											transPnt = new XSectPointTransform(slice, pnt);
+											transCoords = pnt.getTransCoords().Clone();
 											transPnt.setTransformedCoords(transCoords);
 											if (tranPnts.contains(pnt))
 											{
-												transCoords[2] += _findZOffsetForSurface(data, transCoords, discPoly, surfDir, offsettingSurf);
+												transCoords.z += _findZOffsetForSurface(data, transCoords, offsettingSurf);
 											}
 											else
 											{
-												transCoords[2] += _findZOffset(data, transCoords, discPoly, surfDir, currSurfCurve.Surface);
+												transCoords.z += _findZOffset(data, transCoords, currSurfCurve.Surface);
 											}
-											currTransSubCurve = new ArrayList();
+											currTransSubCurve = new List<XSectPoint>();
 											subCurveCache.Add(currTransSubCurve);
 
 											currTransSubCurve.Add(transPnt);
@@ -1223,8 +1068,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 								// the crossing surface excluded, and is then recorded in tranPnts.
 								if (!tranPnts.contains(pnt))
 								{
-									double zOffset = _findZOffset(data, currPnt, discPoly, surfDir, new mbSurfaceFeature[] { currSurfCurve.Surface, offsettingSurf } );
-									currPnt[2] += zOffset;
+									double zOffset = _findZOffset(data, currPnt, new Surface[] { currSurfCurve.Surface, offsettingSurf } );
+									currPnt.z += zOffset;
 									
 									_transformAttachedMissingTops(data, currPnt, pnt, zOffset, restoredTops);
 
@@ -1262,8 +1107,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 							{
 								if (!tranPnts.contains(pnt))
 								{
-									double zOffset = _findZOffset(data, currPnt, null, null, new mbSurfaceFeature[] { currSurfCurve.Surface } );
-									currPnt[2] += zOffset;
+									double zOffset = _findZOffset(data, currPnt, new Surface[] { currSurfCurve.Surface } );
+									currPnt.z += zOffset;
 
 									// Add this point to the cached points; so we don't transform it later
 									_transformAttachedMissingTops(data, currPnt, pnt, zOffset, restoredTops);
@@ -1291,7 +1136,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 							}
 							patchCrv = null;
 						}
-					}	// subCrv
+					}    // subCrv
 					if (crvCount == 0)
 					{
 						currSurfCurve.installTranIntersectionCrvs(subCurveCache);
@@ -1302,11 +1147,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 						currSurfCurve.installTranMissingSectionCrvs(subCurveCache);
 						subCurveCache.Clear();
 					}
-				}	// crvCount
+				}    // crvCount
 				
-				ArrayList[] patchesArray = new ArrayList[newTransGaps.Count];
-				newTransGaps.CopyTo(patchesArray);
-				currSurfCurve.setGapPolygons(patchesArray);
+				currSurfCurve.setGapPolygons(new List<List<XSectPointGap>>(newTransGaps));
 				newTransGaps.Clear();
 			}
 			
@@ -1316,7 +1159,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			{
 				if (!tranPnts.contains(rTopData.top))
 				{
-					rTopData.top.getTransCoords()[2] = rTopData.zVal;
+					rTopData.top.getTransCoords().z = rTopData.zVal;
 				}
 			}
 		}
@@ -1337,36 +1180,36 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		/// (PercentGap) of the top's surface gap. Their restored tops are queued so they can be set
 		/// to the final z.
 		/// </summary>
-		private void _transformAttachedMissingTops(GapTransformData data, double[] coords, IXSectTransformablePoint pnt, double zOffset, ArrayList restoredTops)
+		private void _transformAttachedMissingTops(GapTransformData data, Point3 coords, IXSectTransformablePoint pnt, double zOffset, List<RTopData> restoredTops)
 		{
 			XSectPointWelltop wellPnt = pnt as XSectPointWelltop;
 			if (wellPnt == null)
 				return;
 			
-			double surfGap = _findSurfGap(data, wellPnt.Surface, coords[0], coords[1], null);
+			double surfGap = _findSurfGap(data, wellPnt.Surface, coords.x, coords.y);
 			
-			ArrayList missingTops = wellPnt.getMissingTops();
+			List<XSectPointMissingTop> missingTops = wellPnt.getMissingTops();
 			foreach(XSectPointMissingTop mTop in missingTops)
 			{
-				mTop.getTransCoords()[2] += mTop.PercentGap * surfGap + zOffset;
+				mTop.getTransCoords().z += mTop.PercentGap * surfGap + zOffset;
 				
 				IXSectPointRestoredTop[] addedRTops = mTop.findRestoredTops();
 				foreach (IXSectPointRestoredTop aRTop in addedRTops)
 				{
 					XSectPointRestoredTop rTop = (XSectPointRestoredTop) aRTop;
-					restoredTops.Add(new RTopData(rTop, mTop.getTransCoords()[2]));
+					restoredTops.Add(new RTopData(rTop, mTop.getTransCoords().z));
 				}
 			}
 		}
 
-		private bool _hasOffsetFromSurf(GapTransformData data, mbSurfaceFeature surf, double[] coords)
+		private bool _hasOffsetFromSurf(GapTransformData data, Surface surf, Point3 coords)
 		{
 			if (surf == null)
 			{
 				return false;
 			}
 
-			double currDist = mbMathUtils.segLength(2, coords, data.sliceStPnt);
+			double currDist = coords.ToPoint2().distance(data.sliceStPnt);
 			double val = 0;
 			double afterVal = 0;
 
@@ -1378,11 +1221,11 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 				}
 
 				if (_findOffsetForCurve(offsetInfo.propMap, offsetInfo.cacheData, currDist, 
-					null, out val, out afterVal))
+					out val, out afterVal))
 				{
 					// Counts as offset only if the surface is at or above the point and its gap
 					// exceeds 1, so very small gaps do not split patch curves.
-					if (afterVal >= coords[2] && val > 1) // allow 1 meter for patches
+					if (afterVal >= coords.z && val > 1) // allow 1 meter for patches
 					{
 						return true;
 					}
@@ -1397,16 +1240,16 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		/// Builds a closed ring: the upper curve forward, then the same points in reverse, each
 		/// moved down by the surface's gap. Each lower point is paired with its upper point.
 		/// </summary>
-		private ArrayList _createGapPoly(XSectSlice slice, GapTransformData data, ArrayList upperCrvPnts, mbSurfaceFeature surf)
+		private List<XSectPointGap> _createGapPoly(XSectSlice slice, GapTransformData data, List<XSectPoint> upperCrvPnts, Surface surf)
 		{
 			int numPnts = upperCrvPnts.Count;
-			ArrayList newTransGaps = new ArrayList(numPnts * 2);
+			List<XSectPointGap> newTransGaps = new List<XSectPointGap>(numPnts * 2);
 			
 			// add upper curve
 			for (int pnt = 0; pnt < numPnts; pnt++)
 			{
-				XSectPoint currPnt = upperCrvPnts[pnt] as XSectPoint;
-				double[] coords = currPnt.getTransCoords().Clone() as double[];
+				XSectPoint currPnt = upperCrvPnts[pnt];
+				Point3 coords = currPnt.getTransCoords().Clone();
 				XSectPointGap gapPnt = new XSectPointGap(slice, currPnt, null, true);
 				gapPnt.setTransformedCoords(coords);
 				newTransGaps.Add(gapPnt);
@@ -1414,45 +1257,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			// create lower curve
 			for (int pnt = numPnts - 1; pnt >= 0; pnt--)
 			{
-				XSectPoint currPnt = upperCrvPnts[pnt] as XSectPoint;
-				XSectPointGap currGapPnt = newTransGaps[pnt] as XSectPointGap;
-				double[] coords = currGapPnt.getTransCoords().Clone() as double[];
-				
-				double[] surfDir = null;
-				if (pnt - 1 >= 0)
-				{
-					XSectPointTransform prevPnt = upperCrvPnts[pnt - 1] as XSectPointTransform;
-					XSectPointTransform twoPntsBack = currPnt as XSectPointTransform;
-					// Where a point and its transformed copy sit next to each other, a gap
-					// discontinuity lies between them. The direction to the next point selects
-					// which side's value to use; the last point instead looks back two points and
-					// flips the direction.
-					if ((prevPnt != null && prevPnt.WrappedPoint == currPnt) || 
-						(twoPntsBack != null && twoPntsBack.WrappedPoint == upperCrvPnts[pnt - 1]))
-					{
-						surfDir = new double[2];
-						XSectPoint nextPnt = null;
-						bool isPseudoPnt = false;
-						if (pnt < numPnts - 1)
-						{
-							nextPnt = upperCrvPnts[pnt + 1] as XSectPoint;
-						}
-						else if (pnt - 2 >= 0)
-						{
-							nextPnt = upperCrvPnts[pnt - 2] as XSectPoint;
-							isPseudoPnt = true;
-						}
-						double[] twoCoords = { nextPnt.getBaseCoords()[0], nextPnt.getBaseCoords()[1] };
-						mbVecUtils.xVecSub(twoCoords, coords, surfDir);
-						if (isPseudoPnt)
-						{
-							mbVecUtils.xVecNegSelf(surfDir);
-						}
-					}
-				}
+				XSectPoint currPnt = upperCrvPnts[pnt];
+				XSectPointGap currGapPnt = newTransGaps[pnt];
+				Point3 coords = currGapPnt.getTransCoords().Clone();
 			
-				double gapVal = _findSurfGap(data, surf, coords[0], coords[1], surfDir);
-				coords[2] += gapVal;
+				double gapVal = _findSurfGap(data, surf, coords.x, coords.y);
+				coords.z += gapVal;
 			
 				XSectPointGap gapPnt = new XSectPointGap(slice, currPnt, currGapPnt, false);
 				gapPnt.setTransformedCoords(coords);
@@ -1472,66 +1282,66 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		/// </summary>
 		private void _transformPatches(XSectSlice currSlice, TransformPointCache tranPnts, GapTransformData data)
 		{
-			mbCoordSystem crdSys = currSlice.CrossSection.Project.getCoordSystem();
-			double[] endPnt = currSlice.findEndPoint();
-			double[] stPnt = currSlice.findStartPoint();
-			crdSys.toModelSpace2(endPnt);
-			crdSys.toModelSpace2(stPnt);
-			double distXY = mbVecUtils.xVecDist(stPnt, endPnt);
+			Project crdSys = currSlice.CrossSection.Project;
+			Point2 endPnt2 = currSlice.findEndPoint();
+			Point2 stPnt2 = currSlice.findStartPoint();
+			Point3 endPnt = crdSys.transformToModelSpace(new Point3(endPnt2.x, endPnt2.y, 0));
+			Point3 stPnt = crdSys.transformToModelSpace(new Point3(stPnt2.x, stPnt2.y, 0));
+			double distXY = stPnt.ToPoint2().distance(endPnt.ToPoint2());
 	
-			double[] mPnt1 = new double[3];
-			double[] mPnt2 = new double[3];
-			double[] mPnt3 = new double[3];
+			Point3 mPnt1 = new Point3();
+			Point3 mPnt2 = new Point3();
+			Point3 mPnt3 = new Point3();
 	
-			double[] xFrom1 = new double[3];
-			double[] xFrom2 = new double[3];
-			double[] xFrom3 = new double[3];
-			double[] ax21 = new double[3];
-			double[] ax31 = new double[3];
+			Point3 xFrom1;
+			Point3 xFrom2;
+			Point3 xFrom3;
+			Point3 ax21;
+			Point3 ax31;
 
-			mPnt1[0] = mPnt2[0] = stPnt[0];
-			mPnt3[0] = endPnt[0];
-			mPnt1[1] = mPnt2[1] = stPnt[1];
-			mPnt3[1] = endPnt[1];
-			mPnt1[2] = mPnt3[2] = 0;
+			mPnt1.x = mPnt2.x = stPnt.x;
+			mPnt3.x = endPnt.x;
+			mPnt1.y = mPnt2.y = stPnt.y;
+			mPnt3.y = endPnt.y;
+			mPnt1.z = mPnt3.z = 0;
 			// Three model-space points on the slice line, one of them dropped below it, define the
 			// plane normal used to find the winding of each loop.
-			mPnt2[2] = -distXY / 4;
-			mbVecUtils.xVecSub(mPnt3, mPnt1, ax21);
-			mbVecUtils.xVecSub(mPnt2, mPnt1, ax31);
+			mPnt2.z = -distXY / 4;
+			ax21 = mPnt3 - mPnt1;
+			ax31 = mPnt2 - mPnt1;
 	
-			double[] tiltNormal = new double[3];
-			mbVecUtils.xVecCross(ax31, ax21, tiltNormal);
-			mbVecUtils.xVecNormalizeSelf(tiltNormal);
-			double[] negTiltNormal = new double[3];
-			mbVecUtils.xVecNeg(tiltNormal, negTiltNormal);
+			Point3 tiltNormal = _cross(ax31, ax21);
+			tiltNormal = tiltNormal.length() / tiltNormal;
+			Point3 negTiltNormal = -1 * tiltNormal;
 	
-			mbDoubleVector fillVector = new mbDoubleVector();
-			double[] loopNormalPntUsed = null;
+			List<Point3> fillVector = new List<Point3>();
+			Point3 loopNormalPntUsed = null;
 			
 			IXSectSlicePatch[] _patches = currSlice.findPatches();
 			
 			foreach(IXSectSlicePatch iPatch in _patches)
 			{
 				XSectSlicePatch patch = iPatch as XSectSlicePatch;
-				mbIntVector missingEndPnts = new mbIntVector();
+				List<int> missingEndPnts = new List<int>();
 				
-				double[] fillPoly = data.addExtremePoints(tranPnts, patch.getTransFillPolygon(), missingEndPnts);
+				Point3[] fillPoly = data.addExtremePoints(tranPnts, patch.getTransFillPolygon(), missingEndPnts);
 				
 				fillVector.Clear();
-				fillVector.AddRange(fillPoly);
-				crdSys.toModelSpace(fillVector, 3);
+				foreach (Point3 fill in fillPoly)
+				{
+					fillVector.Add(crdSys.transformToModelSpace(fill));
+				}
 	
-				double loopSignedArea = mbMathUtils.loopArea(fillVector, tiltNormal);
+				double loopSignedArea = _loopArea(fillVector, tiltNormal);
 				
 				// The normal is chosen from the loop's winding, so the edge cross products below
 				// point inward for either orientation.
 				loopNormalPntUsed = (loopSignedArea > 0) ? tiltNormal : negTiltNormal;
 				
-				double[] fillPnt = new double[3];
-				double[] prevPnt = new double[3];
-				double[] nextPnt = new double[3];
-				int fillPoly_length = fillPoly.Length / 3;
+				Point3 fillPnt;
+				Point3 prevPnt;
+				Point3 nextPnt;
+				int fillPoly_length = fillPoly.Length;
 				
 				for (int patches = 0; patches < fillPoly_length; patches++)
 				{
@@ -1539,89 +1349,84 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 					int prevIdx = (patches == 0) ? fillPoly_length - 1 : patches - 1;
 					int nextIdx = (patches == fillPoly_length - 1) ? 0 : patches + 1;
 					
-					for (int coord = 0; coord < 3; coord++)
-					{
-						fillPnt[coord] = fillVector[currIdx * 3 + coord];
-						prevPnt[coord] = fillVector[prevIdx * 3 + coord];
-						nextPnt[coord] = fillVector[nextIdx * 3 + coord];
-					}
+					fillPnt = fillVector[currIdx];
+					prevPnt = fillVector[prevIdx];
+					nextPnt = fillVector[nextIdx];
 					
-					mbVecUtils.xVecSub(fillPnt, prevPnt, ax21);
-					double lenAx21 = System.Math.Sqrt(mbVecUtils.xVecLengthSq(ax21));
-					mbVecUtils.xVecCross(loopNormalPntUsed, ax21, xFrom1);
-					mbVecUtils.xVecNormalizeSelf(xFrom1);
+					ax21 = fillPnt - prevPnt;
+					double lenAx21 = ax21.length();
+					xFrom1 = _cross(loopNormalPntUsed, ax21);
+					xFrom1 = xFrom1.length() / xFrom1;
 					
-					mbVecUtils.xVecSub(nextPnt, fillPnt, ax31);
-					double lenAx31 = System.Math.Sqrt(mbVecUtils.xVecLengthSq(ax31));
-					mbVecUtils.xVecCross(loopNormalPntUsed, ax31, xFrom2);
-					mbVecUtils.xVecNormalizeSelf(xFrom2);
+					ax31 = nextPnt - fillPnt;
+					double lenAx31 = ax31.length();
+					xFrom2 = _cross(loopNormalPntUsed, ax31);
+					xFrom2 = xFrom2.length() / xFrom2;
 
 					// The move is capped at 5% of the shorter edge, so short edges are never
 					// crossed.
 					double distToMove = System.Math.Min(.05, 0.05 * System.Math.Min(lenAx21, lenAx31));
-					if (mbVecUtils.xVecDot(ax21, ax31) > 0.5)
+					if (_dot(ax21, ax31) > 0.5)
 					{
 						distToMove = System.Math.Max(0.01, distToMove);
 					}
 					
-					mbVecUtils.xVecLinCmb2(0.5, xFrom2, 0.5, xFrom1, xFrom3);
-					mbVecUtils.xVecNormalizeSelf(xFrom3);
+					xFrom3 = 0.5 * xFrom2 + 0.5 * xFrom1;
+					xFrom3 = xFrom3.length() / xFrom3;
 					
-					mbVecUtils.xVecScalarMultSelf(distToMove, xFrom3);
+					xFrom3 = distToMove * xFrom3;
 					
 					if (missingEndPnts.Contains(patches))
 					{
-						xFrom3[0] = 0;
-						xFrom3[1] = 0;
+						xFrom3.x = 0;
+						xFrom3.y = 0;
 					}
 					
-					mbVecUtils.xVecAddSelf(fillPnt, xFrom3);
+					fillPnt = fillPnt + xFrom3;
 					
-					crdSys.toUserSpace3(fillPnt);
-					fillPoly[patches * 3 + 2] += _findZOffset(data, fillPnt, null, null);
+					fillPnt = crdSys.transformFromModelSpace(fillPnt);
+					fillPoly[patches].z += _findZOffset(data, fillPnt);
 				}
 
 				// install the new fillpoly
 				patch.setTransFillPolygon(fillPoly);
 			}
 		}
-		#endregion
-		#region _transformFaultConeCurves
-		private void _transformFaultConeCurves(XSectSlice currSlice, TransformPointCache tranPnts, GapTransformData data)
+
+		private static Point3 _cross(Point3 a, Point3 b)
 		{
-			IXSectSliceFaultConeCurve[] faultCrvs = currSlice.findFaultConeCurves();
-			double[] pnt = new double[3];
-			foreach (IXSectSliceFaultConeCurve iConeCrv in faultCrvs)
+			return new Point3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+		}
+
+		private static double _dot(Point3 a, Point3 b)
+		{
+			return a.x * b.x + a.y * b.y + a.z * b.z;
+		}
+
+		/// <summary>
+		/// Signed area of a closed loop, seen along normal: positive when it winds
+		/// counter-clockwise about it.
+		/// </summary>
+		private static double _loopArea(List<Point3> loop, Point3 normal)
+		{
+			Point3 sum = new Point3(0, 0, 0);
+			for (int i = 0; i < loop.Count; i++)
 			{
-				XSectSliceFaultConeCurve coneCrv = iConeCrv as XSectSliceFaultConeCurve;
-	
-				COCurveDouble[] crvs = coneCrv.getTransIntersectionCurves();
-				foreach (COCurveDouble crv in crvs)
-				{
-					double[] curve = crv.getCoords();
-					for (int c = 0; c < curve.Length; c += 3)
-					{
-						for (int idx = 0; idx < 3; idx++)
-						{
-							pnt[idx] = curve[c + idx];
-						}
-	
-						curve[c + 2] += _findZOffset(data, pnt, null, null);
-					}
-				}
+				sum = sum + _cross(loop[i], loop[(i + 1) % loop.Count]);
 			}
+			return 0.5 * _dot(sum, normal);
 		}
 		#endregion
 		#region _transformWellCurves
 		private void _transformWellCurves(XSectSlice currSlice, TransformPointCache tranPnts, GapTransformData data)
 		{
 			IXSectSliceWellCurve[] wellCrvs = currSlice.findWellCurves();
-			mbCoordSystem crdSys = currSlice.getCrossSection().Project.getCoordSystem();
+			Project crdSys = currSlice.getCrossSection().Project;
 			
-			ArrayList currSubCurve = new ArrayList();
-			ArrayList intPnts = new ArrayList();
+			List<List<Point3MD>> currSubCurve = new List<List<Point3MD>>();
+			List<PlgPlgIntPnt> intPnts = new List<PlgPlgIntPnt>();
 	
-			double[] pnt = new double[3];
+			Point3 pnt;
 
 			foreach (IXSectSliceWellCurve iWellCrv in wellCrvs)
 			{
@@ -1629,40 +1434,39 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 				// Well curves are cut wherever they cross an offsetting surface, and each crossing
 				// starts a new sub-curve, so the gap shows as a break in the well. Each side of a
 				// cut is offset using a probe 0.01 above or below the crossing.
-				mbWell well = new mbWell(wellCrv.WellPath);
+				XSectDefObjWellbore defWell = currSlice.getDefObjForWell(wellCrv.WellPath.getSystemId());
+				double tol = (defWell != null) ?  crdSys.transformToModelSpace(defWell.ToleranceUser) : .01;
 				
-				XSectDefObjWellbore defWell = currSlice.getDefObjForWell(well);
-				double tol = (defWell != null) ?  defWell.ToleranceMeters : .01;
-				
-				ArrayList wellCrvs2 = wellCrv.getTransIntersectionCurves();
+				List<List<Point3MD>> wellCrvs2 = wellCrv.getTransIntersectionCurves();
 	
-				ArrayList newCrvs = null;
+				List<Point3MD> newCrvs = null;
 
 				currSubCurve.Clear();
 				currSubCurve.AddRange(wellCrvs2);
 				wellCrvs2.Clear();
 
-				foreach (ArrayList subCrv in currSubCurve)
+				foreach (List<Point3MD> subCrv in currSubCurve)
 				{
-					double[] crd = new double[subCrv.Count * 3];
+					List<Point3> crd = new List<Point3>(subCrv.Count);
 					for (int pntIdx = 0; pntIdx < subCrv.Count; pntIdx++)
 					{
-						(subCrv[pntIdx] as XSectSliceWellCurve.wellCrvPnt).Coords.CopyTo(crd, pntIdx * 3);
+						crd.Add(crdSys.transformToModelSpace(subCrv[pntIdx]));
 					}
-					crdSys.toModelSpace(crd, 3);
 	
 					intPnts.Clear();
 	
 					foreach(SurfaceOffsetInfo offsetInfo in data.surfOffsets)
 					{
-						double[] offsets = offsetInfo.getSurfaceCurve().Clone() as double[];
-						crdSys.toModelSpace(offsets, 3);
+						List<Point3> offsets = offsetInfo.getSurfaceCurve().ConvertAll(crdSys.transformToModelSpace);
 	
 						// Crossings are searched in model space within twice the well tolerance;
 						// the well tolerance is 0.01 when the wellbore has no definition object.
-						mbMathUtils.plgPlgMinDist(3, crd, null, offsets, null, tol * 2, 0, 2, intPnts);
+						foreach (ClosePointPair3 pair in crdSys.getMathUtils().polygonMinimumDistance(crd, offsets, tol * 2, 0, true))
+						{
+							intPnts.Add(new PlgPlgIntPnt(pair));
+						}
 					}
-					foreach(mbMathUtils.PlgPlgIntPnt intPnt in intPnts)
+					foreach(PlgPlgIntPnt intPnt in intPnts)
 					{
 						// A crossing with weight 0 is moved to the end of the previous segment
 						// with weight 1, so it is inserted in the walk order.
@@ -1671,12 +1475,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 							intPnt.Weight = 1;
 							intPnt.SegIdx--;
 						}
-						crdSys.toUserSpace(intPnt.IntCoords, 3);
+						intPnt.IntCoords = crdSys.transformFromModelSpace(intPnt.IntCoords);
 					}
 
-					intPnts.Sort(new mbMathUtils.PlgPlgIntPntSorter());
+					intPnts.Sort((a, b) => a.SegIdx != b.SegIdx ? a.SegIdx.CompareTo(b.SegIdx) : a.Weight.CompareTo(b.Weight));
 
-					newCrvs = new ArrayList();
+					newCrvs = new List<Point3MD>();
 					wellCrvs2.Add(newCrvs);
 					
 					double lastZ = 0;
@@ -1687,48 +1491,39 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 					
 					for (pointIdx = 0; pointIdx < subCrv.Count; pointIdx++)
 					{
-						XSectSliceWellCurve.wellCrvPnt currWellPnt = subCrv[pointIdx] as XSectSliceWellCurve.wellCrvPnt;
+						Point3MD currWellPnt = subCrv[pointIdx];
 	
 						int segIdx = pointIdx - 1;
-						while (intIdx < intPnts.Count && (intPnts[intIdx] as mbMathUtils.PlgPlgIntPnt).SegIdx == segIdx)
+						while (intIdx < intPnts.Count && intPnts[intIdx].SegIdx == segIdx)
 						{
-							mbMathUtils.PlgPlgIntPnt intPnt = intPnts[intIdx] as mbMathUtils.PlgPlgIntPnt;
-							double newMd = lastMd + (currWellPnt.MD - lastMd) * intPnt.Weight;
+							PlgPlgIntPnt intPnt = intPnts[intIdx];
+							double newMd = lastMd + (currWellPnt.md - lastMd) * intPnt.Weight;
 							
-							double offsVal = (lastZ < currWellPnt.Coords[2] ? -.01 : .01);
+							double offsVal = (lastZ < currWellPnt.z ? -.01 : .01);
 							
-							XSectSliceWellCurve.wellCrvPnt newPnt = new XSectSliceWellCurve.wellCrvPnt(
-								intPnt.IntCoords[0],
-								intPnt.IntCoords[1],
-								intPnt.IntCoords[2],
-								newMd);
+							Point3MD newPnt = new Point3MD(intPnt.IntCoords, newMd);
 							newCrvs.Add(newPnt);
 							
-							intPnt.IntCoords.CopyTo(pnt, 0);
-							pnt[2] += offsVal;
-							double offsetVal = _findZOffset(data, pnt, null, null);
-							newPnt.Coords[2] += offsetVal;
+							pnt = intPnt.IntCoords.Clone();
+							pnt.z += offsVal;
+							double offsetVal = _findZOffset(data, pnt);
+							newPnt.z += offsetVal;
 							
-							newCrvs = new ArrayList();
+							newCrvs = new List<Point3MD>();
 							wellCrvs2.Add(newCrvs);
 							
-							newPnt = new XSectSliceWellCurve.wellCrvPnt(
-								intPnt.IntCoords[0],
-								intPnt.IntCoords[1],
-								intPnt.IntCoords[2],
-								newMd);
+							newPnt = new Point3MD(intPnt.IntCoords, newMd);
 							newCrvs.Add(newPnt);
 	
-							intPnt.IntCoords.CopyTo(pnt, 0);
-							pnt[2] -= offsVal;
-							offsetVal = _findZOffset(data, pnt, null, null);
-							newPnt.Coords[2] += offsetVal;
+							pnt = intPnt.IntCoords.Clone();
+							pnt.z -= offsVal;
+							offsetVal = _findZOffset(data, pnt);
+							newPnt.z += offsetVal;
 							intIdx++;
 						}
-						lastZ = currWellPnt.Coords[2];
-						lastMd = currWellPnt.MD;
-						double[] zPnt = currWellPnt.Coords;
-						zPnt[2] += _findZOffset(data, zPnt, null, null);
+						lastZ = currWellPnt.z;
+						lastMd = currWellPnt.md;
+						currWellPnt.z += _findZOffset(data, currWellPnt);
 	
 						newCrvs.Add(currWellPnt);
 					}
@@ -1750,9 +1545,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 				
 				if (!tranPnts.contains(point))
 				{
-					double[] pnt = point.getTransCoords();
-					double zOffsetVal = _findZOffset(data, pnt, null, null);
-					pnt[2] += zOffsetVal;
+					Point3 pnt = point.getTransCoords();
+					double zOffsetVal = _findZOffset(data, pnt);
+					pnt.z += zOffsetVal;
 
 					// Add this point to the cached points; so we don't transform it later
 					tranPnts.addPoint(point, zOffsetVal);
@@ -1767,9 +1562,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
 				if (!tranPnts.contains(wellSlicePnt))
 				{
-					double[] pnt = wellSlicePnt.getTransCoords();
-					double zOffsetVal = _findZOffset(data, pnt, null, null);
-					pnt[2] += zOffsetVal;
+					Point3 pnt = wellSlicePnt.getTransCoords();
+					double zOffsetVal = _findZOffset(data, pnt);
+					pnt.z += zOffsetVal;
 
 					// Add this point to the cached points; so we don't transform it later
 					tranPnts.addPoint(wellSlicePnt, zOffsetVal);
@@ -1782,20 +1577,14 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		{
 			IXSectSliceAnnotation[] annos = currSlice.getAnnotations();
 			
-			double[] pnt = new double[3];
-			
 			foreach (IXSectSliceAnnotation iAnno in annos)
 			{
 				XSectSliceAnnotation anno = iAnno as XSectSliceAnnotation;
 				
-				SS3DPoint[] points = anno.getTransCoords();
-				for (int p = 0; p < points.Length; p++)
+				IList<Point3MD> points = anno.getTransCoords();
+				for (int p = 0; p < points.Count; p++)
 				{
-					pnt[0] = points[p].X;
-					pnt[1] = points[p].Y;
-					pnt[2] = points[p].Z;
-					
-					points[p].Z += _findZOffset(data, pnt, null, null);
+					points[p].z += _findZOffset(data, points[p]);
 				}
 			}
 		}

@@ -824,7 +824,7 @@ namespace garmeVel
                                 // Measured depth is extended by the vertical drop past the well's
                                 // end, minus any distance inside gap transforms. On a vertical
                                 // well, vertical depth and measured depth grow together.
-                                double diffZ = Math.Abs(pntRev.z - lastPoint.z);
+                                double diffZ = Math.Abs(pair.getPolygon1Coords().z - lastPoint.z);
                                 double totalGap = 0.0;
                                 // Determine if diffZ is a gap distance or a vertical distance
                                 IXSectTransform[] xForms = Section.getTransformEngine().getTransforms();

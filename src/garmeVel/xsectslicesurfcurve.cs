@@ -915,7 +915,8 @@ namespace garmeVel
         {
             bool fireChanged = false;
             // A change is reported only when the number of polygons differs. A replacement with
-            // the same count is stored but raises no event.
+            // the same count is stored but raises no event, and so is one made during a transform
+            // pass, where the event would mark the slice stale and rebuild its transformed parts.
             if (gapPolygons != _gapPolygons)
             {
                 if (gapPolygons.Count != _gapPolygons.Count)
@@ -924,7 +925,7 @@ namespace garmeVel
                 }
             }
             _gapPolygons = gapPolygons;
-            if (fireChanged)
+            if (fireChanged && !_transforming)
             {
                 fireChangedSliceSurfCurve();
             }
