@@ -900,8 +900,8 @@ namespace garmeVel
 		#region _transformSurfCrvs
 		/// <summary>
 		/// Moves each surface curve's points down by the gaps of the surfaces above them, and
-		/// builds a gap polygon for surfaces that have their own gap. This runs twice per surface:
-		/// for the intersection curves and for the missing-section curves.
+		/// builds one gap polygon per sub-curve for surfaces that have their own gap. This runs
+		/// twice per surface: for the intersection curves and for the missing-section curves.
 		/// </summary>
 		private void _transformSurfCrvs(XSectSlice slice, TransformPointCache tranPnts, GapTransformData data)
 		{
@@ -910,6 +910,7 @@ namespace garmeVel
 			List<List<XSectPoint>> surfSubCrvs = new List<List<XSectPoint>>();
 			List<List<XSectPointGap>> newTransGaps = new List<List<XSectPointGap>>();
 			List<XSectPointGap> newGapCurve = null;
+			List<XSectPoint> newTransCrv = new List<XSectPoint>();
 			List<List<XSectPoint>> subCurveCache = new List<List<XSectPoint>>();
 			List<RTopData> restoredTops = new List<RTopData>();
 
@@ -919,6 +920,8 @@ namespace garmeVel
 			foreach(IXSectSliceSurfCurve surfCrv in surfCrvs)
 			{
 				XSectSliceSurfCurve currSurfCurve = surfCrv as XSectSliceSurfCurve;
+
+				string surfName = currSurfCurve.Surface.getName();
 
 				for (int crvCount = 0; crvCount < 2; crvCount++)
 				{
