@@ -229,7 +229,7 @@ namespace garmeVel
                     {
                         // In a deviated well, depth is found along the well path from the
                         // model-space point.
-                        dMD = _well.findMDOfPoint(_baseCoordsMS);
+                        dMD = _well.findMDOfPoint(getBaseCoordsMS());
                     }
                     else
                     {
@@ -237,7 +237,7 @@ namespace garmeVel
                         _well.findWellHead(ref wellHead);
                         // In a vertical well, measured depth is the wellhead Z minus the point's
                         // Z.
-                        dMD = wellHead.z - _baseCoords.z;
+                        dMD = wellHead.z - getBaseCoords().z;
                     }
                 }
                 return dMD;

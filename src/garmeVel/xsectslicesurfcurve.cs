@@ -830,6 +830,7 @@ namespace garmeVel
         internal void notifyFindSoftWellPntsChanged(bool findSoftPnts)
         {
             bool fireChanged = false;
+            _wellSoftPoints.Clear();
             if (findSoftPnts)
             {
                 fireChanged |= _addSoftWellPoints();

@@ -85,9 +85,11 @@ namespace cosmo
             return makeWellTop(closestOnBore(coord), surf);
         }
 
-        /// <summary>A top at the given MD on the bore.</summary>
+        /// <summary>A top at the given MD on the bore; a negative MD is refused.</summary>
         public WellTop makeWellTop(Point3MD coord, Surface surf)
         {
+            if (coord.md < 0)
+                throw new ArgumentOutOfRangeException(nameof(coord), "negative measured depth");
             var top = _project.add(new WellTop(_project, this, surf, pointAtMD(coord.md)));
             _tops.Add(top);
             fireGeometryChanged();
@@ -169,17 +171,29 @@ namespace cosmo
                 _md = onBore.md;
             base.setCoords(onBore);
             _well.fireGeometryChanged();
+            missingTopsMoved();
         }
 
         public bool hasMeasuredDepth() { return !double.IsNaN(_md); }
         public double getMeasuredDepth() { return _md; }
 
+        /// <summary>Moves the top to an MD on the bore; a negative MD is refused.</summary>
         public void setMeasuredDepth(double md)
         {
+            if (md < 0)
+                throw new ArgumentOutOfRangeException(nameof(md), "negative measured depth");
             _md = md;
             _coords = _well.pointAtMD(md);
             fireGeometryChanged();
+            _surface.fireGeometryChanged();
             _well.fireGeometryChanged();
+            missingTopsMoved();
+        }
+
+        private void missingTopsMoved()
+        {
+            foreach (var missing in _missingTops)
+                missing.changed();
         }
 
         public void clearMeasuredDepth() { _md = double.NaN; }
@@ -199,6 +213,7 @@ namespace cosmo
             return missing;
         }
 
+        internal void addMissingTop(MissingTop missing) { _missingTops.Add(missing); }
         internal void removeMissingTop(MissingTop missing) { _missingTops.Remove(missing); }
 
         public IList<MissingTop> getMissingTop() { return _missingTops.ToList(); }
@@ -213,29 +228,41 @@ namespace cosmo
         }
     }
 
-    /// <summary>A horizon missing at a well top, with the share of the gap it takes.</summary>
+    /// <summary>
+    /// A horizon missing at a well top, with the share of the gap it takes. Its restored top is
+    /// one lasting model point, placed where the well bore meets the missing horizon.
+    /// </summary>
     public class MissingTop : ModelObject
     {
         private WellTop _linkedTop;
         private readonly Horizon _surface;
         private double _percentGap;
+        private readonly RestoredTop _restoredTop;
 
         internal MissingTop(Project project, WellTop linkedTop, Horizon surface, double percentGap) : base(project, "missing top")
         {
             _linkedTop = linkedTop;
             _surface = surface;
             _percentGap = percentGap;
+            _restoredTop = project.add(new RestoredTop(project, this, linkedTop.getCoords()));
+            getRestoredTops();
+            surface.fireGeometryChanged();
         }
 
         public Surface getSurface() { return _surface; }
         public Well getWell() { return _linkedTop.getWell(); }
         public WellTop getLinkedWellTop() { return _linkedTop; }
 
+        /// <summary>Moves the missing top to another well top; both tops hear of the change.</summary>
         public void setLinkedWellTop(WellTop top)
         {
-            _linkedTop.removeMissingTop(this);
+            WellTop old = _linkedTop;
+            old.removeMissingTop(this);
             _linkedTop = top;
-            fireGeometryChanged();
+            top.addMissingTop(this);
+            old.fireGeometryChanged();
+            top.fireGeometryChanged();
+            changed();
         }
 
         public double getPercentGap() { return _percentGap; }
@@ -243,30 +270,46 @@ namespace cosmo
         public void setPercentGap(double percentGap)
         {
             _percentGap = percentGap;
+            changed();
+        }
+
+        /// <summary>Raises a geometry change on the missing top and re-places its restored top.</summary>
+        internal void changed()
+        {
             fireGeometryChanged();
+            getRestoredTops();
         }
 
         /// <summary>
-        /// The restored top: where the missing horizon stands above the linked top's plan
-        /// position, raised by its share of the gap between the linked top and that horizon.
+        /// The restored top: the point where the linked top's well bore meets the missing
+        /// horizon, the crossing nearest the linked top by MD; none where the bore does not meet
+        /// it. The percent gap is kept as the missing top's value and does not move it.
         /// </summary>
         public IList<RestoredTop> getRestoredTops()
         {
             var ret = new List<RestoredTop>();
-            Point3 at = _linkedTop.getCoords();
-            double z = _surface.zAt(at.ToPoint2());
-            if (!double.IsNaN(z))
-                ret.Add(new RestoredTop(_project, this, new Point3(at.x, at.y, at.z + _percentGap * (z - at.z))));
+            Well well = _linkedTop.getWell();
+            double md = well.findMDOfPoint(_linkedTop.getCoords());
+            var crossings = _surface.intersectCurve(well.getWellPath()).Select(p => well.closestOnBore(p)).ToList();
+            if (crossings.Count == 0)
+                return ret;
+            _restoredTop.place(crossings.OrderBy(p => Math.Abs(p.md - md)).First());
+            ret.Add(_restoredTop);
             return ret;
         }
 
         public override void deleteFromModel()
         {
             _linkedTop.removeMissingTop(this);
+            _project.remove(_restoredTop);
+            _restoredTop.fire(new DeletedEvent());
             base.deleteFromModel();
+            _linkedTop.fireGeometryChanged();
+            _surface.fireGeometryChanged();
         }
     }
 
+    /// <summary>A missing horizon's restored place on the well bore (see MissingTop.getRestoredTops).</summary>
     public class RestoredTop : Point
     {
         private readonly MissingTop _missingTop;
@@ -277,5 +320,15 @@ namespace cosmo
         }
 
         public MissingTop getMissingTop() { return _missingTop; }
+
+        /// <summary>Moves the point; when it moved, it and its horizon raise a geometry change.</summary>
+        internal void place(Point3 coords)
+        {
+            if (_coords.distanceSquared(coords) < 1e-18)
+                return;
+            _coords = coords.Clone();
+            fireGeometryChanged();
+            _surface.fireGeometryChanged();
+        }
     }
 }
