@@ -27,4 +27,13 @@ Console.WriteLine("Slices:");
 foreach (var slice in section.findSlices())
     Console.WriteLine($"  {slice.getSliceIdx()}: ({slice.findStartPoint().x:0.##}, {slice.findStartPoint().y:0.##}) to ({slice.findEndPoint().x:0.##}, {slice.findEndPoint().y:0.##}), MD {slice.findStartMD():0.##} to {slice.findEndMD():0.##}");
 
+// Well tops where each well crosses a surface, and the section's tops (well, surface, MD).
+foreach (var well in new[] { west, middle, east })
+    foreach (var surf in new Surface[] { top, bottom, fault })
+        foreach (var crossing in well.intersectSurface(surf))
+            section.createWellPoint(well, surf, crossing.getCoords());
+Console.WriteLine("Well tops:");
+foreach (var wellTop in section.findWellPoints())
+    Console.WriteLine($"  {wellTop.WellTop.getWell().getName()} {wellTop.Surface.getName()} MD {wellTop.MeasuredDepth:0.##}");
+
 section.Dispose();
