@@ -16,7 +16,7 @@ namespace garmeVel
         
         internal XSectAnnotation(XSection section, Well well)
         {
-            _init(section, well, null);
+            _init(section, well, new List<Point3MD>());
         }
         
         internal XSectAnnotation(XSection section, Well well, IList<Point3MD> coords)
@@ -35,8 +35,6 @@ namespace garmeVel
 
         public void setBaseCoords(IEnumerable<Point3MD> coords)
         {
-            // Coords must be non-null here; the constructor without coordinates passes null, which
-            // this call receives.
             _baseCoords = coords.Clone();
             var slices = _section.findSlices();
             foreach (IXSectSlice s in slices)

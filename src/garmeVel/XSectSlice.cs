@@ -1686,9 +1686,9 @@ namespace garmeVel
 
     public void handleAddProjectedPoint(XSectPoint pnt)
     {
-      // The slice's children are refreshed before the projected point is registered. A point is
+      // The section's transform is refreshed before the projected point is registered. A point is
       // added only once.
-      notifyTransformChanged();
+      _section.notifyTransformChanged();
       if (!_projectedPoints.Contains(pnt))
         _projectedPoints.Add(pnt);
     }

@@ -30,11 +30,28 @@ namespace cosmo
             return best < double.MaxValue;
         }
 
-        /// <summary>The well path projected along dir onto the line of section; points that miss it are dropped.</summary>
+        /// <summary>
+        /// The well path projected along dir onto the line of section; points that miss it are
+        /// dropped. Each path segment gets a point where it passes a vertex of the line of section,
+        /// so the projected curve bends where the section does.
+        /// </summary>
         public IList<Point3MD> projectCrvToLOS(IList<Point3MD> wellPath, Point2 dir)
         {
+            var pnts = new List<Point3MD>();
+            for (int k = 0; k < wellPath.Count; k++)
+            {
+                pnts.Add(wellPath[k]);
+                if (k + 1 == wellPath.Count)
+                    break;
+                Point3MD a = wellPath[k], b = wellPath[k + 1];
+                double denom = dir.x * (b.y - a.y) - dir.y * (b.x - a.x);
+                if (Math.Abs(denom) < 1e-12)
+                    continue;
+                foreach (double u in _los.Select(v => (dir.x * (v.y - a.y) - dir.y * (v.x - a.x)) / denom).Where(u => u > 0 && u < 1).OrderBy(u => u))
+                    pnts.Add(new Point3MD(a + u * (b - a), a.md + u * (b.md - a.md)));
+            }
             var ret = new List<Point3MD>();
-            foreach (var p in wellPath)
+            foreach (var p in pnts)
             {
                 Point3 proj = null;
                 int idx = -1;

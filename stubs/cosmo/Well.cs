@@ -105,15 +105,26 @@ namespace cosmo
             _tops.AddRange(sorted);
         }
 
-        /// <summary>Each place where the bore crosses the surface, with the top of that surface there, if any.</summary>
+        /// <summary>
+        /// Each place where the bore crosses the surface, with the top of that surface there, if
+        /// any: each top goes with the crossing nearest to it (the fitted plane need not pass
+        /// through it), and a top the bore does not cross is given at its own coordinates.
+        /// </summary>
         public IEnumerable<WellSurfaceIntersection> intersectSurface(Surface surf)
         {
+            var crossings = surf.intersectCurve(getWellPath()).ToList();
+            var tops = new WellTop[crossings.Count];
             var ret = new List<WellSurfaceIntersection>();
-            foreach (var p in surf.intersectCurve(getWellPath()))
+            foreach (var top in getWellTops(surf))
             {
-                WellTop top = getWellTops(surf).FirstOrDefault(t => t.getCoords().distanceSquared(p) < 1e-6);
-                ret.Add(new WellSurfaceIntersection(top, p));
+                int i = Enumerable.Range(0, crossings.Count).Where(c => tops[c] == null).OrderBy(c => crossings[c].distanceSquared(top.getCoords())).DefaultIfEmpty(-1).First();
+                if (i < 0)
+                    ret.Add(new WellSurfaceIntersection(top, top.getCoords()));
+                else
+                    tops[i] = top;
             }
+            for (int i = 0; i < crossings.Count; i++)
+                ret.Add(new WellSurfaceIntersection(tops[i], crossings[i]));
             return ret;
         }
 
