@@ -36,4 +36,14 @@ Console.WriteLine("Well tops:");
 foreach (var wellTop in section.findWellPoints())
     Console.WriteLine($"  {wellTop.WellTop.getWell().getName()} {wellTop.Surface.getName()} MD {wellTop.MeasuredDepth:0.##}");
 
+// A well off the path, projected due south (azimuth 180) onto the section.
+var offset = project.makeWell("Offset", new Point3(500, 500, 0), new Point3(700, 500, -500));
+var projected = section.projectWellToSection(offset, 180);
+Console.WriteLine("Offset projected onto the section:");
+foreach (var crv in projected.getSliceWellCurves())
+{
+    var mds = crv.getMeasuredDepths()[0];
+    Console.WriteLine($"  slice {crv.Slice.getSliceIdx()}: MD {mds[0]:0.##} to {mds[mds.Count - 1]:0.##}");
+}
+
 section.Dispose();
