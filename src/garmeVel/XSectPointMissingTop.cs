@@ -420,6 +420,7 @@ namespace garmeVel
                 {
                     _cPnts[1].deleteFromModel();
                 }
+                pnt.setCoords(adjustCoord);
             }
             else
             {

@@ -700,6 +700,7 @@ namespace garmeVel
     }
     public IXSectSlicePatch[] findPatches()
     {
+      _updateModel();
       return _patches.Cast<IXSectSlicePatch>().ToArray();
     }
     public IXSectSlicePatch[] findPatches(XSectSliceSurfCurve surfCrv)
@@ -714,6 +715,7 @@ namespace garmeVel
     }
     public IXSectSlicePatch[] findPatches(Surface surf)
     {
+      _updateModel();
       List<IXSectSlicePatch> patches = new List<IXSectSlicePatch>();
       foreach (XSectSlicePatch patch in _patches)
       {
@@ -724,6 +726,7 @@ namespace garmeVel
     }
     public IXSectSlicePatch[] findUnassignedPatches()
     {
+      _updateModel();
       List<XSectSlicePatch> patches = new List<XSectSlicePatch>();
       foreach (XSectSlicePatch patch in _patches)
       {
@@ -1504,7 +1507,7 @@ namespace garmeVel
       List<XSectPointInt> pnts = new List<XSectPointInt>();
       foreach (XSectPointInt pnt in _surfIntPnts)
       {
-        if (pnt.includesSurface(surf))
+        if (surf == null || pnt.includesSurface(surf))
         {
           pnts.Add(pnt);
         }

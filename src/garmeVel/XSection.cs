@@ -1812,6 +1812,8 @@ namespace garmeVel
 
         private void _section_NotifyModelReset()
         {
+            foreach (var slice in _slices)
+                slice.notifySurfaceChange(null);
             _transEngine.notifyTransformChanged();
         }
 

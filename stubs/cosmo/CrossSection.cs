@@ -246,10 +246,9 @@ namespace cosmo
             return ret;
         }
 
-        /// <summary>The crossing of two 2-point curves on one slice, in plan distance and z.</summary>
-        private static Point3 crossing(List<Point3> c1, List<Point3> c2)
+        /// <summary>The crossing of two 2-point curves on one slice, in plan distance from the slice's start and z.</summary>
+        private static Point3 crossing(Point2 origin, List<Point3> c1, List<Point3> c2)
         {
-            Point2 origin = c1[0].ToPoint2();
             double[] u = c1.Concat(c2).Select(p => p.ToPoint2().distance(origin)).ToArray();
             double ax = u[0], az = c1[0].z, bx = u[1] - u[0], bz = c1[1].z - c1[0].z;
             double cx = u[2], cz = c2[0].z, dx = u[3] - u[2], dz = c2[1].z - c2[0].z;
@@ -287,12 +286,25 @@ namespace cosmo
                 for (int j = 0; j < curves.Count; j++)
                     for (int k = j + 1; k < curves.Count; k++)
                     {
-                        Point3 p = crossing(curves[j].crv, curves[k].crv);
+                        Point3 p = crossing(_los[i], curves[j].crv, curves[k].crv);
                         if (p != null)
                             ret.Add(new IntersectionPoint(this, p, curves[j].surf, curves[k].surf, boundaryOf(curves[j].surf, curves[k].surf)));
                     }
             }
             return ret;
+        }
+
+        /// <summary>The curve of a surface on slice i with a vertex where each other surface's curve crosses it.</summary>
+        private List<Point3> nodedCurve(Surface surf, int i)
+        {
+            var crv = sliceCurve(surf, i);
+            if (crv == null)
+                return null;
+            Point3 start = crv[0], end = crv[1];
+            var cuts = _surfaces.Where(s => s != surf).Select(s => sliceCurve(s, i)).Where(c => c != null)
+                .Select(c => crossing(_los[i], crv, c)).Where(p => p != null && p.distanceSquared(start) > 1e-12 && p.distanceSquared(end) > 1e-12);
+            crv.InsertRange(1, cuts.OrderBy(p => p.distanceSquared(start)).ToList());
+            return crv;
         }
 
         public IList<SurfaceCurve> getSurfIntersections()
@@ -352,7 +364,7 @@ namespace cosmo
                 var ret = new List<List<Point3>>();
                 for (int i = Math.Max(0, firstSlice); i <= lastSlice && i < _section.sliceCount; i++)
                 {
-                    var crv = _section.sliceCurve(_surface, i);
+                    var crv = _section.nodedCurve(_surface, i);
                     if (crv != null)
                         ret.Add(crv);
                 }
@@ -392,8 +404,10 @@ namespace cosmo
                     double s0 = Math.Max(sOf(low[0]), sOf(up[0])), s1 = Math.Min(sOf(low[1]), sOf(up[1]));
                     Func<List<Point3>, double, double> zOf = (c, s) => c[0].z + (s - sOf(c[0])) / (sOf(c[1]) - sOf(c[0])) * (c[1].z - c[0].z);
                     // Keep only where the upper curve is above the lower one.
-                    double d0 = zOf(up, s0) - zOf(low, s0), d1 = zOf(up, s1) - zOf(low, s1);
-                    clip(d0, d1 - d0, ref s0, ref s1);
+                    if (s1 - s0 < 1e-9)
+                        continue;
+                    double d0 = zOf(up, s0) - zOf(low, s0), slope = (zOf(up, s1) - zOf(low, s1) - d0) / (s1 - s0);
+                    clip(d0 - slope * s0, slope, ref s0, ref s1);
                     if (s1 - s0 < 1e-9)
                         continue;
                     int n = pnts.Count;
