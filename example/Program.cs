@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using cosmo;
 using garmeVel;
 
@@ -27,6 +29,24 @@ Console.WriteLine("Slices:");
 foreach (var slice in section.findSlices())
     Console.WriteLine($"  {slice.getSliceIdx()}: ({slice.findStartPoint().x:0.##}, {slice.findStartPoint().y:0.##}) to ({slice.findEndPoint().x:0.##}, {slice.findEndPoint().y:0.##}), MD {slice.findStartMD():0.##} to {slice.findEndMD():0.##}");
 
+// Surfaces on the section: per slice, each surface's curve end points and the contact points.
+section.addSurface(top);
+section.addSurface(bottom);
+section.addSurface(fault);
+Console.WriteLine("Surfaces:");
+foreach (var slice in section.findSlices())
+{
+    foreach (var crv in slice.findIntersectionCrvs())
+    {
+        var curves = new List<List<XSectPoint>>();
+        crv.findIntersectionCurves(curves);
+        foreach (var c in curves)
+            Console.WriteLine($"  {slice.getSliceIdx()}: {crv.Surface.getName()} from {fmt(c[0].getCoords())} to {fmt(c[c.Count - 1].getCoords())}");
+    }
+    foreach (var p in slice.findIntersectionPoints())
+        Console.WriteLine($"  {slice.getSliceIdx()}: {(p is IXSectPointIntBOP ? "fault contact" : "unconformity")} {string.Join("/", p.findSurfaces().Select(s => s.getName()))} at {fmt(p.getBaseCoords())}");
+}
+
 // Well tops where each well crosses a surface, and the section's tops (well, surface, MD).
 foreach (var well in new[] { west, middle, east })
     foreach (var surf in new Surface[] { top, bottom, fault })
@@ -47,3 +67,5 @@ foreach (var crv in projected.getSliceWellCurves())
 }
 
 section.Dispose();
+
+static string fmt(Point3 p) => $"({p.x:0.#}, {p.y:0.#}, {p.z:0.#})";
