@@ -66,6 +66,15 @@ foreach (var crv in projected.getSliceWellCurves())
     Console.WriteLine($"  slice {crv.Slice.getSliceIdx()}: MD {mds[0]:0.##} to {mds[mds.Count - 1]:0.##}");
 }
 
+// A gap of 25 opened beneath Top: what lies below moves down, and Top's curves get gap polygons.
+var gap = new XSectTranGap(section);
+gap.addPropertyMap(new gsSS3DCommon.PropertyMap(top, (x, y, z) => 25));
+Console.WriteLine("Gap beneath Top (upper edge, then lower):");
+foreach (var slice in section.findSlices())
+    foreach (var poly in slice.findIntersectionCrv(top.getSystemId())?.getGapPolygons() ?? new())
+        Console.WriteLine($"  {slice.getSliceIdx()}: {string.Join(" ", poly.Select(p => fmt(p.getCoords())))}");
+gap.Dispose();
+
 section.Dispose();
 
 static string fmt(Point3 p) => $"({p.x:0.#}, {p.y:0.#}, {p.z:0.#})";
