@@ -830,6 +830,7 @@ namespace garmeVel
         internal void notifyFindSoftWellPntsChanged(bool findSoftPnts)
         {
             bool fireChanged = false;
+            _wellSoftPoints.Clear();
             if (findSoftPnts)
             {
                 fireChanged |= _addSoftWellPoints();
@@ -915,7 +916,8 @@ namespace garmeVel
         {
             bool fireChanged = false;
             // A change is reported only when the number of polygons differs. A replacement with
-            // the same count is stored but raises no event.
+            // the same count is stored but raises no event, and so is one made during a transform
+            // pass, where the event would mark the slice stale and rebuild its transformed parts.
             if (gapPolygons != _gapPolygons)
             {
                 if (gapPolygons.Count != _gapPolygons.Count)
@@ -924,7 +926,7 @@ namespace garmeVel
                 }
             }
             _gapPolygons = gapPolygons;
-            if (fireChanged)
+            if (fireChanged && !_transforming)
             {
                 fireChangedSliceSurfCurve();
             }
