@@ -73,7 +73,7 @@ namespace garmeVel.Tests
                 Assert.All(curve(slice, _top), p => Assert.Equal(-100 - 0.02 * p.getBaseCoords().x, p.getBaseCoords().z, 6));
                 Assert.All(curve(slice, _bottom), p => Assert.Equal(p.getBaseCoords().z + offset(p.getBaseCoords().x), p.getTransCoords().z, 6));
                 foreach (var patch in slice.findPatches())
-                    Assert.All(patch.getFillPolygon(), p => Assert.Contains(System.Math.Round(p.z - offset(p.x) + 0.02 * p.x, 6), new double[] { -100, -300 - 0.02 * p.x }));
+                    Assert.All(patch.getFillPolygon(), p => Assert.Contains(System.Math.Round(p.z - offset(p.x), 6), new[] { System.Math.Round(-100 - 0.02 * p.x, 6), System.Math.Round(-300 - 0.04 * p.x, 6) }));
             }
             var well = section.findSlices()[1].findWellCurves().Single().getIntersectionCurves().Single();
             Assert.Equal(new double[] { -892, -1092, -1388 }, well.Select(p => System.Math.Round(p.z, 6)));
