@@ -75,6 +75,18 @@ foreach (var slice in section.findSlices())
         Console.WriteLine($"  {slice.getSliceIdx()}: {string.Join(" ", poly.Select(p => fmt(p.getCoords())))}");
 gap.Dispose();
 
+// The section flattened on Top at z = -1000: Bottom's transformed curve on each slice.
+var datum = new XSectTranStratDatum(section, top, -1000);
+Console.WriteLine("Bottom with the section flattened on Top at -1000:");
+foreach (var slice in section.findSlices())
+{
+    var curves = new List<List<XSectPoint>>();
+    slice.findIntersectionCrv(bottom.getSystemId())?.findIntersectionCurves(curves);
+    foreach (var c in curves)
+        Console.WriteLine($"  {slice.getSliceIdx()}: {string.Join(" ", c.Select(p => fmt(p.getTransCoords())))}");
+}
+datum.Dispose();
+
 section.Dispose();
 
 static string fmt(Point3 p) => $"({p.x:0.#}, {p.y:0.#}, {p.z:0.#})";
