@@ -267,37 +267,21 @@ namespace cosmo
             t1 = Math.Min(t1, Math.Max(a, b));
         }
 
+        /// <summary>The point of the outline's edges nearest to the curve.</summary>
         public bool getClosestBoundaryPointToCurve(IList<Point3> curve, ref Point3 pnt)
         {
-            var outline = boundary();
-            if (outline.Count == 0 || curve.Count == 0)
-                return false;
-            double best = double.MaxValue;
-            foreach (var o in outline)
-            {
-                int seg = 0;
-                double u = 0, d2 = 0;
-                if (curve.Count > 1)
-                    o.findClosestPointOnPolygon(curve, 0, ref seg, ref u, ref d2);
-                else
-                    d2 = o.distanceSquared(curve[0]);
-                if (d2 < best)
-                {
-                    best = d2;
-                    pnt = o.Clone();
-                }
-            }
-            return true;
-        }
-
-        /// <summary>The point of the outline's edges nearest to the segment p1..p2.</summary>
-        public bool getClosestBoundaryPointToSegment(Point3 p1, Point3 p2, ref Point3 pnt)
-        {
-            var pair = new MathUtilities().polygonMinimumDistance(boundary(), new List<Point3> { p1, p2 }, 0, double.MaxValue, false).FirstOrDefault();
+            // A one-point curve is taken as a segment of no length.
+            var line = curve.Count == 1 ? new List<Point3> { curve[0], curve[0] } : curve;
+            var pair = new MathUtilities().polygonMinimumDistance(boundary(), line, 0, double.MaxValue, false).FirstOrDefault();
             if (pair == null)
                 return false;
             pnt = pair.getPolygon1Coords();
             return true;
+        }
+
+        public bool getClosestBoundaryPointToSegment(Point3 p1, Point3 p2, ref Point3 pnt)
+        {
+            return getClosestBoundaryPointToCurve(new List<Point3> { p1, p2 }, ref pnt);
         }
     }
 
