@@ -94,15 +94,34 @@ namespace garmeVel.Tests
         public void WellBorePatchInformationMergesTheStretchesOfADeviatedWell()
         {
             // Two plan segments give two slices of the well's own; the bore leaves the first at (500,300,-250).
+            // The connecting slice 0 carries the bore too, projected onto it: beyond its end at (400,300).
             var well = _project.makeWell("Deviated", new Point3(400, 300, 0), new Point3(400, 300, -150), new Point3(500, 300, -250), new Point3(600, 400, -400));
             var section = this.section(new XSectDefObjWellbore(_project, _west, true), new XSectDefObjWellbore(_project, well, true));
 
-            var info = Assert.Single(section.findWellBorePatchInformation(well));
-            Assert.Equal(new[] { 400, 300, -108.0 }, new[] { info.startPoint.x, info.startPoint.y, info.startPoint.z }.Select(v => System.Math.Round(v, 6)));
+            var info = section.findWellBorePatchInformation(well);
+            // Sorted by start z, a stretch joins the one kept before it where that one ends: slice 1's
+            // first stretch takes in slice 0's second.
+            Assert.Equal(new[] { "0 (400, 300, -108) (400, 300, -150)", "1 (400, 300, -108) (400, 300, -250)", "1 (400, 300, -150) (500, 300, -250)", "0 (400, 300, -250) (400, 300, -316)" },
+                info.Take(4).Select(i => $"{i.patch.Slice.getSliceIdx()} {i.startPoint} {i.endPoint}"));
             // Where (500,300,-250)..(600,400,-400) meets Bottom: 146 t = 70.
             double t = 70.0 / 146;
-            Assert.Equal(new[] { 500 + 100 * t, 300 + 100 * t, -250 - 150 * t }.Select(v => System.Math.Round(v, 6)), new[] { info.endPoint.x, info.endPoint.y, info.endPoint.z }.Select(v => System.Math.Round(v, 6)));
-            Assert.Equal(1, info.patch.Slice.getSliceIdx());
+            Assert.Equal(new[] { 500 + 100 * t, 300 + 100 * t, -250 - 150 * t }.Select(v => System.Math.Round(v, 6)), new[] { info[4].endPoint.x, info[4].endPoint.y, info[4].endPoint.z }.Select(v => System.Math.Round(v, 6)));
+            Assert.Equal(2, info[4].patch.Slice.getSliceIdx());
+        }
+
+        [Fact]
+        public void ASectionOfWellsOnlyGivesEachSliceItsEndsCurvesAndEachWellOneStretch()
+        {
+            var middle = _project.makeWell("Middle", new Point3(500, 0, 0), new Point3(500, 0, -500));
+            var section = this.section(new XSectDefObjWellbore(_project, _west, true), new XSectDefObjWellbore(_project, middle, true), new XSectDefObjWellbore(_project, _east, true));
+
+            Assert.Equal(new[] { "West Middle", "Middle East" }, section.findSlices().Select(s => string.Join(" ", s.findWellCurves().Select(c => c.WellPath.getName()))));
+            foreach (var (well, x) in new[] { (_west, 0.0), (middle, 500.0), (_east, 1000.0) })
+            {
+                var info = Assert.Single(section.findWellBorePatchInformation(well));
+                Assert.Equal(-100 - 0.02 * x, info.startPoint.z, 6);
+                Assert.Equal(-300 - 0.04 * x, info.endPoint.z, 6);
+            }
         }
 
         [Fact]

@@ -154,6 +154,11 @@ namespace garmeVel.Tests
             created.deleteFromModel();
             Assert.Equal(3, _top.getPoints().Count);
             Assert.DoesNotContain(_section.findSurfacePoints(), p => p.getBaseCoords().y == 400);
+
+            // A surface the slices hold no points for, on the section or taken off it, has none.
+            Assert.Empty(_section.findSurfacePoints(_unc));
+            _section.removeSurface(_top);
+            Assert.Empty(slice(0).findSurfacePoints(_top));
         }
 
         [Fact]

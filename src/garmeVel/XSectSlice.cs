@@ -75,19 +75,18 @@ namespace garmeVel
           _defObj2SystemId = (_defObj2 as XSectDefObjWellbore).Well.getSystemId();
       }
 
-      // A well curve is created only when exactly one end is a wellbore. Slices with two
-      // wellbores, or none, get no curve here. The events fired below reach no one, because
-      // nothing can subscribe before the constructor returns.
+      // A well curve is created for each end that is a wellbore. The events fired below reach no
+      // one, because nothing can subscribe before the constructor returns.
       var wb1 = obj1 as XSectDefObjWellbore;
       var wb2 = obj2 as XSectDefObjWellbore;
-      if (wb1 != null && wb2 == null)
+      if (wb1 != null)
       {
         XSectSliceWellCurve wellCrv = new XSectSliceWellCurve(wb1, this);
         _wellCurves.Add(wellCrv);
         if (NotifySliceEvents != null)
           NotifySliceEvents(this, new XSectEventNewArgs(CrossSection, wellCrv));
       }
-      if (wb2 != null && wb1 == null)
+      if (wb2 != null)
       {
         XSectSliceWellCurve wellCrv = new XSectSliceWellCurve(wb2, this);
         _wellCurves.Add(wellCrv);
@@ -389,10 +388,9 @@ namespace garmeVel
     /// </summary>
     public IXSectPointSurf[] findSurfacePoints(Surface surf)
     {
-      // The match uses EqualsCosmo and stops at the first hit. The Cast that follows needs a
-      // matching set to have been found.
+      // The match uses EqualsCosmo and stops at the first hit; with no match the result is empty.
       _updateSurfacePoints(_section.Model);
-      IEnumerable<XSectPointSurf> pnts = null;
+      IEnumerable<XSectPointSurf> pnts = Enumerable.Empty<XSectPointSurf>();
       foreach (XSectSliceSurfPoints i in _surfPnts)
       {
         if (i.SurfaceCache.Surface.EqualsCosmo(surf))
