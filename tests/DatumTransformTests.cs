@@ -157,6 +157,32 @@ namespace garmeVel.Tests
         }
 
         [Fact]
+        public void ProjectedTopsFollowEveryTransformPassAndReturnOnceTheTransformsAreGone()
+        {
+            var section = this.section();
+            var offsetWell = _project.makeWell("Offset", new Point3(500, 500, 0), new Point3(500, 500, -500));
+            // Projected due south onto slice 1 at (500,300); Top is at -110 there, Bottom at -320.
+            var projWell = section.projectWellToSection(offsetWell, 180);
+            var wellTop = projWell.createWellPointRealSpace(_top, new Point3(500, 500, -110));
+            var top = (XSectPoint)wellTop;
+            var restored = (XSectPoint)Assert.Single(projWell.createMissingTop(wellTop.WellTop, _bottom, 0.5).findRestoredTops());
+            Assert.Equal(-320, restored.getBaseCoords().z, 6);
+
+            var datum = new XSectTranStratDatum(section, _top, -1000);
+            Assert.Equal(-1000, top.getCoords().z, 6);
+            Assert.Equal(-1210, restored.getCoords().z, 6);
+
+            // Middle's own slice is raised by 50 more.
+            var virtualDatum = new XSectTranVirtualDatum(section, section.findPath()[1], 50);
+            Assert.Equal(-950, top.getCoords().z, 6);
+
+            virtualDatum.Dispose();
+            datum.Dispose();
+            Assert.Equal(-110, top.getCoords().z, 6);
+            Assert.Equal(-320, restored.getCoords().z, 6);
+        }
+
+        [Fact]
         public void AWellEndingAboveTheHorizonIsHungAtASoftPointBelowItsEnd()
         {
             var shortWell = _project.makeWell("Short", new Point3(0, 0, 0), new Point3(0, 0, -50));

@@ -136,11 +136,11 @@ namespace garmeVel
 
         internal override void setProjectedWell(IXSectProjectedWell projWell)
         {
+            base.setProjectedWell(projWell);
             foreach ( XSectPointRestoredTop restTop in RestoredTops )
             {
                 restTop.setProjectedWell( projWell );
             }
-            base.setProjectedWell(projWell);
         }
 
         /// <summary>

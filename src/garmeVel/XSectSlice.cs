@@ -1931,6 +1931,9 @@ namespace garmeVel
 
       foreach (XSectSliceAnnotation ann in _annotations)
         ann.notifyTransformChanged();
+
+      foreach (IXSectTransformablePoint projPnt in _projectedPoints)
+        projPnt.notifyTransformChanged();
     }
     //-------------------------------------------------------------------
     //
