@@ -319,6 +319,8 @@ namespace garmeVel
             {
                 bool changeFlag = false;
 
+                _baseCoordsMS = null;
+
                 if(_transCoords != null)
                 {
                     _transCoords = null;
@@ -447,6 +449,7 @@ namespace garmeVel
             }
 
             _baseCoords = coord.Clone();
+            _baseCoordsMS = null;
 
             if (_transCoords != null)
             {

@@ -219,6 +219,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			}
 			else
 			{
+				_baseCoordsMS = null;
 				_transCoords = null;
 				_transformed = false;
 				_changed = true;
@@ -283,6 +284,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		protected void setBaseCoords( double xCoord, double yCoord, double zCoord )
 		{
 			_baseCoords = new double[] { xCoord, yCoord, zCoord };
+			_baseCoordsMS = null;
 			_transCoords = null;
 			_transformed = false;
 			_changed = true;
