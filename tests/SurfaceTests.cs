@@ -144,6 +144,11 @@ namespace garmeVel.Tests
 
             Assert.Equal("(1000, 0, -150)", end.setCoords(new Point3(1000, 0.05, -150)).ToString());
             Assert.Equal("(0,-100) (1000,-150)", ends(slice(0), _top));
+            // A position on no slice keeps the point on its own slice, projected onto it.
+            var sliceEvents = new List<XSectEventArgs>();
+            slice(0).NotifySlice += (source, args) => sliceEvents.Add(args);
+            Assert.Equal("(500, 0, -110)", end.setCoordsRealSpace(new Point3(500, 500, -110)).ToString());
+            Assert.DoesNotContain(sliceEvents, e => e is XSectEventRemovedPointArgs);
 
             var created = slice(0).createSurfacePoint(_top, new Point3(400, 30, -108));
             Assert.Equal("(400, 0, -108)", created.getBaseCoords().ToString());

@@ -120,7 +120,7 @@ namespace garmeVel
             if (!found)
             {
                 // remove old
-                if (_slice != null)
+                if (_slice != null && slices.Length > 0)
                 {
                     _slice.removePoint(this);
                 }

@@ -117,7 +117,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
 			if( !bFound )
 			{
-				if( _slice != null )
+				if( _slice != null && oSlices.Length > 0 )
 				{
 					_slice.removePoint( this );
 				}
