@@ -49,8 +49,6 @@ namespace garmeVel
 
         public override void Dispose()
         {
-            fireNotifyPoint(new XSectEventRemovedArgs(CrossSection, this));
-
             _uPair = null;
 
             if (_observer != null)

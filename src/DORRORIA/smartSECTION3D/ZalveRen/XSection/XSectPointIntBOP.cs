@@ -30,8 +30,6 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
         public override void Dispose()
         {
-            fireNotify(new XSectEventRemovedArgs(CrossSection, this));
-
             if (_observer != null)
             {
                 // Remove any constraint points establish via boundary pairs
@@ -252,6 +250,10 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 {
                     _hfPair.findConstraintPoints(hPnt[0], hPnt[1], hPnt[2],
                         searchTol, _cPnts);
+                }
+                foreach (mbBndryPairConstraintPoint cpnt in _cPnts)
+                {
+                    _observer.observe(cpnt);
                 }
             }
         }

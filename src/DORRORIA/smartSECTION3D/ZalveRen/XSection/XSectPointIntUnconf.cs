@@ -37,8 +37,6 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		/// </summary>
 		public override void Dispose()
 		{
-			fireNotify( new XSectEventRemovedArgs( CrossSection, this ) );
-
 			_uPair = null;
 
 			if( _observer != null )
