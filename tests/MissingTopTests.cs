@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using cosmo;
 using garmeVel;
 using Xunit;
@@ -56,8 +57,12 @@ namespace garmeVel.Tests
             var second = eastTop.newMissingTop(_bottom, 0.2);
             second.PercentGap = 0.7;
             Assert.Equal(0.7, second.PercentGap);
+            bool removed = false;
+            missing.NotifyPoint += (source, args) => removed |= args is XSectEventRemovedArgs;
             missing.LinkedTop = eastTop.WellTop;
             Assert.Empty(section.findMissingTops(_west));
+            // West's point for it is disposed; East wraps the missing top anew.
+            Assert.True(removed);
             Assert.Equal(2, section.findMissingTops(_east).Length);
             Assert.All(section.findRestoredTops(true), r => Assert.Equal(340, r.MeasuredDepth, 6));
 
@@ -65,6 +70,27 @@ namespace garmeVel.Tests
                 m.deleteFromModel();
             Assert.Empty(section.findMissingTops());
             Assert.Empty(section.findRestoredTops(true));
+        }
+
+        [Fact]
+        public async Task AConstraintSetOnAFaultContactReplacesTheNearbyConstraintsItTookUp()
+        {
+            _project.makeFault("Fault", new Point3(500, 0, 0), new Point3(500, 1000, 0), new Point3(500, 0, -500));
+            var section = this.section();
+            var other = this.section();
+            var bop = section.findSlices()[0].findIntersectionPoints().OfType<IXSectPointIntBOP>().First();
+            var otherBop = other.findSlices()[0].findIntersectionPoints().OfType<IXSectPointIntBOP>().First();
+            bop.setCoords(new Point3(500, 0, -112));
+            otherBop.setCoords(new Point3(500, 0, -111));
+            var cp = bop.getConstraintPoint();
+
+            // The rebuilt slice takes up both constraints near the contact; setting it keeps one.
+            section.setZRange(-400, 0);
+            var move = Task.Run(() => bop.setCoords(new Point3(500, 0, -108)));
+            Assert.Same(move, await Task.WhenAny(move, Task.Delay(10000)));
+            Assert.Same(cp, bop.getConstraintPoint());
+            Assert.Equal(-108, cp.getCoords().z, 6);
+            Assert.False(otherBop.isConstrained());
         }
 
         [Fact]

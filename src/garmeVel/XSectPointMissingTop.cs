@@ -24,8 +24,8 @@ namespace garmeVel
             {
                 setProjectedWell(linkedTop.ProjectedWell);
             }
-            // The restored tops are only marked stale here. They are built on first access, after
-            // the observer exists and the well has been projected.
+            // A projected top has built its restored tops in setProjectedWell above, after the
+            // well was set. They are marked stale here, so the next access checks them again.
             notifyRestoredTopsChanged();
             _observer = new SS3DMbObserver(this, new ModelObject[] { _missingTop });
         }
@@ -196,7 +196,7 @@ namespace garmeVel
 
             // The second pass walks a snapshot taken before the first pass, so wrappers added just
             // now are never checked for removal. Any wrapper whose restored top the model no
-            // longer reports is dropped from the list and from the first slice.
+            // longer reports is dropped from the list and from the first slice, and disposed.
             foreach ( XSectPointRestoredTop xRestTop in origRestTops )
             {
                 bool removeIt = false;
@@ -222,6 +222,7 @@ namespace garmeVel
                             Slice.handleRemoveProjectedPoint(xRestTop);
                         }
                     }
+                    xRestTop.Dispose();
                 }
             }
         }
@@ -352,6 +353,10 @@ namespace garmeVel
                 _cPnts.Clear();
                 _observer.Dispose();
                 _observer = null;
+                if (_hfPairObserver != null)
+                {
+                    _hfPairObserver.Dispose();
+                }
             }
             base.Dispose();
         }
@@ -537,13 +542,17 @@ namespace garmeVel
                 searchRadius = Math.Max( searchRadius, 1 );
                 if (orientVector != null)
                 {
-                    // The list returned by the pair replaces _cPnts. The points in it are not
-                    // observed here.
+                    // The list returned by the pair replaces _cPnts. Each point in it is observed
+                    // below, so that its deletion shrinks _cPnts.
                     _cPnts = _hfPair.getControlPoints(intPoint, searchRadius, orientVector);
                 }
                 else
                 {
                     _cPnts = _hfPair.getControlPoints(intPoint, searchRadius);
+                }
+                foreach (ControlPoint cp in _cPnts)
+                {
+                    _observer.observe(cp);
                 }
             }
         }

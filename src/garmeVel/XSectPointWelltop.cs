@@ -398,6 +398,7 @@ namespace garmeVel
                 if (!isInCosmo)
                 {
                     // this missing top doesn't exist in Cosmo anymore so remove it from the slice
+                    // and dispose it
                     _missingTops.Remove(oldMT);
                     if (ProjectedWell != null)
                     {
@@ -405,6 +406,7 @@ namespace garmeVel
                         if (xsl != null)
                             xsl.handleRemoveProjectedPoint(oldMT);
                     }
+                    oldMT.Dispose();
                 }
             }
         }
