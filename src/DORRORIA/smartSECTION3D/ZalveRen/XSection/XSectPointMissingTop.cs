@@ -285,8 +285,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             // Identify restored tops no longer applicable
             foreach (XSectPointRestoredTop rt in removeList)
             {
-                // Stale wrappers are only dropped from the list and the slice here; they are not
-                // disposed.
+                // Stale wrappers are dropped from the list and the slice, then disposed.
                 _restoredTops.Remove(rt);
 
                 // Remove from projected slice
@@ -299,6 +298,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                         xslice.handleRemoveProjectedPoint(rt);
                     }
                 }
+                rt.Dispose();
             }
         }
 

@@ -116,7 +116,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                             // space, then scaled to feet; e.g. a head at 1000 and a point at 400
                             // give 600 before scaling.
                             double x = 0, y = 0, z = 0, zFeet;
-                            _well.findWellHead(ref x, ref y, ref z);
+                            _well.findWellHead(out x, out y, out z);
 
                             zFeet = z - _baseCoordsMS[2];
                             CrossSection.Project.getCoordSystem().scaleZDistToUS(ref zFeet);

@@ -191,6 +191,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection {
                 _baseCoordsMS = null;
                 _changed = true;
                 _objChanged = true;
+                _slicesUpdated = false;
                 _updateSlices();
             } else if (evnt is mbWellTopMissingTopAdded) {
                 notifyMissingTopAdded();
@@ -251,6 +252,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection {
                         topSlice.handleRemoveProjectedPoint(xsTop);
                     }
                 }
+                xsTop.Dispose();
             }
         }
         public override void notifyTransformBegin() {
@@ -349,7 +351,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection {
         }
         /// <summary>
         /// Keeps at most the given slice; every other slice has this point and its missing tops
-        /// removed. If the given slice was not present, it is added with them.
+        /// removed. If the given slice is not null and was not present, it is added with them.
         /// </summary>
         internal void setProjectedTopSlice(XSectSlice slice) {
             ArrayList oldSlices = _slices;
@@ -364,7 +366,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection {
                     _slices.Add(sSlice);
                 }
             }
-            if (_slices.Count == 0) {
+            if (_slices.Count == 0 && slice != null) {
                 slice.handleAddProjectedPoint(this);
                 _slices.Add(slice);
                 foreach (XSectPointMissingTop top in _missingTops) {
@@ -381,7 +383,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection {
         }
         /// <summary>
         /// Projected tops get their slice from getBaseCoords, so only unprojected tops are matched
-        /// against slices here. _slicesUpdated limits this to once until handleLOSChange resets it.
+        /// against slices here. _slicesUpdated limits this to once until handleLOSChange or a
+        /// geometry change resets it.
         /// </summary>
         internal void _updateSlices() {
             double[] coords;

@@ -611,9 +611,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			}
 			else
 			{
-				// If projection fails, the unprojected real-space point is kept and the point
+				// If projection fails, a copy of the unprojected point is kept and the point
 				// belongs to the section rather than a slice.
-				respnt = inpnt ;
+				respnt = ( double[] )inpnt.Clone() ;
 			}
 			_section.Project.getCoordSystem().toUserSpace3( respnt ) ;
 
@@ -628,8 +628,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			
 			newPnt.setProjectedWell( this ) ;
 			_section.Project.getCoordSystem().toUserSpace3( inpnt ) ;
-			// The real-space location is kept as well as the projected one; inpnt is converted
-			// only now because respnt may share the same array.
+			// The real-space location is kept as well as the projected one; respnt holds its own
+			// copy, so inpnt is converted here once.
 			newPnt.setCoordsRealSpace( inpnt ) ;
 
 			_points.Add( newPnt ) ;
