@@ -82,6 +82,26 @@ namespace garmeVel.Tests
             Assert.Same(a, slice.getBeginDefObject());
             Assert.Same(c, slice.getEndDefObject());
             Assert.Equal(0, slice.getSliceIdx());
+
+            // A polyline in the middle takes its own segments with it.
+            var polyline = new PolylineDefObj(new Point2(50, 0), new Point2(100, 0), new Point2(100, 50));
+            section.replacePath(new IXSectDefObj[] { a, polyline, c });
+            Assert.Equal(4, section.findSlices().Length);
+
+            section.removeFromPath(polyline);
+
+            Assert.Same(c, Assert.Single(section.findSlices()).getEndDefObject());
+            Assert.Equal("(0,0) (100,100)", coords(section));
+        }
+
+        private class PolylineDefObj : IXSectDefObj
+        {
+            private readonly Point2[] _path;
+            public PolylineDefObj(params Point2[] path) { _path = path; }
+            public Point2[] getPath() { return _path; }
+            public WellPoint2[] getWellPath() { return null; }
+            public event XSectEventHandler NotifyDefObj { add { } remove { } }
+            public void Dispose() { }
         }
 
         [Fact]

@@ -151,6 +151,17 @@ namespace garmeVel.Tests
         }
 
         [Fact]
+        public void ATopMadeOnAWellOffThePathIsKeptInTheModelButNotInTheSection()
+        {
+            var other = _project.makeWell("Other", new Point3(200, 800, 0), new Point3(200, 800, -500));
+            var section = this.section();
+
+            Assert.Null(section.createWellPointRealSpace(other, _top, new Point3(200, 800, -104)));
+            Assert.Single(other.getWellTops());
+            Assert.Empty(section.findWellPoints(other));
+        }
+
+        [Fact]
         public void AWellOffThePathGetsSoftPointsWhereItMeetsTheSurfaces()
         {
             var other = _project.makeWell("Other", new Point3(200, 800, 0), new Point3(200, 800, -500));

@@ -162,7 +162,6 @@ namespace garmeVel
             _pathObjects.Clear();
 	        foreach (IXSectDefObj obj in path)
 	        {
-	            obj.NotifyDefObj += _notifyDefObjs;
                 addToPath(obj, false);
 	        }
 	        _updateLOS();
@@ -319,8 +318,9 @@ namespace garmeVel
             _clearCachedSoftWellPoints();
 
             // Well points are created before any path change so that the tops collection exists
-            // for every later slice notification.
-            if (newObj is XSectDefObjWellbore || newObj is XSectDefObjWellPoint)
+            // for every later slice notification, and only when the object will be inserted.
+            if ((newObj is XSectDefObjWellbore || newObj is XSectDefObjWellPoint) &&
+                (afterObj == null || _pathObjects.Contains(afterObj)))
             {
                 _createWellPoints(newObj);
             }
@@ -957,14 +957,17 @@ namespace garmeVel
 
             IXSectPointWelltop addedXSWelltop = null;
             XSectWellTopsCollection wps = this.getCollectionForWell(well, false);
-	        foreach (XSectPointWelltop top in wps.Tops)
-	        {
-		        if (top.WellTop.EqualsCosmo(wellTop))
-		        {
-                    addedXSWelltop = top;
-			        break;
-		        }
-	        }
+            if (wps != null)
+            {
+                foreach (XSectPointWelltop top in wps.Tops)
+                {
+                    if (top.WellTop.EqualsCosmo(wellTop))
+                    {
+                        addedXSWelltop = top;
+                        break;
+                    }
+                }
+            }
             if (this._notifyXSect != null)
 		    {
 			    this._notifyXSect(this, new XSectEventNewArgs(this, addedXSWelltop));
@@ -1644,14 +1647,11 @@ namespace garmeVel
         }
 
         /// <summary>
-        /// Only wellbores own slices whose end object is null, that is, their internal segments.
-        /// Other kinds of object return at once, since their slices all lie between path
-        /// neighbours.
+        /// An object's own slices, its internal segments, are those that begin at it and whose end
+        /// object is null.
         /// </summary>
         private void _removeSlices(IXSectDefObj obj) 
         {
-            if (!(obj is XSectDefObjWellbore))
-                return;
             // remove any slices where the obj is at the end
             var slicesToRemove = new List<XSectSlice>();
             foreach (var slice in _slices)
