@@ -202,8 +202,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             this.CrossSection.Project.getCoordSystem().toModelSpace3(&x, &y, &z);
 
             // Only x and y are snapped onto the slice plane, and z is kept. The final flag is
-            // passed as true here and in every other call in this class.
-            slice.projectPntToSlice(ref x, ref y, true);
+            // passed as true here and in every other call in this class. A point outside every
+            // slice is kept where it is.
+            if (slice != null)
+            {
+                slice.projectPntToSlice(ref x, ref y, true);
+            }
             int k = _polyline.insertBasePoint(x, y, z);
             XSectPointPolyline base_pnt = new XSectPointPolyline(this, k, slice);
             _points.Add(base_pnt);
@@ -262,6 +266,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                     _polyline.removeBasePoint(mdlPnt);
                 }
                 _points.Remove(point);
+                point.Notify -= new XSectEventHandler(point_Notify);
                 // Only polyline-owned points are deleted from the model. Surface and well-top
                 // points belong to other features and survive being removed from this curve.
                 if (point is IXSectPointPolyline)
@@ -346,7 +351,10 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 // save-off the model space coordinates in the base model point
                 this.CrossSection.Project.getCoordSystem().toModelSpace3(&x, &y, &z);
 
-                slice.projectPntToSlice(ref x, ref y, true);
+                if (slice != null)
+                {
+                    slice.projectPntToSlice(ref x, ref y, true);
+                }
                 int k = -1;
                 mbPoint mbPnt = _findModelPoint(afterPnt);
                 if (mbPnt != null)
@@ -410,7 +418,10 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 // save-off the model space coordinates in the base model point
                 this.CrossSection.Project.getCoordSystem().toModelSpace3(&x, &y, &z);
 
-                slice.projectPntToSlice(ref x, ref y, true);
+                if (slice != null)
+                {
+                    slice.projectPntToSlice(ref x, ref y, true);
+                }
 
                 pnts[i] = x;
                 pnts[i+1] = y;
@@ -610,12 +621,13 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             _points.Clear();
             foreach (IXSectPoint point in points)
             {
+                point.Notify -= new XSectEventHandler(point_Notify);
                 if (this._notifyHandlers != null)
                 {
                     _notifyHandlers(this, new XSectEventCrvRmvPntArgs(this.CrossSection, this, point));
                 }
                 // Only points owned by this curve's polyline are disposed. Surface and well points
-                // are shared and stay alive.
+                // are shared and stay alive, and this curve stops listening to them.
                 if (point is IXSectPointPolyline)
                 {
                     ((IDisposable)point).Dispose();
@@ -703,7 +715,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
         /// <summary>
         /// Returns the first slice that contains the point, or null when the section reports none.
-        /// Callers use the result directly.
+        /// Callers then leave the point unprojected.
         /// </summary>
         private XSectSlice _findSliceForPnt(double xCoord, double yCoord)
         {

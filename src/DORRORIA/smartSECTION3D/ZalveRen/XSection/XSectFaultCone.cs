@@ -103,7 +103,15 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             {
                 f.Invoke(this, new XSectEventRemovedArgs(_section, this));
             }
+            if (_cone != null)
+            {
+                _cone.Notify -= new SS3DEventHandler(cone_Notify);
+            }
             _cone = null;
+            if (_slice != null)
+            {
+                _slice.Notify -= new XSectEventHandler(_slice_Notify);
+            }
             _slice = null;
             if (_section != null)
             {

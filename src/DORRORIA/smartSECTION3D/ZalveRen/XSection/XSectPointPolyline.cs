@@ -17,7 +17,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		#region IXSectPointPolyline  Members
 		internal
 		XSectPointPolyline( XSectCurve curve, int idx, XSectSlice slice )
-			: base( slice.CrossSection )
+			: base( curve.CrossSection )
 		{
 			_curve = curve ;
 			_slice = slice ;
@@ -28,7 +28,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 		}
 
 		internal XSectPointPolyline( XSectCurve curve, mbPoint pnt, XSectSlice slice )
-			: base( slice.CrossSection )
+			: base( curve.CrossSection )
 		{
 			_curve = curve ;
 			_slice  = slice ;

@@ -126,7 +126,7 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
 
 
     // Handlers are detached first so objects leaving the path stop calling back; each incoming
-    // object then gets its handler here and again inside addToPath, so it is subscribed twice.
+    // object gets its handler inside addToPath.
     foreach (IXSectDefObj obj in _pathObjects)
       obj.Notify -= _notifyDefObjs;
     _pathObjects.Clear();
@@ -134,7 +134,6 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
 
     foreach( IXSectDefObj obj in path )
     {
-      obj.Notify += _notifyDefObjs;
       // Curve and well-top updates are held back while objects are added one at a time and run
       // once at the end.
       addToPath( obj, false );
@@ -249,8 +248,7 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
       if (obj3 != null)
         _removeSliceBetween(obj1, obj3);
 
-      // Removes the object's own segments after its joining slices are gone. _removeSlices only
-      // acts on wellbores, so own segments of other object types stay in the slice list here.
+      // Removes the object's own segments after its joining slices are gone.
       _removeSlices(obj1);
 
       if (obj2 != null && obj3 != null)
@@ -303,7 +301,8 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
   {
     _clearCachedSoftWellPoints();
 
-    if (newObj is XSectDefObjWellbore || newObj is XSectDefObjWellPoint)
+    if ((newObj is XSectDefObjWellbore || newObj is XSectDefObjWellPoint) &&
+        (afterObj == null || _pathObjects.Contains(afterObj)))
       _createWellPoints(newObj);
 
     if (afterObj == null)
@@ -464,7 +463,7 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
         brushSize = 1.0;
       // The caller's array is cloned so the conversion to model space does not change it.
       double[] tmp = pnts.Clone() as double[];
-      this.Project.getCoordSystem().toModelSpace( tmp, 2 );
+      this.Project.getCoordSystem().toModelSpace( tmp, 3 );
       return _section.arePntsOnPath( tmp, 2.0*brushSize );
     }
     return new bool[0];
@@ -1234,15 +1233,18 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
     
     well.reorderWelltop( top);
     IXSectPointWelltop ret = null;
-    // With create false this is null when the well has no collection yet, and the loop that
-    // follows would then throw.
+    // With create false this is null when the well has no collection yet; the result is then
+    // null.
     WellTopsCollection coll = getCollectionForWell( well, false );
-    foreach (XSectPointWelltop wt in coll._tops)
+    if (coll != null)
     {
-      if (wt.WellTop == top)
+      foreach (XSectPointWelltop wt in coll._tops)
       {
-        ret = wt;
-        break;
+        if (wt.WellTop == top)
+        {
+          ret = wt;
+          break;
+        }
       }
     }
 
@@ -2124,9 +2126,7 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
 
   private void _removeSlices(IXSectDefObj obj)
   {
-    // Own segments are marked by a null end object. They are removed here only for wellbores.
-    if (!(obj is XSectDefObjWellbore)) return;
-
+    // Own segments are marked by a null end object.
     ArrayList toRemove = new ArrayList();
     foreach (XSectSlice slice in _slices)
     {
@@ -2223,8 +2223,9 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
   private void _updateCurves()
   {
     // Curves are tested against the line of section in model space. A curve whose xy points stop
-    // lying on the line within 0.01 is disposed. Its polyline is taken out of the candidate list
-    // so it is not added back straight away.
+    // lying on the line within 0.01 is disposed. Every existing curve's polyline is taken out of
+    // the candidate list, so a kept curve gets no duplicate and a disposed one is not added back
+    // straight away.
     mbDoubleVector losVec = new mbDoubleVector(findPathCoords());
     Project.getCoordSystem().toModelSpace(losVec, 2);
     double[] losCoords = new double[losVec.Count];
@@ -2253,8 +2254,8 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
       if (!mbMathUtils.pntsOnCurve(2, curveXY, losCoords, workVec, 0.01))
       {
         staleCurves.Add(curve);
-        polylines.Remove(curve.Polyline);
       }
+      polylines.Remove(curve.Polyline);
     }
 
     foreach (XSectCurve curve in staleCurves)
@@ -2268,8 +2269,6 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
     }
 
     mbDoubleVector polyCoords = new mbDoubleVector();
-    // Polylines that already have a curve still on the path stay in this list, so a second curve
-    // could be created for the same polyline.
     foreach (mbPolyline poly in polylines)
     {
       mbSurfacePolyline surfPoly = new mbSurfacePolyline(poly);
@@ -2561,7 +2560,7 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
     /// <summary>
     /// Drops the first wrapped top whose well point has gone from the well, one per event. The
     /// break ends the loop right after the change, so the list is not changed while the loop is
-    /// still walking it. The dropped top is not disposed here.
+    /// still walking it. The dropped top is disposed.
     /// </summary>
     private void notifyWellTopRemoved()
     {
@@ -2572,14 +2571,15 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
         if (! tops.Contains( top.WellTop))
         {
           _tops.Remove( top );
+          top.Dispose();
           break;
         }
       }
     }
 
     /// <summary>
-    /// Wraps every well point not yet wrapped. Unlike _createWellPoints, there is no isNull check
-    /// here.
+    /// Wraps every well point not yet wrapped that converts to a well top, as _createWellPoints
+    /// does.
     /// </summary>
     private void notifyWellTopAdded()
     {
@@ -2599,9 +2599,12 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
         if (notFound)
         {
           mbWellTop wellTop = new mbWellTop(pnt);
-          XSectPointWelltop newPnt = new XSectPointWelltop(_section, wellTop);
-          _tops.Add( newPnt );
-          _section.notifyNewPoint( newPnt);
+          if (!wellTop.isNull())
+          {
+            XSectPointWelltop newPnt = new XSectPointWelltop(_section, wellTop);
+            _tops.Add( newPnt );
+            _section.notifyNewPoint( newPnt);
+          }
         }
       }
     }
