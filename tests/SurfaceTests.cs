@@ -147,6 +147,7 @@ namespace garmeVel.Tests
 
             var created = slice(0).createSurfacePoint(_top, new Point3(400, 30, -108));
             Assert.Equal("(400, 0, -108)", created.getBaseCoords().ToString());
+            Assert.Single(slice(0).findSurfacePoints(_top), p => p.getBaseCoords().x == 400);
             Assert.Equal(4, _top.getPoints().Count);
             created.setCoordsRealSpace(new Point3(1000, 400, -140));
             Assert.Contains(slice(1).findSurfacePoints(_top), p => p.getBaseCoords().ToString() == "(1000, 400, -140)");
@@ -159,6 +160,30 @@ namespace garmeVel.Tests
             Assert.Empty(_section.findSurfacePoints(_unc));
             _section.removeSurface(_top);
             Assert.Empty(slice(0).findSurfacePoints(_top));
+        }
+
+        [Fact]
+        public void SurfacePointsStayTheSameUntilTheyLeaveTheSlice()
+        {
+            _section.addSurface(_top);
+            var removed = new List<object>();
+            slice(0).NotifySlice += (source, args) => { if (args is XSectEventRemovedArgs) removed.Add(args.Target); };
+            var pnts = slice(0).findSurfacePoints(_top); // at (0, 0) and (1000, 0)
+            Assert.Equal(pnts, slice(0).findSurfacePoints(_top));
+
+            // The model point at (1000, 0) moves onto slice 1 only: slice 0 drops its point, keeps the other.
+            _top.getPoints().Single(p => p.getCoords().x == 1000).setCoords(new Point3(1000, 400, -140));
+
+            Assert.Equal(new[] { pnts[0] }, slice(0).findSurfacePoints(_top));
+            Assert.Equal(new[] { pnts[1] }, removed);
+            Assert.Null(pnts[1].Surface);
+            Assert.Single(slice(1).findSurfacePoints(_top), p => p.getBaseCoords().y == 400);
+
+            // A point moved onto slice 1 through the section goes with it.
+            pnts[0].setCoordsRealSpace(new Point3(1000, 600, -130));
+            Assert.Contains(pnts[0], slice(1).findSurfacePoints(_top));
+            Assert.Empty(slice(0).findSurfacePoints(_top));
+            Assert.Equal("(1000, 600, -130)", pnts[0].getBaseCoords().ToString());
         }
 
         [Fact]

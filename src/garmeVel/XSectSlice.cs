@@ -477,14 +477,16 @@ namespace garmeVel
     /// <returns>Created point.</returns>
     public IXSectPointSurf createSurfacePoint(Surface surf, Point3 coord)
     {
-      // The point is added only if this surface already has a point set in _surfPnts. The
-      // new-point event fires either way.
+      // The point is added only if this surface already has a point set in _surfPnts whose points
+      // are up to date; a stale set takes the new model point when it is rebuilt. The new-point
+      // event fires either way.
       XSectPointSurf newPnt = new XSectPointSurf(this, surf, coord);
       foreach (XSectSliceSurfPoints i in _surfPnts)
       {
         if (i.SurfaceCache.Surface.EqualsCosmo(surf))
         {
-          i.Points.Add(newPnt);
+          if (i.PointsUpToDate)
+            i.Points.Add(newPnt);
           break;
         }
       }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using cosmo;
 using gsSS3DCommon;
@@ -17,8 +18,8 @@ namespace garmeVel
         {
             get
             {
-                // Reading Points rebuilds the list when it is stale, which creates new point
-                // objects and sends a new-point notification for each one.
+                // Reading Points rebuilds the list when it is stale, which creates a point object,
+                // with a new-point notification, for each model point on the slice that has none.
                 _updatePnts();
 
                 return _points;
@@ -47,7 +48,7 @@ namespace garmeVel
         public XSectSliceSurfPoints(XSectSlice slice, XSectSurface surfaceCache)
         {
             SurfaceCache = surfaceCache;
-            // Surface geometry changes mark the points stale; the handler is never removed here.
+            // Surface geometry changes mark the points stale; Dispose removes the handler.
             SurfaceCache.SurfaceGeometryChanged += surfaceCache_SurfaceGeometryChanged;
 
             Slice = slice;
@@ -102,6 +103,8 @@ namespace garmeVel
             }
 
             _points.Clear();
+
+            SurfaceCache.SurfaceGeometryChanged -= surfaceCache_SurfaceGeometryChanged;
         }
 
         /// <summary>
@@ -115,8 +118,9 @@ namespace garmeVel
                 return;
             }
 
-            // The old points are dropped without being disposed or announced as removed, and are
-            // then created again from the surface.
+            // One point is kept for each model point still on the slice; the old points whose
+            // model point has left are announced as removed and disposed once the list is rebuilt.
+            List<XSectPointSurf> oldPnts = new List<XSectPointSurf>(_points);
             _points.Clear();
 
             var  pnts = SurfaceCache.SinglePoints;
@@ -141,14 +145,31 @@ namespace garmeVel
                 // check in mobius space
                 if (Slice.isPntOnSlice(spnt))
                 {
+                    XSectPointSurf xpnt = oldPnts.Find(p => p.ModelPoint.EqualsCosmo(pnt2));
+                    if (xpnt != null)
+                    {
+                        oldPnts.RemoveAll(p => p.ModelPoint.EqualsCosmo(pnt2));
+                        _points.Add(xpnt);
+                        continue;
+                    }
+
                     // found this point.  Make it
-                    XSectPointSurf xpnt = new XSectPointSurf(Slice, pnt2);
+                    xpnt = new XSectPointSurf(Slice, pnt2);
 
                     _points.Add(xpnt);
 
                     Slice.fireNotifySlice(new XSectEventNewArgs(Slice.CrossSection, xpnt));
                 }
             }
+
+            foreach (XSectPointSurf pnt in oldPnts)
+            {
+                Slice.fireNotifySlice(new XSectEventRemovedArgs(Slice.CrossSection, pnt));
+
+                pnt.Dispose();
+            }
+
+            _pointsUpToDate = true;
         }
     }
 }
