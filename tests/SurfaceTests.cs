@@ -80,6 +80,18 @@ namespace garmeVel.Tests
         }
 
         [Fact]
+        public void PatchThatCannotBeTriangulatedGivesAWellNoPatchInformation()
+        {
+            // Slice 0's patch narrows to the point where Top and Unc cross.
+            var east = _project.makeWell("East", new Point3(1000, 0, 0), new Point3(1000, 0, -500));
+            var section = new XSection(_project, "East");
+            section.replacePath(new IXSectDefObj[] { new XSectDefObjPoint(new Point2(0, 0)), new XSectDefObjWellbore(_project, east, true) });
+            section.addAllHorizons();
+
+            Assert.Empty(section.findWellBorePatchInformation(east));
+        }
+
+        [Fact]
         public void SliceASurfaceDoesNotCutHasNoPolylineForIt()
         {
             _section.addSurface(_fault);

@@ -86,12 +86,13 @@ namespace garmeVel
                 _slice.getCrossSection().getTransformEngine().transformModel();
 
             // Triangles are built from the transformed outline on demand, because
-            // notifyTransformBegin drops them.
+            // notifyTransformBegin drops them. An outline that cannot be triangulated gives no
+            // triangles.
             if (_transTriPnts == null || _transTris == null)
                 _createTransformedTriangles();
 
             pnts = _transTriPnts.CloneToArray();
-            tris = _transTris.CloneToArray();
+            tris = _transTris == null ? new Index3[0] : _transTris.CloneToArray();
             }
 
         public void findBasePatchTriangles(ref Point3[] basePnts, ref  Index3[] baseTris)
