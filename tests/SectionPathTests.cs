@@ -85,6 +85,15 @@ namespace garmeVel.Tests
         }
 
         [Fact]
+        public void WellPointOnASurfaceOfAWellWithNoPathHasNoPoint()
+        {
+            var top = _project.makeHorizon("Top", new Point3(0, 0, -100), new Point3(1000, 0, -120), new Point3(0, 1000, -100));
+            var point = new XSectDefObjWellPoint(_project, _project.makeWell("Planned"), top);
+
+            Assert.Equal(new Point2[] { null }, point.getPath());
+        }
+
+        [Fact]
         public void InsertAfterAnObjectNotInThePathIsRefused()
         {
             var section = new XSection(_project);

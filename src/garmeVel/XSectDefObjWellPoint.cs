@@ -155,6 +155,12 @@ namespace garmeVel
                     return pathInt[0].ToPoint2();
                 }
 
+                // A well with no path points gives no point.
+                if (wellPath.Count == 0)
+                {
+                    return null;
+                }
+
                 Point3 p1 = new Point3();
                 Point3 p2 = new Point3();
                 bool bbox = _surface.getMinMaxBox(ref p1, ref p2);

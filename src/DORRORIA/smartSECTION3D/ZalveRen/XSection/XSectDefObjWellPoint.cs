@@ -91,8 +91,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 else if (evnt is mbGeometryChanged)
                 {
                     // The old point is kept so that, once the command completes, listeners are
-                    // notified only if the point has actually moved.
-                    _oldLosPnt = _losPnt;
+                    // notified only if the point has actually moved. A later event in the same
+                    // command finds no point and keeps the saved one.
+                    if (_losPnt != null)
+                    {
+                        _oldLosPnt = _losPnt;
+                    }
                     _losPnt = null;
                     return;
                 }
@@ -178,7 +182,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                     mbDoubleVector slopes = new mbDoubleVector();
                     // With no well top, the well path itself is intersected with the surface.
                     _surface.intersectCurve(losPts, pntOnProjLine, featureCrossPoints, slopes);
-                    if (pntOnProjLine.Count == 0)
+                    if (losPts.Count == 0)
+                    {
+                        // A well with no path points gives no point.
+                        path = new double[0];
+                    }
+                    else if (pntOnProjLine.Count == 0)
                     {
                         double xmin = 0;
                         double ymin = 0;
