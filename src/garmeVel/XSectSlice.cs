@@ -554,14 +554,14 @@ namespace garmeVel
               foreach (var _zVal in zValues)
               {
                 double zVal = _zVal;
+                finalTop = null;
                 foreach (var top in onSliceTops)
                 {
                   var topXSectPnt = top as XSectPointWelltop;
                   var topCrossSecZ = topXSectPnt.getBaseCoords().z;
                   double zDiff = Math.Abs(zVal - topCrossSecZ);
                   // An exact z match wins and ends the inner search. Otherwise a top within 1e-10
-                  // is taken. A match persists across z values, so the same top can be added once
-                  // per later z value.
+                  // is taken. Each z value adds at most its own matching top.
                   if (zDiff == 0)
                   {
                     finalTop = topXSectPnt;
@@ -1131,6 +1131,7 @@ namespace garmeVel
       // This is set only after all the steps succeed. Any later change from a child resets it
       // through InvalidateSlice.
       _upToDate = true;
+      _updateTime += DateTime.Now - begin;
     }
 
     void _updateSurfacePoints(cosmo.CrossSection model)
@@ -1206,6 +1207,9 @@ namespace garmeVel
       {
         if (!foundLinesIdx.Contains(idx))
         {
+          if (NotifySliceEvents != null)
+            NotifySliceEvents(this, new XSectEventRemovedArgs(CrossSection, _surfIntCrvs[idx]));
+          _surfIntCrvs[idx].Dispose();
           _surfIntCrvs.RemoveAt(idx);
         }
       }
@@ -1665,12 +1669,13 @@ namespace garmeVel
 
     internal void notifySurfaceRemoved(XSectSurface xSectSurface)
     {
-      // Iterating over a copy allows removal during the loop. The removed set is not disposed
-      // here.
+      // Iterating over a copy allows removal during the loop. The removed set is disposed, as in
+      // _updateSurfacePoints.
       foreach (XSectSliceSurfPoints surfPnts in _surfPnts.ToList())
       {
         if (surfPnts.SurfaceCache == xSectSurface)
         {
+          surfPnts.Dispose();
           _surfPnts.Remove(surfPnts);
         }
       }

@@ -1134,6 +1134,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             {
                 pnt.notifyCommandDone();
             }
+
+            _updateTime += System.DateTime.Now - beginTime;
         }
 
         private void _updateSurfacePoints(gsSS3DUtils.xSection model)
@@ -1215,6 +1217,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             {
                 if (!unusedCrvs.Contains(idx))
                 {
+                    crv = _surfIntCrvs[idx] as XSectSliceSurfCurve;
+                    if (h != null)
+                    {
+                        h(this, new XSectEventRemovedArgs(this.CrossSection, crv));
+                    }
+                    crv.Dispose();
                     _surfIntCrvs.RemoveAt(idx);
                 }
             }
