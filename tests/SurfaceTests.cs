@@ -67,6 +67,22 @@ namespace garmeVel.Tests
         }
 
         [Fact]
+        public void AWellTopOffItsSurfaceNearTheCurveEndGoesBeforeTheEnd()
+        {
+            // The well's own slice runs along its bore from x 200 to 900, where Top has vertices at
+            // Unc and the fault (500); the top, which Top is refitted to, still lies below it.
+            var well = _project.makeWell("Deviated", new Point3(200, 0, 0), new Point3(900, 0, -140));
+            var section = new XSection(_project, "Well");
+            section.replacePath(new IXSectDefObj[] { new XSectDefObjWellbore(_project, well, true), new XSectDefObjPoint(new Point2(1000, 0)) });
+            section.addAllSurfaces();
+            var top = section.createWellPoint(well, _top, new Point3(850, 0, -130));
+
+            var crv = Assert.Single(curves(section.findSlices()[0], _top));
+            Assert.Equal(new[] { "(200,-106.2)", "(292.5,-108.5)", "(500,-113.7)", "(850,-130)", "(900,-123.8)" }, crv.Select(p => xz(p.getCoords())));
+            Assert.Same(top, crv[3]);
+        }
+
+        [Fact]
         public void SurfaceRemovedLosesItsCurvesOnEverySlice()
         {
             _section.addAllHorizons();

@@ -42,9 +42,9 @@ namespace garmeVel
         {
             get
             {
-                // While transformed curves exist their count is reported, otherwise the base curve
-                // count.
-                if (_transCrvs.Count != 0)
+                // After a completed transform, or while transformed curves exist, their count is
+                // reported, otherwise the base curve count.
+                if (_transformed || _transCrvs.Count != 0)
                     return _transCrvs.Count;
                 else
                     return _baseCrvs.Count;

@@ -373,10 +373,7 @@ namespace garmeVel
                 {
                     maxDist = dist;
                     closestEndPointCrv = xsp;
-                    if (crv.PointCount > 1)
-                    {
-                        closestNextPoint = crv.GetPointAt(crv.PointCount - 2);
-                    }
+                    closestNextPoint = crv.PointCount > 1 ? crv.GetPointAt(crv.PointCount - 2) : null;
                 }
             }
             nextPnt = closestNextPoint;
@@ -638,6 +635,10 @@ namespace garmeVel
                     {
                         pnt.Dispose();
                     }
+                    else
+                    {
+                        pnt.NotifyPoint -= pnt_Notify;
+                    }
                 }
             }
             _baseCrvs.Clear();
@@ -677,14 +678,15 @@ namespace garmeVel
                 _baseCrvs.Clear();
                 _wellRestoredTops.Clear();
                 _wellSoftPoints.Clear();
-                // The change event fires only when curves had been built, and _updateCurves is
-                // turned back on so the next updateIntersection rebuilds them.
+                // The change event fires only when curves had been built.
                 if (!_updateCurves)
                 {
-                    _updateCurves = true;
                     fireChangedSliceSurfCurve();
                 }
             }
+            // _updateCurves is turned back on, even when the last build found no curves, so the
+            // next updateIntersection rebuilds them.
+            _updateCurves = true;
         }
 
         internal void notifySurfaceChanged(Surface surface)
@@ -864,7 +866,7 @@ namespace garmeVel
                     }
                     foreach (var sp in tmpList)
                     {
-                        crv.RemovePoint(sp);
+                        crv.RemovePoint(crv.Points.First(p => p == sp || (p as XSectPointTransform)?.WrappedPoint == sp));
                         delPnts.Add(sp);
                         fireChanged = true;
                     }
@@ -1019,7 +1021,8 @@ namespace garmeVel
                 distSqMS =  distSq;
 
                 // On the first or last segment, a projection parameter outside 0..1 means the
-                // point lies beyond the curve end, and it is marked to go before that end point.
+                // point lies beyond that curve end, so it goes before the first point or after the
+                // last one. Inside the segment it goes between the segment's two points.
                 if (crvPr == 0 )
                 {
                     crvPnt = 0;
@@ -1045,11 +1048,11 @@ namespace garmeVel
                     var param = seg.GetParmAtMinDist(model_pnt);
                     if (param < 0 || param > 1)
                     {
-                        beforePnt = true;
+                        beforePnt = false;
                     }
                     else
                     {
-                        beforePnt = false;
+                        beforePnt = true;
                     }
                 }
                 else
@@ -1180,9 +1183,7 @@ namespace garmeVel
                 {
                     foreach (var curveCoords in wellCurve.getBaseIntersectionCurves())
                     {
-                        // Only the result of the last well curve is kept here, so an earlier
-                        // success can be overwritten by false.
-                        fireChanged = _addSoftWellPointsForWellCurve(curveCoords, beginDefObj.Well);
+                        fireChanged |= _addSoftWellPointsForWellCurve(curveCoords, beginDefObj.Well);
                     }
                     
                 }
@@ -1229,8 +1230,8 @@ namespace garmeVel
         private bool _addSoftWellPointsForExtreamWell(Well well, bool useFirst)
         {
             var wellPath = well.getWellPath();
-            // Wells with two or fewer path points are skipped.
-            if (wellPath.Count <= 2)
+            // Wells with no path points are skipped.
+            if (wellPath.Count == 0)
             {
                 return false;
             }
