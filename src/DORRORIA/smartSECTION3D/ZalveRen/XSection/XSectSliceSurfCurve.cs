@@ -333,10 +333,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                     {
                         dist = distTmp;
                         retPnt = pnt;
-                        // retNextPnt is not reset for a one-point curve, so it can hold the
-                        // neighbour from an earlier, nearer candidate.
-                        if (crv.Points.Count > 1)
-                            retNextPnt = crv.Points[crv.Points.Count - 2] as IXSectPoint;
+                        // A one-point curve has no neighbour, so retNextPnt is reset to null.
+                        retNextPnt = (crv.Points.Count > 1) ? crv.Points[crv.Points.Count - 2] as IXSectPoint : null;
                     }
                 }
             }
@@ -554,8 +552,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         #region IDisposable Members
 
         /// <summary>
-        /// Soft points belong to this object and are disposed. The other point kinds are shared and
-        /// only dropped from the lists.
+        /// Soft points belong to this object and are disposed. The other point kinds are shared, so
+        /// the listener is removed from them and they are only dropped from the lists.
         /// </summary>
         public void Dispose()
         {
@@ -567,9 +565,11 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             {
                 foreach (IXSectPoint pnt in crv.Points)
                 {
-                    //  destroy the object if the curve owns it.
+                    //  destroy the object if the curve owns it, otherwise disconnect the listener
                     if (pnt is XSectPointSoft)
                         (pnt as IDisposable).Dispose();
+                    else
+                        pnt.Notify -= new XSectEventHandler(pnt_Notify);
                 }
             }
             _baseCrvs.Clear();
@@ -1066,12 +1066,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                         if (pnt != null && pnt.Well != null)
                             rmPnts.Add(crv.Points[i]);
                     }
-                    // The cast must succeed for wrapped points. Only the unwrapped soft points are
-                    // added to rmPnts.
-                    foreach (XSectPointSoft pnt in rmPnts)
+                    // rmPnts holds the points as the curve holds them, wrapped or not. The soft point
+                    // itself is kept for disposal.
+                    foreach (XSectPoint pnt in rmPnts)
                     {
                         crv.Points.Remove(pnt);
-                        removed.Add(pnt);
+                        removed.Add(pnt is XSectPointTransform ? (pnt as XSectPointTransform).WrappedPoint : pnt);
                         changed = true;
                     }
                 }
@@ -1376,9 +1376,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                         int k = 0;
                         foreach (XSectSliceWellCurve.wellCrvPnt pnt in pnts)
                             pnt.Coords.CopyTo(crvCoords, k++ * 3);
-                        // changed is overwritten, so only the last well curve's result is
-                        // reported.
-                        changed = _addSoftWellPointsForWellCurve(crvCoords, beginWell.Well);
+                        changed |= _addSoftWellPointsForWellCurve(crvCoords, beginWell.Well);
                     }
                 }
             }
@@ -1515,11 +1513,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                         crvCoords[i * 3 + j] = coords[j];
                 }
                 ArrayList pnts = new ArrayList();
-                // curveCoords is converted in place on every curve iteration. From the second
-                // curve on, it is converted again.
+                // The well coordinates are converted into a copy, so curveCoords stays in user
+                // space for the next curve.
+                double[] wellCoords = new double[curveCoords.Length];
                 newPnts.AddRange(curveCoords);
                 Slice.CrossSection.Project.getCoordSystem().toModelSpace(newPnts, 3);
-                newPnts.CopyTo(curveCoords);
+                newPnts.CopyTo(wellCoords);
                 
                 newPnts.Clear();
                 newPnts.AddRange(crvCoords);
@@ -1527,7 +1526,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 newPnts.CopyTo(crvCoords);
                 newPnts.Clear();
                 pnts.Clear();
-                mbMathUtils.polyPolyInt(3, distTol, crvCoords, curveCoords, pnts);
+                mbMathUtils.polyPolyInt(3, distTol, crvCoords, wellCoords, pnts);
                 foreach (mbMathUtils.xPolyPolyIntPnt pnt in pnts)
                     newPnts.AddRange(pnt.coords);
                 if (newPnts.Count > 0)

@@ -56,9 +56,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         {
             get
             {
-                // The transformed count is used once available; until then the count of base
-                // curves is reported.
-                if (_transCrvs.Count > 0)
+                // The transformed count is used once a transform has completed or transformed
+                // curves exist; until then the count of base curves is reported.
+                if (_transformed || _transCrvs.Count > 0)
                 {
                     return _transCrvs.Count;
                 }

@@ -386,6 +386,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
               double breakWellElev = wellPath[i - 2] + (wellPath[i + 2] - wellPath[i - 2]) * fac;
               double breakWellMD = wellPath[i - 1] + (wellPath[i + 3] - wellPath[i - 1]) * fac;
               resultingWellPoints.Add(new wellCrvPnt(pntBreakSeg[0], pntBreakSeg[1], breakWellElev, breakWellMD));
+              hasStarted = true;
 
               //	Swap the ends so we find the next intersection point.
               if (pntBreakSeg == slicePntEnd)
