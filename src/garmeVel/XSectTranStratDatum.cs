@@ -72,9 +72,7 @@ namespace garmeVel
                 _observer.Dispose();
             }
             _observer = null;
-            // Slices are read after Section is null-checked above but without a check of their
-            // own, so a null Section throws here.
-            IXSectSlice[] slices = Section.findSlices();
+            IXSectSlice[] slices = Section != null ? Section.findSlices() : new IXSectSlice[0];
             foreach (IXSectSlice slice in slices)
             {
                 XSectSlice slc = (XSectSlice)slice;
@@ -194,10 +192,11 @@ namespace garmeVel
                     dataPnts.Insert(0, dataPost);
                 }
             }
-            // dataPnts[0] is safe here because maxTransformPoint being set means minTransformPoint
-            // was set, and a point was inserted if the cache was empty. The test compares against
-            // the first entry, not the last.
-            if( maxTransformPoint != null && dataPnts[0].DistSq < maxDistToPnt)
+            // The cache is not empty here because maxTransformPoint being set means
+            // minTransformPoint was set, and a point was inserted if the cache was empty. The
+            // farthest top is appended only when it lies beyond the last cached point, so the cache
+            // stays sorted.
+            if( maxTransformPoint != null && dataPnts[dataPnts.Count - 1].DistSq < maxDistToPnt)
             {
                 double dummy1 = 0.0;
                 SurfTransformDataPoint dataPost = createCachePoint(tranPnts, slice,
@@ -341,15 +340,12 @@ namespace garmeVel
                         SurfTransformDataPoint dstPt = dataPnts[0];
                         Point3 hangPnt = new Point3(st.x, st.y, dstPt.Coord.z);
                         stPntTSP = new SurfTransformDataPoint(0.0, dstPt.Offset, hangPnt, dstPt.Orientation);
-                        // The point is inserted here, and stPntTSP is also set, so the later
-                        // insert under the same condition adds it a second time.
-                        dataPnts.Insert(0, stPntTSP);
                     }
                     else if (firstNeiPnt != null)
                     {
                         Point3 hangPnt = new Point3(st.x, st.y, firstBase);
-                        // This point is built but not inserted in this branch, because the insert
-                        // below is guarded only by stPntTSP not being null.
+                        // As in every branch, the point is inserted below, where stPntTSP is not
+                        // null.
                         stPntTSP = new SurfTransformDataPoint(0.0, baseZFirst, hangPnt, true);
                     }
                 }
@@ -796,15 +792,14 @@ namespace garmeVel
                     }
                     // A vertical well that never reaches the datum line is extended straight down
                     // to the project's minimum z to find where it would cross.
-                    if (CosmoExtensions.isDeviatedExt(wCurv.WellPath) == false && foundClose == false)
+                    if (CosmoExtensions.isDeviatedExt(wCurv.WellPath) == false && foundClose == false && lastPnt != null)
                     {
                         Point3 minCoord = new Point3();
                         Point3 maxCoord = new Point3();
                         Section.Project.getMinMaxBox(ref minCoord, ref maxCoord);
-                        // Assumes curves and its last segment are not empty. If every segment is
-                        // empty this throws.
-                        IList<Point3MD> lastSeg = curves[curves.Count - 1];
-                        Point3MD lastPoint = lastSeg[lastSeg.Count - 1];
+                        // The well's last point is the end of its last non-empty segment. A well
+                        // with no points on this slice has nothing to extend.
+                        Point3MD lastPoint = lastPnt;
                         IList<Point3> srfSegment = new List<Point3>();
                         srfSegment.Add(new Point3(lastPoint.x, lastPoint.y, lastPoint.z));
                         srfSegment.Add(new Point3(lastPoint.x, lastPoint.y, minCoord.z));

@@ -72,7 +72,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
 			_observer = null;
 
-			IXSectSlice[] currSlices = Section.findSlices();
+			IXSectSlice[] currSlices = Section != null ? Section.findSlices() : new IXSectSlice[0];
 			XSectSlice slice;
 			foreach (IXSectSlice a in currSlices)
 			{
@@ -183,8 +183,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			}
 			if (maxTopPnt != null)
 			{
-				// The farthest top is appended only when it lies beyond the first cached point.
-				if (((SurfTransformDataPoint) dataPnts[0]).DistSq < maxDistSq)
+				// The farthest top is appended only when it lies beyond the last cached point, keeping
+				// the cache ordered by distance.
+				if (((SurfTransformDataPoint) dataPnts[dataPnts.Count - 1]).DistSq < maxDistSq)
 				{
 					SurfTransformDataPoint xPnt = createCachePoint(tranPnts, slice, true, maxTopPnt, stX, stY, ref maxDistSq);
 					dataPnts.Add(xPnt);
@@ -709,15 +710,15 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 					}
 					// A vertical well with no crossing gets a segment from its last point down to
 					// the project's minimum Z so a hang point still exists.
-					if (!wellCurve.WellPath.isDeviated() && !intersected)
+					if (!wellCurve.WellPath.isDeviated() && !intersected && lastInsertedPnt != null)
 					{
 						// if the well does not intersect the surface anywhere in the project, there would be no points on well curve.
 						// so hanging curve would be missing. To fix that, intersect an extended well "segment" with the curve.
 						double minX = 0.0, minY = 0.0, minZ = 0.0, maxX = 0.0, maxY = 0.0, maxZ = 0.0;
 						Section.Project.getProjectArea().findPntsRng(&minX, &minY, &minZ, &maxX, &maxY, &maxZ);
 
-						ArrayList wellCommPnts = committedWellPnts[committedWellPnts.Count - 1] as ArrayList;
-						XSectSliceWellCurve.wellCrvPnt lastPnt = wellCommPnts[wellCommPnts.Count - 1] as XSectSliceWellCurve.wellCrvPnt;
+						// The end of the last non-empty committed piece.
+						XSectSliceWellCurve.wellCrvPnt lastPnt = lastInsertedPnt;
 
 						double wellPntX = lastPnt.Coords[0], wellPntY = lastPnt.Coords[1];
 						polygon = new[] {wellPntX, wellPntY, lastPnt.Coords[2], wellPntX, wellPntY, minZ};
