@@ -183,6 +183,17 @@ namespace garmeVel.Tests
         }
 
         [Fact]
+        public void AVirtualDatumAtBothEndsOfASliceShiftsAllOfIt()
+        {
+            // The path runs down Middle's bore, back to its head and down again: the slice back
+            // has Middle at both ends.
+            var middle = new XSectDefObjWellbore(_project, _middle, true);
+            var section = this.section(middle, middle);
+            new XSectTranVirtualDatum(section, middle, 50);
+            Assert.All(endOffsets(section), z => Assert.Equal(50, z));
+        }
+
+        [Fact]
         public void AWellEndingAboveTheHorizonIsHungAtASoftPointBelowItsEnd()
         {
             var shortWell = _project.makeWell("Short", new Point3(0, 0, 0), new Point3(0, 0, -50));

@@ -247,14 +247,13 @@ namespace garmeVel
 
             if (_defObj == slice.getBeginDefObject())
             {
-                // When the slice has no end datum, the begin datum governs the whole slice, so it
-                // is shifted by the whole offset rather than blended.
-                if (slice.getEndDefObject() == null)
+                // When the slice has no end datum, or this datum is also its end, the datum
+                // governs the whole slice, so it is shifted by the whole offset rather than blended.
+                if (slice.getEndDefObject() == null || slice.getEndDefObject() == _defObj)
                     return SliceType.Full;
                 return SliceType.Begin;
             }
-            // This is reached only when the datum is the end object and not the begin object. A
-            // slice whose two ends are the same datum is treated as Begin above, not as End.
+            // This is reached only when the datum is the end object and not the begin object.
             return SliceType.End;
         }
 

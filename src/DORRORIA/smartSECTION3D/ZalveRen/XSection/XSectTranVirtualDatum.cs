@@ -118,8 +118,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection {
             return _offset * (1.0 - (len / tData._segLen));
         }
         /// <summary>
-        /// A slice whose begin object is the offset object counts as Begin even if its end object
-        /// matches too; Full applies only when no end object exists.
+        /// A slice whose begin object is the offset object is Full when its end object is the
+        /// offset object too or there is no end object, and Begin otherwise.
         /// </summary>
         private SliceType _findSliceType(XSectSlice slice) {
             if (slice == null || ((_defObj != slice.getBeginDefObject()) &&
@@ -127,7 +127,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection {
                 return SliceType.None;
             }
             if (_defObj == slice.getBeginDefObject()) {
-                if (slice.getEndDefObject() == null) {
+                if (slice.getEndDefObject() == null || slice.getEndDefObject() == _defObj) {
                     return SliceType.Full;
                 }
                 return SliceType.Begin;
