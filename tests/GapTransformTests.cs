@@ -108,6 +108,22 @@ namespace garmeVel.Tests
         }
 
         [Fact]
+        public void EveryPieceOfAMappedHorizonGetsAGapPolygon()
+        {
+            // Tilted crosses Top at x 500. A first gap beneath Tilted splits Top's curve there,
+            // so the second gap, beneath Top, sees Top in two pieces.
+            var tilted = _project.makeHorizon("Tilted", new Point3(0, 0, -200), new Point3(1000, 0, 0), new Point3(0, 1000, -200));
+            var section = this.section(new XSectDefObjWellbore(_project, _west, true), new XSectDefObjWellbore(_project, _east, true));
+            new XSectTranGap(section).addPropertyMap(new PropertyMap(tilted, (x, y, z) => 10));
+            new XSectTranGap(section).addPropertyMap(new PropertyMap(_top, (x, y, z) => 20));
+
+            // Past x 500 Top lies beneath Tilted's gap, so its piece there is 10 lower.
+            var polys = onlySlice(section).findIntersectionCrv(_top.getSystemId()).getGapPolygons();
+            Assert.Equal(new[] { "U(0,-100) U(500,-100) L(500,-120) L(0,-120)", "U(500,-110) U(1000,-110) L(1000,-130) L(500,-130)" },
+                polys.Select(poly => string.Join(" ", poly.Select(p => (p.IsUpperPoint ? "U" : "L") + xz(p.getCoords())))));
+        }
+
+        [Fact]
         public void WellCrossingTheHorizonIsCutAndItsLowerPartMoved()
         {
             var section = this.section(new XSectDefObjWellbore(_project, _deviated, true), new XSectDefObjPoint(new Point2(1000, 0)));

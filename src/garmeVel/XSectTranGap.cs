@@ -1137,7 +1137,7 @@ namespace garmeVel
 							{
 								newTransGaps.Add(newGapCurve);
 							}
-							patchCrv = null;
+							patchCrv = new List<XSectPoint>();
 						}
 					}    // subCrv
 					if (crvCount == 0)
