@@ -567,7 +567,7 @@ namespace garmeVel
                     {
                         // transGapPnt holds the pre-offset z, so the offset is looked up there and
                         // applied to the stored transformed coordinate.
-                        transLastGapPnt.z += _findZOffset(data, transGapPnt, true);
+                        transLastGapPnt.z += _findZOffset(data, transGapPnt, orientation);
                     }
 
                     addedTrasPnts.Add(gapPnt);

@@ -391,6 +391,12 @@ namespace garmeVel
                     s.notifyTransformComplete();
                 }
             }
+            catch
+            {
+                // A failed pass leaves no model behind, so the next call builds it again.
+                _transformed = false;
+                throw;
+            }
             finally
             {
                 _transforming = false;

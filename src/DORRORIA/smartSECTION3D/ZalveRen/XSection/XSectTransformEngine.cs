@@ -390,9 +390,10 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 // An empty record is copied whole, which adds nothing to the output.
                 if (cldata.Count != 0)
                 {
-                    // Each per-slice record is start point (3 values), distance, end point (3
-                    // values), distance, so Count-3 and Count-2 are the end X and Y. With 8
-                    // values, indices 5 and 6 are compared with indices 0 and 1.
+                    // Each per-slice record is x, y, z triples: start X and Y (findStartPoint
+                    // gives two values), its distance, then the same for the end, so Count-3 and
+                    // Count-2 are the last X and Y. With 6 values, indices 3 and 4 are compared
+                    // with indices 0 and 1.
                     double xdiff = Math.Abs(cldata[cldata.Count - 3] - cldata[0]);
                     double ydiff = Math.Abs(cldata[cldata.Count - 2] - cldata[1]);
                     if (xdiff + ydiff == 0.0)
@@ -405,9 +406,8 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                     data.AddRange(cldata);
                 } else
                 {
-                    // When start and end share X and Y, the start point's three coordinates are
-                    // skipped and only its distance and the end record go out. For an 8-value
-                    // record this emits 5 values.
+                    // When start and end share X and Y, the start point's triple is skipped and
+                    // only the rest goes out. For a 6-value record this emits 3 values.
                     for (int i = 3; i < cldata.Count; i++)
                     {
                         data.Add(cldata[i]);
