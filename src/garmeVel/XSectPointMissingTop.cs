@@ -343,7 +343,6 @@ namespace garmeVel
         
         public override void Dispose()
         {
-            fireNotifyPoint(new XSectEventRemovedArgs(CrossSection, this));
             if (_observer != null)
             {
                 foreach (ControlPoint cp in _cPnts)
