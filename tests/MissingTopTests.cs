@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading.Tasks;
 using cosmo;
 using garmeVel;
 using Xunit;
@@ -70,27 +69,6 @@ namespace garmeVel.Tests
                 m.deleteFromModel();
             Assert.Empty(section.findMissingTops());
             Assert.Empty(section.findRestoredTops(true));
-        }
-
-        [Fact]
-        public async Task AConstraintSetOnAFaultContactReplacesTheNearbyConstraintsItTookUp()
-        {
-            _project.makeFault("Fault", new Point3(500, 0, 0), new Point3(500, 1000, 0), new Point3(500, 0, -500));
-            var section = this.section();
-            var other = this.section();
-            var bop = section.findSlices()[0].findIntersectionPoints().OfType<IXSectPointIntBOP>().First();
-            var otherBop = other.findSlices()[0].findIntersectionPoints().OfType<IXSectPointIntBOP>().First();
-            bop.setCoords(new Point3(500, 0, -112));
-            otherBop.setCoords(new Point3(500, 0, -111));
-            var cp = bop.getConstraintPoint();
-
-            // The rebuilt slice takes up both constraints near the contact; setting it keeps one.
-            section.setZRange(-400, 0);
-            var move = Task.Run(() => bop.setCoords(new Point3(500, 0, -108)));
-            Assert.Same(move, await Task.WhenAny(move, Task.Delay(10000)));
-            Assert.Same(cp, bop.getConstraintPoint());
-            Assert.Equal(-108, cp.getCoords().z, 6);
-            Assert.False(otherBop.isConstrained());
         }
 
         [Fact]

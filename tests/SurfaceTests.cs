@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using cosmo;
 using garmeVel;
 using Xunit;
@@ -141,21 +142,30 @@ namespace garmeVel.Tests
         }
 
         [Fact]
-        public void ConstraintMovesStaysThroughARefreshAndClearsFromTheModel()
+        public async Task ConstraintMovesStaysThroughARefreshAndClearsFromTheModel()
         {
             _section.addAllSurfaces();
             var bop = slice(0).findIntersectionPoints().OfType<IXSectPointIntBOP>().First();
+            var other = new XSection(_project, "Other");
+            other.replacePath(new IXSectDefObj[] { new XSectDefObjPoint(new Point2(0, 0)), new XSectDefObjPoint(new Point2(1000, 0)) });
+            other.addAllSurfaces();
+            var otherBop = other.findSlices()[0].findIntersectionPoints().OfType<IXSectPointIntBOP>().First();
             bop.setCoords(new Point3(500, 0, -112));
             var cp = bop.getConstraintPoint();
 
             bop.setCoords(new Point3(500, 0, -108));
             Assert.Same(cp, bop.getConstraintPoint());
             Assert.Equal("(500,-108)", xz(cp.getCoords()));
+            otherBop.setCoords(new Point3(500, 0, -107));
 
-            // A new depth range rebuilds the slice; the contact takes up its constraint again.
+            // A new depth range rebuilds the slice; the contact takes up its constraint again, and
+            // the other section's nearby one, which the next move deletes.
             _section.setZRange(-400, 0);
             Assert.Same(bop, slice(0).findIntersectionPoints().OfType<IXSectPointIntBOP>().First());
+            var move = Task.Run(() => bop.setCoords(new Point3(500, 0, -108)));
+            Assert.Same(move, await Task.WhenAny(move, Task.Delay(10000)));
             Assert.Same(cp, bop.getConstraintPoint());
+            Assert.False(otherBop.isConstrained());
 
             bop.clearConstraint();
             Assert.False(bop.isConstrained());
