@@ -17,7 +17,7 @@ namespace garmeVel
         /// <summary>
         /// Constructor: Creates new instance.
         /// </summary>
-        /// <param name="section"><see cref="XSectEventArgs.XSection"/></param>
+        /// <param name="section"><see cref="XSectEventArgs.CrossSection"/></param>
         /// <param name="slice">Slice the point has been removed from.</param>
         /// <param name="point"><see cref="Point"/></param>
         public XSectEventRemovedPointArgs(IXSection section, IXSectSlice slice, IXSectPoint point) : base(section, slice)
@@ -52,7 +52,7 @@ namespace garmeVel
         /// <summary>
         /// Constructor: Creates new instance.
         /// </summary>
-        /// <param name="section"><see cref="XSectEventArgs.XSection"/></param>
+        /// <param name="section"><see cref="XSectEventArgs.CrossSection"/></param>
         /// <param name="slice">Slice the point has been added to.</param>
         /// <param name="point"><see cref="Point"/></param>
         public XSectEventAddedPointArgs(IXSection section, IXSectSlice slice, IXSectPoint point) : base(section, slice)

@@ -12,7 +12,7 @@ namespace garmeVel
         /// <summary>
         /// Constructor: Creates new instance.
         /// </summary>
-        /// <param name="xsect"><see cref="XSectEventArgs.XSection"/></param>
+        /// <param name="xsect"><see cref="XSectEventArgs.CrossSection"/></param>
         /// <param name="target">Object the notification relates to.</param>
         public XSectEventNewArgs(IXSection xsect, object target)
             : base(xsect, target)
@@ -28,7 +28,7 @@ namespace garmeVel
         /// <summary>
         /// Constructor: Creates new instance.
         /// </summary>
-        /// <param name="xsect"><see cref="XSectEventArgs.XSection"/></param>
+        /// <param name="xsect"><see cref="XSectEventArgs.CrossSection"/></param>
         /// <param name="target">Object the notification relates to.</param>
         public XSectEventRemovedArgs(IXSection xsect, object target)
             : base(xsect, target)
