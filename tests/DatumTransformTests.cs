@@ -6,7 +6,7 @@ using Xunit;
 
 namespace garmeVel.Tests
 {
-    /// <summary>Job 13: a section flattened on a horizon by a strat datum, and its virtual datums.</summary>
+    /// <summary>A section flattened on a horizon by a strat datum, and its virtual datums.</summary>
     public class DatumTransformTests
     {
         private readonly Project _project = new Project();

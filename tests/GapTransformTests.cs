@@ -7,7 +7,7 @@ using Xunit;
 
 namespace garmeVel.Tests
 {
-    /// <summary>Job 14: the gap transform, opening a gap beneath a horizon.</summary>
+    /// <summary>The gap transform, opening a gap beneath a horizon.</summary>
     public class GapTransformTests
     {
         private readonly Project _project = new Project();

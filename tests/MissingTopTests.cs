@@ -5,7 +5,7 @@ using Xunit;
 
 namespace garmeVel.Tests
 {
-    /// <summary>Jobs 9 and 10: missing and restored tops, and the stretches of a well bore on the slice patches.</summary>
+    /// <summary>Missing and restored tops, and the stretches of a well bore on the slice patches.</summary>
     public class MissingTopTests
     {
         private readonly Project _project = new Project();

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace garmeVel.Tests
 {
-    /// <summary>Jobs 2, 11 and 12: path queries, projected wells and annotations.</summary>
+    /// <summary>Path queries, projected wells and annotations.</summary>
     public class ProjectionTests
     {
         private readonly Project _project = new Project();

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace garmeVel.Tests
 {
-    /// <summary>Job 1: the section path and its slices.</summary>
+    /// <summary>The section path and its slices.</summary>
     public class SectionPathTests
     {
         private readonly Project _project = new Project();
@@ -27,7 +27,7 @@ namespace garmeVel.Tests
         [Fact]
         public void PathOfWellsAndPointsGivesSlicesBetweenThem()
         {
-            var section = new XSection(_project, "Job 1");
+            var section = new XSection(_project, "Path");
             var events = new List<XSectEventArgs>();
             section.NotifyXSect += (source, args) => events.Add(args);
 

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace garmeVel.Tests
 {
-    /// <summary>Jobs 3 to 6: depth range and clipping, surfaces, contact points and surface points.</summary>
+    /// <summary>Depth range and clipping, surfaces, contact points and surface points.</summary>
     public class SurfaceTests
     {
         private readonly Project _project = new Project();

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace garmeVel.Tests
 {
-    /// <summary>Jobs 7 and 8: well tops, well curves and soft well points on a section through three wells.</summary>
+    /// <summary>Well tops, well curves and soft well points on a section through three wells.</summary>
     public class WellTopTests
     {
         private readonly Project _project = new Project();
