@@ -256,7 +256,7 @@ namespace garmeVel
                     {
                         Point3 wpnt = wpnts[p].Clone();
 
-                        bool bnotWellTop = false;
+                        bool bIsWellTop = false;
 
                         foreach (WellTop iowt in wtops)
                         {
@@ -267,12 +267,12 @@ namespace garmeVel
                             // 5.00, -200.05) against a top at (10.05, 5.02, -200.00) is skipped.
                             if (Math.Abs(wtpnt.x - wpnt.x) < .1 && Math.Abs(wtpnt.y - wpnt.y) < .1 && Math.Abs(wtpnt.z - wpnt.z) < .1)
                             {
-                                bnotWellTop = true;
+                                bIsWellTop = true;
                                 break;
                             }
                         }
 
-                        if (!bnotWellTop)
+                        if (!bIsWellTop)
                         {
                             XSectPointSoft wt = new XSectPointSoft(_section, surf, _well, wpnt);
 
