@@ -781,10 +781,10 @@ namespace garmeVel
 
         public void addAllFaults()
         {
-            IList<Fault> fault = _project.getFaults();
-            foreach (var fau in fault)
+            IList<Fault> faults = _project.getFaults();
+            foreach (var fault in faults)
             {
-                this.addSurface(fau);
+                this.addSurface(fault);
             }
         }
 
