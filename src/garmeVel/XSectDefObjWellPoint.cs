@@ -29,7 +29,7 @@ namespace garmeVel
             // The observer watches the well; the project is also observed so deletions and changes
             // reach handleMbEvent.
             _observer = new SS3DMbObserver(this, _well);
-            _observer.observe((ModelObject)_project);
+            _observer.observe(_project);
         }
 
         /// <summary>
@@ -42,8 +42,8 @@ namespace garmeVel
             _well = well;
             _surface = surf;
             _observer = new SS3DMbObserver(this, _well);
-            _observer.observe((ModelObject)_surface);
-            _observer.observe((ModelObject)_project);
+            _observer.observe(_surface);
+            _observer.observe(_project);
         }
 
         public Well Well => _well;

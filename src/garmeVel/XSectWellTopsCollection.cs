@@ -141,7 +141,7 @@ namespace garmeVel
         {
             foreach (XSectPointWelltop iowTop in Tops)
             {
-                if (((ModelObject)iowTop.WellTop).EqualsCosmo(pnt))
+                if (iowTop.WellTop.EqualsCosmo(pnt))
                 {
                     return true;
                 }
@@ -203,7 +203,7 @@ namespace garmeVel
         /// <param name="obj"></param>
         public void handleMbEvent(Event evnt, ModelObject obj)
         {
-            if (obj != null && ((ModelObject)_well).EqualsCosmo(obj))
+            if (obj != null && _well.EqualsCosmo(obj))
             {
                 if (evnt.IsGeometryChangedEvent())
                 {
