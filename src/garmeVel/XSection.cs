@@ -1733,7 +1733,7 @@ namespace garmeVel
 		        }
 		        else
 		        {
-			        WellTop tempWellTop = top as WellTop;
+			        WellTop tempWellTop = top;
 			        if (tempWellTop != null)
 			        {
                         var newTop = new XSectPointWelltop(this, tempWellTop);
