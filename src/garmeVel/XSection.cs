@@ -781,10 +781,10 @@ namespace garmeVel
 
         public void addAllFaults()
         {
-            IList<Fault> fault = _project.getFaults();
-            foreach (var fau in fault)
+            IList<Fault> faults = _project.getFaults();
+            foreach (var fault in faults)
             {
-                this.addSurface(fau);
+                this.addSurface(fault);
             }
         }
 
@@ -1733,7 +1733,7 @@ namespace garmeVel
 		        }
 		        else
 		        {
-			        WellTop tempWellTop = top as WellTop;
+			        WellTop tempWellTop = top;
 			        if (tempWellTop != null)
 			        {
                         var newTop = new XSectPointWelltop(this, tempWellTop);
