@@ -22,7 +22,7 @@ namespace garmeVel
     /// </summary>
     public class XSectSliceWellCurve : IXSectSliceWellCurve
     {
-        private XSectEventHandler ah = null;
+        private XSectEventHandler _notifySliceWellCurveHandler = null;
         private XSectSlice _slice = null;
         private Well _well = null;
         private XSectProjectedWell _projWell = null;
@@ -35,11 +35,11 @@ namespace garmeVel
         {
             add
             {
-                ah += value;
+                _notifySliceWellCurveHandler += value;
             }
             remove
             {
-                ah -= value;
+                _notifySliceWellCurveHandler -= value;
             }
         }
 
@@ -135,8 +135,8 @@ namespace garmeVel
                 _projWell.notifyWellCrvRemoved(this);
             if (_slice != null)
             {
-                if (ah != null)
-                    ah(this, new XSectEventRemovedArgs(_slice.CrossSection, this));
+                if (_notifySliceWellCurveHandler != null)
+                    _notifySliceWellCurveHandler(this, new XSectEventRemovedArgs(_slice.CrossSection, this));
 
                 _slice = null;
                 _well = null;
@@ -471,8 +471,8 @@ namespace garmeVel
 
         void fireChangedSliceWellCurve()
         {
-            if (ah != null)
-                ah(this, new XSectEventChangedArgs(Slice.CrossSection, this));
+            if (_notifySliceWellCurveHandler != null)
+                _notifySliceWellCurveHandler(this, new XSectEventChangedArgs(Slice.CrossSection, this));
         }
 
         List<Point3MD> _findBeginWellCrvWithinTol(IList<Point3MD> wellPath, Point2 pnt)
