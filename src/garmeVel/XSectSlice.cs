@@ -440,15 +440,15 @@ namespace garmeVel
     public IXSectPoint getFirstPointForSurf(Surface surf, ref IXSectPoint nextPnt)
     {
       nextPnt = null;
-      IXSectPoint lastPnt = null;
+      IXSectPoint firstPnt = null;
 
       XSectSliceSurfCurve lineData = findIntersectionCrv(surf.getSystemId()) as XSectSliceSurfCurve;
       if (lineData != null)
       {
-        lastPnt = lineData.getFirstPoint(ref nextPnt);
+        firstPnt = lineData.getFirstPoint(ref nextPnt);
       }
 
-      if (lastPnt == null)
+      if (firstPnt == null)
       {
         // Picks the unattached top nearest to _beginPnt. 1e38 acts as the "none yet" distance.
         double minDistSq = 1e38;
@@ -462,11 +462,11 @@ namespace garmeVel
           if (distSq < minDistSq)
           {
             minDistSq = distSq;
-            lastPnt = basePnt;
+            firstPnt = basePnt;
           }
         }
       }
-      return lastPnt;
+      return firstPnt;
     }
 
     /// <summary>
