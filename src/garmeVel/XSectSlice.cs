@@ -593,12 +593,12 @@ namespace garmeVel
           }
         }
         IXSectPointRestoredTop[] restPnts = CrossSection.findRestoredTops(surface, well, true);
-        foreach (IXSectPointRestoredTop restart_ in restPnts)
+        foreach (IXSectPointRestoredTop restPnt_ in restPnts)
         {
-          XSectPointRestoredTop restart = restart_ as XSectPointRestoredTop;
-          if (isPntOnSlice(restart.getBaseCoords().ToPoint2()))
+          XSectPointRestoredTop restPnt = restPnt_ as XSectPointRestoredTop;
+          if (isPntOnSlice(restPnt.getBaseCoords().ToPoint2()))
           {
-            newPnts.Add(restart);
+            newPnts.Add(restPnt);
           }
         }
 
