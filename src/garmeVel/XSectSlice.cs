@@ -1460,7 +1460,7 @@ namespace garmeVel
         return;
       IList<Point3MD> coords = ann.getBaseCoords();
       // Only the first base coordinate decides whether the annotation belongs to this slice.
-      if (coords.Count > 0 && isPntOnSlice(((Point3)coords[0]).ToPoint2()))
+      if (coords.Count > 0 && isPntOnSlice(coords[0].ToPoint2()))
       {
         XSectSliceAnnotation sliceAnn = new XSectSliceAnnotation(this, ann);
         _annotations.Add(sliceAnn);
@@ -1549,7 +1549,7 @@ namespace garmeVel
       _updateModel();
       if (surf != null)
       {
-        XSectSliceSurfCurve line = (IXSectSliceSurfCurve)findIntersectionCrv(surf.getSystemId()) as XSectSliceSurfCurve;
+        XSectSliceSurfCurve line = findIntersectionCrv(surf.getSystemId()) as XSectSliceSurfCurve;
         if (line != null)
         {
           softPoints.AddRange(line.findSoftWellPoints(wellSystemId));
