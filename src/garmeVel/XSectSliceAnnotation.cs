@@ -67,7 +67,7 @@ namespace garmeVel
             for (int ci = 0; ci < copyCoords.Count; ci++)
                 {
                 Point3 pt = copyCoords[ci].ToPoint3();
-                _slice.CrossSection.TransformEngine.revTransformPoint((IXSectSlice)_slice, ref pt);
+                _slice.CrossSection.TransformEngine.revTransformPoint(_slice, ref pt);
                 copyCoords[ci].x = pt.x;
                 copyCoords[ci].y = pt.y;
                 copyCoords[ci].z = pt.z;
@@ -299,7 +299,7 @@ namespace garmeVel
                 foreach (Point3MD coord in _transCoords)
                     {
                     pt = coord.ToPoint3();
-                    _slice.getCrossSection().getTransformEngine().transformPoint((IXSectSlice)_slice, ref pt);
+                    _slice.getCrossSection().getTransformEngine().transformPoint(_slice, ref pt);
                     coord.x = pt.x;
                     coord.y = pt.y;
                     coord.z = pt.z;
