@@ -63,7 +63,7 @@ namespace garmeVel
             _well = well;
 
             // The coordinates are cloned, so later changes by the caller do not affect this curve.
-            _baseCrvs.Add((coords as IEnumerable<Point3MD>).Clone());
+            _baseCrvs.Add(coords.Clone());
 
             _transformed = false;
         }
