@@ -551,9 +551,8 @@ namespace garmeVel
               var zValues = surface.getZValues(wellHeadCoords.ToPoint2());
               XSectPointWelltop finalTop = null;
               double minZDiff = double.MaxValue;
-              foreach (var _zVal in zValues)
+              foreach (var zVal in zValues)
               {
-                double zVal = _zVal;
                 finalTop = null;
                 foreach (var top in onSliceTops)
                 {
@@ -1564,10 +1563,8 @@ namespace garmeVel
       }
 
       // Add all of the hang points as well, if any exist
-      foreach (XSectPointSoft _hang in _surfHangPoints)
+      foreach (XSectPointSoft hang in _surfHangPoints)
       {
-        XSectPointSoft hang = _hang as XSectPointSoft;
-
         if (hang == null)
           continue;
         // Hang points are compared by reference to the surface, whereas point sets elsewhere use
