@@ -235,9 +235,7 @@ namespace garmeVel
         // only partially on the slice.
         List<Point3MD> _projectPoints(Point2 sliceBegin, Point2 sliceEnd, IList<Point3MD> wellPath, double tol)
         {
-            List<Point3MD> test = _projectPointsNew(sliceBegin, sliceEnd, wellPath, tol);
-
-            return test;
+            return _projectPointsNew(sliceBegin, sliceEnd, wellPath, tol);
         }
 
         // This algorithm is just simple projection onto the line segment.
