@@ -455,10 +455,10 @@ namespace garmeVel
             }
 
 
-            bool mdSetValue = double.IsNaN(mdBegin) || double.IsNaN(mdEnd);
+            bool mdNotSet = double.IsNaN(mdBegin) || double.IsNaN(mdEnd);
             // The bounds are ordered, so slices whose md runs in either direction work.
-            minMD = mdSetValue ? Double.NaN : Math.Min(mdBegin, mdEnd);
-            maxMD = mdSetValue ? Double.NaN : Math.Max(mdBegin, mdEnd);
+            minMD = mdNotSet ? Double.NaN : Math.Min(mdBegin, mdEnd);
+            maxMD = mdNotSet ? Double.NaN : Math.Max(mdBegin, mdEnd);
         }
 
         [Obsolete]
