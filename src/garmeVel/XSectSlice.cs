@@ -440,15 +440,15 @@ namespace garmeVel
     public IXSectPoint getFirstPointForSurf(Surface surf, ref IXSectPoint nextPnt)
     {
       nextPnt = null;
-      IXSectPoint lastPnt = null;
+      IXSectPoint firstPnt = null;
 
       XSectSliceSurfCurve lineData = findIntersectionCrv(surf.getSystemId()) as XSectSliceSurfCurve;
       if (lineData != null)
       {
-        lastPnt = lineData.getFirstPoint(ref nextPnt);
+        firstPnt = lineData.getFirstPoint(ref nextPnt);
       }
 
-      if (lastPnt == null)
+      if (firstPnt == null)
       {
         // Picks the unattached top nearest to _beginPnt. 1e38 acts as the "none yet" distance.
         double minDistSq = 1e38;
@@ -462,11 +462,11 @@ namespace garmeVel
           if (distSq < minDistSq)
           {
             minDistSq = distSq;
-            lastPnt = basePnt;
+            firstPnt = basePnt;
           }
         }
       }
-      return lastPnt;
+      return firstPnt;
     }
 
     /// <summary>
@@ -551,9 +551,8 @@ namespace garmeVel
               var zValues = surface.getZValues(wellHeadCoords.ToPoint2());
               XSectPointWelltop finalTop = null;
               double minZDiff = double.MaxValue;
-              foreach (var _zVal in zValues)
+              foreach (var zVal in zValues)
               {
-                double zVal = _zVal;
                 finalTop = null;
                 foreach (var top in onSliceTops)
                 {
@@ -593,12 +592,12 @@ namespace garmeVel
           }
         }
         IXSectPointRestoredTop[] restPnts = CrossSection.findRestoredTops(surface, well, true);
-        foreach (IXSectPointRestoredTop restart_ in restPnts)
+        foreach (IXSectPointRestoredTop restPnt_ in restPnts)
         {
-          XSectPointRestoredTop restart = restart_ as XSectPointRestoredTop;
-          if (isPntOnSlice(restart.getBaseCoords().ToPoint2()))
+          XSectPointRestoredTop restPnt = restPnt_ as XSectPointRestoredTop;
+          if (isPntOnSlice(restPnt.getBaseCoords().ToPoint2()))
           {
-            newPnts.Add(restart);
+            newPnts.Add(restPnt);
           }
         }
 
@@ -1460,7 +1459,7 @@ namespace garmeVel
         return;
       IList<Point3MD> coords = ann.getBaseCoords();
       // Only the first base coordinate decides whether the annotation belongs to this slice.
-      if (coords.Count > 0 && isPntOnSlice(((Point3)coords[0]).ToPoint2()))
+      if (coords.Count > 0 && isPntOnSlice(coords[0].ToPoint2()))
       {
         XSectSliceAnnotation sliceAnn = new XSectSliceAnnotation(this, ann);
         _annotations.Add(sliceAnn);
@@ -1549,7 +1548,7 @@ namespace garmeVel
       _updateModel();
       if (surf != null)
       {
-        XSectSliceSurfCurve line = (IXSectSliceSurfCurve)findIntersectionCrv(surf.getSystemId()) as XSectSliceSurfCurve;
+        XSectSliceSurfCurve line = findIntersectionCrv(surf.getSystemId()) as XSectSliceSurfCurve;
         if (line != null)
         {
           softPoints.AddRange(line.findSoftWellPoints(wellSystemId));
@@ -1564,10 +1563,8 @@ namespace garmeVel
       }
 
       // Add all of the hang points as well, if any exist
-      foreach (XSectPointSoft _hang in _surfHangPoints)
+      foreach (XSectPointSoft hang in _surfHangPoints)
       {
-        XSectPointSoft hang = _hang as XSectPointSoft;
-
         if (hang == null)
           continue;
         // Hang points are compared by reference to the surface, whereas point sets elsewhere use

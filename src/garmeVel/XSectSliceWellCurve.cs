@@ -22,7 +22,7 @@ namespace garmeVel
     /// </summary>
     public class XSectSliceWellCurve : IXSectSliceWellCurve
     {
-        private XSectEventHandler ah = null;
+        private XSectEventHandler _notifySliceWellCurveHandler = null;
         private XSectSlice _slice = null;
         private Well _well = null;
         private XSectProjectedWell _projWell = null;
@@ -35,11 +35,11 @@ namespace garmeVel
         {
             add
             {
-                ah += value;
+                _notifySliceWellCurveHandler += value;
             }
             remove
             {
-                ah -= value;
+                _notifySliceWellCurveHandler -= value;
             }
         }
 
@@ -63,7 +63,7 @@ namespace garmeVel
             _well = well;
 
             // The coordinates are cloned, so later changes by the caller do not affect this curve.
-            _baseCrvs.Add((coords as IEnumerable<Point3MD>).Clone());
+            _baseCrvs.Add(coords.Clone());
 
             _transformed = false;
         }
@@ -135,8 +135,8 @@ namespace garmeVel
                 _projWell.notifyWellCrvRemoved(this);
             if (_slice != null)
             {
-                if (ah != null)
-                    ah(this, new XSectEventRemovedArgs(_slice.CrossSection, this));
+                if (_notifySliceWellCurveHandler != null)
+                    _notifySliceWellCurveHandler(this, new XSectEventRemovedArgs(_slice.CrossSection, this));
 
                 _slice = null;
                 _well = null;
@@ -235,9 +235,7 @@ namespace garmeVel
         // only partially on the slice.
         List<Point3MD> _projectPoints(Point2 sliceBegin, Point2 sliceEnd, IList<Point3MD> wellPath, double tol)
         {
-            List<Point3MD> test = _projectPointsNew(sliceBegin, sliceEnd, wellPath, tol);
-
-            return test;
+            return _projectPointsNew(sliceBegin, sliceEnd, wellPath, tol);
         }
 
         // This algorithm is just simple projection onto the line segment.
@@ -457,10 +455,10 @@ namespace garmeVel
             }
 
 
-            bool mdSetValue = double.IsNaN(mdBegin) || double.IsNaN(mdEnd);
+            bool mdNotSet = double.IsNaN(mdBegin) || double.IsNaN(mdEnd);
             // The bounds are ordered, so slices whose md runs in either direction work.
-            minMD = mdSetValue ? Double.NaN : Math.Min(mdBegin, mdEnd);
-            maxMD = mdSetValue ? Double.NaN : Math.Max(mdBegin, mdEnd);
+            minMD = mdNotSet ? Double.NaN : Math.Min(mdBegin, mdEnd);
+            maxMD = mdNotSet ? Double.NaN : Math.Max(mdBegin, mdEnd);
         }
 
         [Obsolete]
@@ -471,8 +469,8 @@ namespace garmeVel
 
         void fireChangedSliceWellCurve()
         {
-            if (ah != null)
-                ah(this, new XSectEventChangedArgs(Slice.CrossSection, this));
+            if (_notifySliceWellCurveHandler != null)
+                _notifySliceWellCurveHandler(this, new XSectEventChangedArgs(Slice.CrossSection, this));
         }
 
         List<Point3MD> _findBeginWellCrvWithinTol(IList<Point3MD> wellPath, Point2 pnt)
