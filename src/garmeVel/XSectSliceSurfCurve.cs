@@ -942,7 +942,7 @@ namespace garmeVel
         private void addPntToCurves(XSectPoint pnt)
         {
             double crntDist = 1e38;
-            double curDsit = 0;
+            double curDist = 0;
             int closestPnt = -1;
             int closestEndPnt = -1;
             bool closestPntIsBeforePnt = true;
@@ -952,15 +952,15 @@ namespace garmeVel
             {
                 // When insertion succeeds, curve is cleared so the fallback insertion below does
                 // not add the point a second time.
-                if (addPntToCurveInterior(pnt, crv, true, ref curDsit, ref closestEndPnt, ref curPntIsBeforePnt))
+                if (addPntToCurveInterior(pnt, crv, true, ref curDist, ref closestEndPnt, ref curPntIsBeforePnt))
                 {
                     curve = null;
                     break;
                 }
-                if (curDsit < crntDist)
+                if (curDist < crntDist)
                 {
                     curve = crv;
-                    crntDist = curDsit;
+                    crntDist = curDist;
                     closestPnt = closestEndPnt;
                     closestPntIsBeforePnt = curPntIsBeforePnt;
                 }
@@ -1296,7 +1296,7 @@ namespace garmeVel
         {
             bool gotOne = false;
             var tolSq = _slice.ToleranceUser * _slice.ToleranceUser;
-            var sofPntLocs = new List<Point3>();
+            var softPntLocs = new List<Point3>();
             var wellPntLocs = curveCoords.Cast<Point3>().ToList();
 
             foreach (var pnts in _baseCrvs)
@@ -1307,9 +1307,9 @@ namespace garmeVel
 
                 foreach (var iPnt in iPoints)
                 {
-                    sofPntLocs.Add(iPnt.getPoint());
+                    softPntLocs.Add(iPnt.getPoint());
                 }
-                if (sofPntLocs.Count > 0)
+                if (softPntLocs.Count > 0)
                 {
                     var hard = new List<cosmo.Point>();
                     hard.AddRange(well.getWellTops(Surface).Cast<cosmo.Point>());               
@@ -1326,20 +1326,20 @@ namespace garmeVel
 
                     // Where the well crosses a curve, a soft point is added unless a well top or
                     // restored top for this surface already lies within tolerance in plan view.
-                    for (int i = 0; i < sofPntLocs.Count; i++)
+                    for (int i = 0; i < softPntLocs.Count; i++)
                     {
                         bool isClose = false;
                         for (int j = 0; j < hard.Count && !isClose; j++)
                         {
                             var coord = hard[j].getCoords();
-                            if (sofPntLocs[i].ToPoint2().distanceSquared(coord.ToPoint2()) < tolSq)
+                            if (softPntLocs[i].ToPoint2().distanceSquared(coord.ToPoint2()) < tolSq)
                             {
                                 isClose = true;
                             }
                         }
                         if (!isClose)
                         {
-                            var newSoftPoint = new XSectPointSoft(_slice, Surface, well, sofPntLocs[i]);
+                            var newSoftPoint = new XSectPointSoft(_slice, Surface, well, softPntLocs[i]);
                             double dist = 0;
                             int crvPnt = -1;
                             bool beforePnt = true;
@@ -1354,7 +1354,7 @@ namespace garmeVel
                             gotOne = true;
                         }
                     }
-                    sofPntLocs.Clear();
+                    softPntLocs.Clear();
                 }
             }
             return gotOne;
