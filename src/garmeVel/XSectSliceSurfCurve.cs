@@ -1161,11 +1161,11 @@ namespace garmeVel
                     // For the begin wellbore the traverse flag is inverted, so that the wellbore
                     // end meeting the section start is tested. The end wellbore uses the flag as
                     // it stands.
-                    fireChanged |= _addSoftWellPointsForExtreamWell(beginDefObj.Well, !beginDefObj.TraverseTopToBottom);
+                    fireChanged |= _addSoftWellPointsForExtremeWell(beginDefObj.Well, !beginDefObj.TraverseTopToBottom);
                 }
                 if (endDefObj != null)
                 {
-                    fireChanged |= _addSoftWellPointsForExtreamWell(endDefObj.Well, endDefObj.TraverseTopToBottom);
+                    fireChanged |= _addSoftWellPointsForExtremeWell(endDefObj.Well, endDefObj.TraverseTopToBottom);
                 }
                 if (beginPntObj != null)
                 {
@@ -1227,7 +1227,7 @@ namespace garmeVel
             return dataChanged;
         }
 
-        private bool _addSoftWellPointsForExtreamWell(Well well, bool useFirst)
+        private bool _addSoftWellPointsForExtremeWell(Well well, bool useFirst)
         {
             var wellPath = well.getWellPath();
             // Wells with no path points are skipped.
