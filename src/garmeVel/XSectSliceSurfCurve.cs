@@ -1299,11 +1299,11 @@ namespace garmeVel
             var softPntLocs = new List<Point3>();
             var wellPntLocs = curveCoords.Cast<Point3>().ToList();
 
-            foreach (var pnts in _baseCrvs)
+            foreach (var crv in _baseCrvs)
             {
-                var baseCoords = pnts.Points.Select(xsp => xsp.getBaseCoords()).ToList();
-                var xsecLine = this.Slice.CrossSection.Project.getMathUtils();
-                var iPoints = xsecLine.calculateIntersection(tolSq, baseCoords, wellPntLocs);
+                var baseCoords = crv.Points.Select(xsp => xsp.getBaseCoords()).ToList();
+                var mathUtils = this.Slice.CrossSection.Project.getMathUtils();
+                var iPoints = mathUtils.calculateIntersection(tolSq, baseCoords, wellPntLocs);
 
                 foreach (var iPnt in iPoints)
                 {
@@ -1345,7 +1345,7 @@ namespace garmeVel
                             bool beforePnt = true;
                             // The return value is ignored, so a soft point that lies outside
                             // tolerance is still announced, even though it was never inserted.
-                            addPntToCurveInterior(newSoftPoint, pnts, true, ref dist, ref crvPnt, ref beforePnt);
+                            addPntToCurveInterior(newSoftPoint, crv, true, ref dist, ref crvPnt, ref beforePnt);
                             if (this.NotifySliceSurfCurve != null)
                             {
                                 this.NotifySliceSurfCurve(this,
