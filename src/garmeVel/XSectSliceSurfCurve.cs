@@ -358,8 +358,8 @@ namespace garmeVel
             Point2 begPnt = this.Slice.findStartPoint();
             this.Slice.findEndPoint();
             double maxDist = -1;
-            IXSectPoint closestEndPointCrv = null;
-            IXSectPoint closestNextPoint = null;
+            IXSectPoint farthestLastPnt = null;
+            IXSectPoint farthestNextPnt = null;
             foreach (var crv in crvs)
             {
                 if (!crv.Points.Any())
@@ -372,12 +372,12 @@ namespace garmeVel
                 if (dist > maxDist)
                 {
                     maxDist = dist;
-                    closestEndPointCrv = xsp;
-                    closestNextPoint = crv.PointCount > 1 ? crv.GetPointAt(crv.PointCount - 2) : null;
+                    farthestLastPnt = xsp;
+                    farthestNextPnt = crv.PointCount > 1 ? crv.GetPointAt(crv.PointCount - 2) : null;
                 }
             }
-            nextPnt = closestNextPoint;
-            return closestEndPointCrv;
+            nextPnt = farthestNextPnt;
+            return farthestLastPnt;
         }
 
         internal void updateIntersection(
