@@ -174,7 +174,7 @@ namespace garmeVel
                     if (!(pt is IXSectPointSoft) ||
                         (includeEndPnts && (i == 0 || i == crv.PointCount - 1)))
                     {
-                        pts.Add((IXSectPoint)pt);
+                        pts.Add(pt);
                     }
                     i++;
                 }
@@ -207,7 +207,7 @@ namespace garmeVel
                     var top = pt as IXSectPointWelltop;            
                     if (top != null || (includeEndPnts && (i == 0 || i == crv.PointCount - 1)))
                     {
-                        pts.Add((IXSectPoint)pt);
+                        pts.Add(pt);
                     }
                     i++;
                 }
@@ -443,10 +443,10 @@ namespace garmeVel
                     var xpiPnt = xsp as XSectPointInt;
                     // The inner Contains check can never fail here, because the point already
                     // passed the outer check, so xpi does not grow inside this loop.
-                    if (xpiPnt != null && xpi.Contains((XSectPointInt) xpiPnt))
+                    if (xpiPnt != null && xpi.Contains(xpiPnt))
                     {
                         pnts.Add(xpiPnt);
-                        if (!xpi.Contains((XSectPointInt) xpiPnt))
+                        if (!xpi.Contains(xpiPnt))
                         {
                             xpi.Add(xpiPnt);
                         }
@@ -545,8 +545,8 @@ namespace garmeVel
                 }
                 else
                 {
-                    ((XSectPoint)xsp).NotifyPoint += pnt_Notify;
-                    slicePnts.Remove((XSectPoint)xsp);
+                    xsp.NotifyPoint += pnt_Notify;
+                    slicePnts.Remove(xsp);
                 }
 
                 if (xsp != null)
@@ -698,16 +698,16 @@ namespace garmeVel
         {
             foreach (var crv in _transCrvs)
             {
-                if (crv.Points.Contains((XSectPointWelltop) top))
+                if (crv.Points.Contains(top))
                 {
-                    crv.RemovePoint((XSectPointWelltop) top);
+                    crv.RemovePoint(top);
                 }
             }
             foreach (var crv in _baseCrvs)
             {
-                if (crv.Points.Contains((XSectPointWelltop) top))
+                if (crv.Points.Contains(top))
                 {
-                    crv.RemovePoint((XSectPointWelltop) top);
+                    crv.RemovePoint(top);
                 }
             }
         }
