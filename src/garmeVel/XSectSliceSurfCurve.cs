@@ -460,8 +460,7 @@ namespace garmeVel
 
             if (xpi.Count > 0)
             {
-                var cast = xpi.Cast<XSectPoint>();
-                addPntsToCurves(cast);
+                addPntsToCurves(xpi.Cast<XSectPoint>());
             }
 
             //update constraints
