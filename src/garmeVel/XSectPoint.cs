@@ -61,7 +61,7 @@ namespace garmeVel
                 _section.getTransformEngine().transformModel();
 
             if(_transCoords == null)
-                CrossSection.TransformEngine.transformPoint((IXSectPoint)this);
+                CrossSection.TransformEngine.transformPoint(this);
 
             // Returns a clone so callers cannot shift the cached coordinate. The result is null
             // when nothing could be computed.
