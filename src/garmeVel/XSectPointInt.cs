@@ -56,7 +56,7 @@ namespace garmeVel
         /// </summary>
         public bool includesSurface(Surface surf)
         {
-            int idIn = ((ModelObject)surf).getSystemId();
+            int idIn = surf.getSystemId();
             return _surfs.Any(id => id == idIn);
         }
 
@@ -340,7 +340,7 @@ namespace garmeVel
                     changeFlag = true;
                 }
 
-                var surfs = pnt.getSurfaces().Select(s => ((ModelObject)s).getSystemId());
+                var surfs = pnt.getSurfaces().Select(s => s.getSystemId());
 
                 // Select never returns null, so this branch always runs and a change event is
                 // fired even when the new point has no surfaces.
@@ -377,7 +377,7 @@ namespace garmeVel
 
             foreach(var id in _surfs)
             {
-                if (surflst.FirstOrDefault(s => ((ModelObject)s).getSystemId() == id) == null)
+                if (surflst.FirstOrDefault(s => s.getSystemId() == id) == null)
                 {
                     return false;
                 }
