@@ -109,7 +109,7 @@ namespace garmeVel
             // where slices meet does not jump between them.
             foreach (IXSectSlice xs in slices)
             {
-                if (xs == (IXSectSlice)_slice)
+                if (xs == _slice)
                 {
                     found = true;
                     break;
