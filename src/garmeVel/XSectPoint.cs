@@ -466,16 +466,14 @@ namespace garmeVel
                     if (_well.isDeviatedExt())
                         {
                         cosmo.Point3 crsPt = getCoordsRealSpace();
-                        double md = _well.findMDOfPoint(crsPt);
-                        _md = md;
+                        _md = _well.findMDOfPoint(crsPt);
                         }
                     else
                         {
                         cosmo.Point3 wellHead = new cosmo.Point3();
                         if (_well.findWellHead(ref wellHead))
                             {
-                            double elevation = wellHead.z - _baseCoords.z;
-                            _md = elevation;
+                            _md = wellHead.z - _baseCoords.z;
                             }
                         else
                             {
