@@ -174,7 +174,7 @@ namespace garmeVel
                     if (!(pt is IXSectPointSoft) ||
                         (includeEndPnts && (i == 0 || i == crv.PointCount - 1)))
                     {
-                        pts.Add((IXSectPoint)pt);
+                        pts.Add(pt);
                     }
                     i++;
                 }
@@ -207,7 +207,7 @@ namespace garmeVel
                     var top = pt as IXSectPointWelltop;            
                     if (top != null || (includeEndPnts && (i == 0 || i == crv.PointCount - 1)))
                     {
-                        pts.Add((IXSectPoint)pt);
+                        pts.Add(pt);
                     }
                     i++;
                 }
@@ -358,8 +358,8 @@ namespace garmeVel
             Point2 begPnt = this.Slice.findStartPoint();
             this.Slice.findEndPoint();
             double maxDist = -1;
-            IXSectPoint closestEndPointCrv = null;
-            IXSectPoint closestNextPoint = null;
+            IXSectPoint farthestLastPnt = null;
+            IXSectPoint farthestNextPnt = null;
             foreach (var crv in crvs)
             {
                 if (!crv.Points.Any())
@@ -372,12 +372,12 @@ namespace garmeVel
                 if (dist > maxDist)
                 {
                     maxDist = dist;
-                    closestEndPointCrv = xsp;
-                    closestNextPoint = crv.PointCount > 1 ? crv.GetPointAt(crv.PointCount - 2) : null;
+                    farthestLastPnt = xsp;
+                    farthestNextPnt = crv.PointCount > 1 ? crv.GetPointAt(crv.PointCount - 2) : null;
                 }
             }
-            nextPnt = closestNextPoint;
-            return closestEndPointCrv;
+            nextPnt = farthestNextPnt;
+            return farthestLastPnt;
         }
 
         internal void updateIntersection(
@@ -443,10 +443,10 @@ namespace garmeVel
                     var xpiPnt = xsp as XSectPointInt;
                     // The inner Contains check can never fail here, because the point already
                     // passed the outer check, so xpi does not grow inside this loop.
-                    if (xpiPnt != null && xpi.Contains((XSectPointInt) xpiPnt))
+                    if (xpiPnt != null && xpi.Contains(xpiPnt))
                     {
                         pnts.Add(xpiPnt);
-                        if (!xpi.Contains((XSectPointInt) xpiPnt))
+                        if (!xpi.Contains(xpiPnt))
                         {
                             xpi.Add(xpiPnt);
                         }
@@ -460,8 +460,7 @@ namespace garmeVel
 
             if (xpi.Count > 0)
             {
-                var cast = xpi.Cast<XSectPoint>();
-                addPntsToCurves(cast);
+                addPntsToCurves(xpi.Cast<XSectPoint>());
             }
 
             //update constraints
@@ -545,8 +544,8 @@ namespace garmeVel
                 }
                 else
                 {
-                    ((XSectPoint)xsp).NotifyPoint += pnt_Notify;
-                    slicePnts.Remove((XSectPoint)xsp);
+                    xsp.NotifyPoint += pnt_Notify;
+                    slicePnts.Remove(xsp);
                 }
 
                 if (xsp != null)
@@ -698,16 +697,16 @@ namespace garmeVel
         {
             foreach (var crv in _transCrvs)
             {
-                if (crv.Points.Contains((XSectPointWelltop) top))
+                if (crv.Points.Contains(top))
                 {
-                    crv.RemovePoint((XSectPointWelltop) top);
+                    crv.RemovePoint(top);
                 }
             }
             foreach (var crv in _baseCrvs)
             {
-                if (crv.Points.Contains((XSectPointWelltop) top))
+                if (crv.Points.Contains(top))
                 {
-                    crv.RemovePoint((XSectPointWelltop) top);
+                    crv.RemovePoint(top);
                 }
             }
         }
@@ -942,7 +941,7 @@ namespace garmeVel
         private void addPntToCurves(XSectPoint pnt)
         {
             double crntDist = 1e38;
-            double curDsit = 0;
+            double curDist = 0;
             int closestPnt = -1;
             int closestEndPnt = -1;
             bool closestPntIsBeforePnt = true;
@@ -952,15 +951,15 @@ namespace garmeVel
             {
                 // When insertion succeeds, curve is cleared so the fallback insertion below does
                 // not add the point a second time.
-                if (addPntToCurveInterior(pnt, crv, true, ref curDsit, ref closestEndPnt, ref curPntIsBeforePnt))
+                if (addPntToCurveInterior(pnt, crv, true, ref curDist, ref closestEndPnt, ref curPntIsBeforePnt))
                 {
                     curve = null;
                     break;
                 }
-                if (curDsit < crntDist)
+                if (curDist < crntDist)
                 {
                     curve = crv;
-                    crntDist = curDsit;
+                    crntDist = curDist;
                     closestPnt = closestEndPnt;
                     closestPntIsBeforePnt = curPntIsBeforePnt;
                 }
@@ -1161,11 +1160,11 @@ namespace garmeVel
                     // For the begin wellbore the traverse flag is inverted, so that the wellbore
                     // end meeting the section start is tested. The end wellbore uses the flag as
                     // it stands.
-                    fireChanged |= _addSoftWellPointsForExtreamWell(beginDefObj.Well, !beginDefObj.TraverseTopToBottom);
+                    fireChanged |= _addSoftWellPointsForExtremeWell(beginDefObj.Well, !beginDefObj.TraverseTopToBottom);
                 }
                 if (endDefObj != null)
                 {
-                    fireChanged |= _addSoftWellPointsForExtreamWell(endDefObj.Well, endDefObj.TraverseTopToBottom);
+                    fireChanged |= _addSoftWellPointsForExtremeWell(endDefObj.Well, endDefObj.TraverseTopToBottom);
                 }
                 if (beginPntObj != null)
                 {
@@ -1227,7 +1226,7 @@ namespace garmeVel
             return dataChanged;
         }
 
-        private bool _addSoftWellPointsForExtreamWell(Well well, bool useFirst)
+        private bool _addSoftWellPointsForExtremeWell(Well well, bool useFirst)
         {
             var wellPath = well.getWellPath();
             // Wells with no path points are skipped.
@@ -1296,20 +1295,20 @@ namespace garmeVel
         {
             bool gotOne = false;
             var tolSq = _slice.ToleranceUser * _slice.ToleranceUser;
-            var sofPntLocs = new List<Point3>();
+            var softPntLocs = new List<Point3>();
             var wellPntLocs = curveCoords.Cast<Point3>().ToList();
 
-            foreach (var pnts in _baseCrvs)
+            foreach (var crv in _baseCrvs)
             {
-                var baseCoords = pnts.Points.Select(xsp => xsp.getBaseCoords()).ToList();
-                var xsecLine = this.Slice.CrossSection.Project.getMathUtils();
-                var iPoints = xsecLine.calculateIntersection(tolSq, baseCoords, wellPntLocs);
+                var baseCoords = crv.Points.Select(xsp => xsp.getBaseCoords()).ToList();
+                var mathUtils = this.Slice.CrossSection.Project.getMathUtils();
+                var iPoints = mathUtils.calculateIntersection(tolSq, baseCoords, wellPntLocs);
 
                 foreach (var iPnt in iPoints)
                 {
-                    sofPntLocs.Add(iPnt.getPoint());
+                    softPntLocs.Add(iPnt.getPoint());
                 }
-                if (sofPntLocs.Count > 0)
+                if (softPntLocs.Count > 0)
                 {
                     var hard = new List<cosmo.Point>();
                     hard.AddRange(well.getWellTops(Surface).Cast<cosmo.Point>());               
@@ -1326,26 +1325,26 @@ namespace garmeVel
 
                     // Where the well crosses a curve, a soft point is added unless a well top or
                     // restored top for this surface already lies within tolerance in plan view.
-                    for (int i = 0; i < sofPntLocs.Count; i++)
+                    for (int i = 0; i < softPntLocs.Count; i++)
                     {
                         bool isClose = false;
                         for (int j = 0; j < hard.Count && !isClose; j++)
                         {
                             var coord = hard[j].getCoords();
-                            if (sofPntLocs[i].ToPoint2().distanceSquared(coord.ToPoint2()) < tolSq)
+                            if (softPntLocs[i].ToPoint2().distanceSquared(coord.ToPoint2()) < tolSq)
                             {
                                 isClose = true;
                             }
                         }
                         if (!isClose)
                         {
-                            var newSoftPoint = new XSectPointSoft(_slice, Surface, well, sofPntLocs[i]);
+                            var newSoftPoint = new XSectPointSoft(_slice, Surface, well, softPntLocs[i]);
                             double dist = 0;
                             int crvPnt = -1;
                             bool beforePnt = true;
                             // The return value is ignored, so a soft point that lies outside
                             // tolerance is still announced, even though it was never inserted.
-                            addPntToCurveInterior(newSoftPoint, pnts, true, ref dist, ref crvPnt, ref beforePnt);
+                            addPntToCurveInterior(newSoftPoint, crv, true, ref dist, ref crvPnt, ref beforePnt);
                             if (this.NotifySliceSurfCurve != null)
                             {
                                 this.NotifySliceSurfCurve(this,
@@ -1354,7 +1353,7 @@ namespace garmeVel
                             gotOne = true;
                         }
                     }
-                    sofPntLocs.Clear();
+                    softPntLocs.Clear();
                 }
             }
             return gotOne;
