@@ -199,18 +199,18 @@ namespace garmeVel
             // longer reports is dropped from the list and from the first slice, and disposed.
             foreach ( XSectPointRestoredTop xRestTop in origRestTops )
             {
-                bool removeIt = false;
+                bool found = false;
                 foreach ( cosmo.RestoredTop restTop in restTops )
                 {
                     if (xRestTop.RestoredTop.EqualsCosmo( restTop ))
                     {
-                        removeIt = true;
+                        found = true;
                         break;
                     }
                 }
-                // removeIt is true when the top is still present, so only wrappers with no
+                // found is true when the top is still present, so only wrappers with no
                 // matching model top are removed here.
-                if (!removeIt )
+                if (!found )
                 {
                     _restoredTops.Remove(xRestTop);
                     if (ProjectedWell != null)
