@@ -565,10 +565,10 @@ namespace garmeVel
             if (evnt is DeletedEvent)
             {
                 _observer.unobserve(target);
-                ControlPoint cntrolPnt = target as ControlPoint;
-                if (cntrolPnt != null)
+                ControlPoint controlPnt = target as ControlPoint;
+                if (controlPnt != null)
                 {
-                    _cPnts.RemoveCosmo(cntrolPnt);
+                    _cPnts.RemoveCosmo(controlPnt);
                 }
             }
         }
