@@ -496,12 +496,12 @@ namespace garmeVel
         }
 
 
-        internal override void attachBndryConstraints(Surface Surface,
+        internal override void attachBndryConstraints(Surface surface,
             XSectPoint oPnt)
         {
             // Constraints are attached only for the surface that this pair faults, and only while
             // the pair still exists.
-            if (_hfPair != null && Surface.EqualsCosmo(_hfPair.getFaultedSurface()))
+            if (_hfPair != null && surface.EqualsCosmo(_hfPair.getFaultedSurface()))
             {
                 // surface is the faulted surface, other fault is the fault.
                 // Probably don't need this check but it's safe 
@@ -537,7 +537,7 @@ namespace garmeVel
 
                 // Calculate the search radius for "nearest" constraint points.
                 // Make it 5% of the size of the whole model.
-                double searchRadius = Surface.getProject().findCharacteristicZSizeUS() * .05;
+                double searchRadius = surface.getProject().findCharacteristicZSizeUS() * .05;
                 searchRadius = Math.Max( searchRadius, 1 );
                 if (orientVector != null)
                 {
