@@ -250,8 +250,7 @@ namespace garmeVel
         {
             // The well is looked up once, in the constructor, and is not refreshed by model
             // events.
-            cosmo.Well well= _restoredTop.getMissingTop().getWell();
-            _well = well;
+            _well = _restoredTop.getMissingTop().getWell();
         }
     }
     /// <summary>
