@@ -199,18 +199,18 @@ namespace garmeVel
             // longer reports is dropped from the list and from the first slice, and disposed.
             foreach ( XSectPointRestoredTop xRestTop in origRestTops )
             {
-                bool removeIt = false;
+                bool found = false;
                 foreach ( cosmo.RestoredTop restTop in restTops )
                 {
                     if (xRestTop.RestoredTop.EqualsCosmo( restTop ))
                     {
-                        removeIt = true;
+                        found = true;
                         break;
                     }
                 }
-                // removeIt is true when the top is still present, so only wrappers with no
+                // found is true when the top is still present, so only wrappers with no
                 // matching model top are removed here.
-                if (!removeIt )
+                if (!found )
                 {
                     _restoredTops.Remove(xRestTop);
                     if (ProjectedWell != null)
@@ -496,12 +496,12 @@ namespace garmeVel
         }
 
 
-        internal override void attachBndryConstraints(Surface Surface,
+        internal override void attachBndryConstraints(Surface surface,
             XSectPoint oPnt)
         {
             // Constraints are attached only for the surface that this pair faults, and only while
             // the pair still exists.
-            if (_hfPair != null && Surface.EqualsCosmo(_hfPair.getFaultedSurface()))
+            if (_hfPair != null && surface.EqualsCosmo(_hfPair.getFaultedSurface()))
             {
                 // surface is the faulted surface, other fault is the fault.
                 // Probably don't need this check but it's safe 
@@ -537,7 +537,7 @@ namespace garmeVel
 
                 // Calculate the search radius for "nearest" constraint points.
                 // Make it 5% of the size of the whole model.
-                double searchRadius = Surface.getProject().findCharacteristicZSizeUS() * .05;
+                double searchRadius = surface.getProject().findCharacteristicZSizeUS() * .05;
                 searchRadius = Math.Max( searchRadius, 1 );
                 if (orientVector != null)
                 {
@@ -565,10 +565,10 @@ namespace garmeVel
             if (evnt is DeletedEvent)
             {
                 _observer.unobserve(target);
-                ControlPoint cntrolPnt = target as ControlPoint;
-                if (cntrolPnt != null)
+                ControlPoint controlPnt = target as ControlPoint;
+                if (controlPnt != null)
                 {
-                    _cPnts.RemoveCosmo(cntrolPnt);
+                    _cPnts.RemoveCosmo(controlPnt);
                 }
             }
         }
