@@ -395,7 +395,7 @@ namespace garmeVel
             Surface currSurface = surfCrv.Surface as Surface;
             SurfCrvPnts surfCrvPnts = new SurfCrvPnts();
 
-            List<XSectPoint> addedTrasPnts = new List<XSectPoint>();
+            List<XSectPoint> addedTransPnts = new List<XSectPoint>();
 
             XSectPoint lastPoint = null;
             Point3 lastPnt = null;
@@ -450,7 +450,7 @@ namespace garmeVel
                             crvPnt.addPoint(newXsectPnt);
                             Point3 newTransPnt = newXsectPnt.getTransCoords();
                             newTransPnt.z = addedPnts[addedIndex].z + addedPnts[addedIndex].md;
-                            addedTrasPnts.Add(newXsectPnt);
+                            addedTransPnts.Add(newXsectPnt);
                         }
                     }
 
@@ -469,13 +469,13 @@ namespace garmeVel
                         tranPnts.addPoint(xsectPnt, offset);
                     }
 
-                    addedTrasPnts.Add(xsectPnt);
+                    addedTransPnts.Add(xsectPnt);
                 }
 
                 // Now install the Surface Curve intersections
                 srfcCrv.Clear();
-                srfcCrv.AddRange(addedTrasPnts);
-                addedTrasPnts.Clear();
+                srfcCrv.AddRange(addedTransPnts);
+                addedTransPnts.Clear();
             }
 
             surfCrv.installTranIntersectionCrvs(orgIntSrfcCrvs);
@@ -492,7 +492,7 @@ namespace garmeVel
             XSectSlice currSlice = surfCrv.Slice as XSectSlice;
             XSectPointGap lastPoint = null;
 
-            List<XSectPointGap> addedTrasPnts = new List<XSectPointGap>();
+            List<XSectPointGap> addedTransPnts = new List<XSectPointGap>();
             List<XSectPointGap> newGapPnts = new List<XSectPointGap>();
 
             Point3 lastPnt = null;
@@ -547,7 +547,7 @@ namespace garmeVel
 
                             newTransPnt.Assign(hangPnts[addedIndex]);
                             newTransPnt.z += hangPnts[addedIndex].md;
-                            addedTrasPnts.Add(newXsectPnt);
+                            addedTransPnts.Add(newXsectPnt);
 
                             // When a pair is found it is linked to the new point and removed from
                             // the list, so each inserted point is paired at most once.
@@ -570,15 +570,15 @@ namespace garmeVel
                         transLastGapPnt.z += _findZOffset(data, transGapPnt, orientation);
                     }
 
-                    addedTrasPnts.Add(gapPnt);
+                    addedTransPnts.Add(gapPnt);
                     lastPnt = transGapPnt.Clone();
                     lastPoint = gapPnt;
                 }
 
                 // Now install the Surface Curve intersections
                 gapPoly.Clear();
-                gapPoly.AddRange(addedTrasPnts);
-                addedTrasPnts.Clear();
+                gapPoly.AddRange(addedTransPnts);
+                addedTransPnts.Clear();
                 newGapPnts.Clear();
             }
         }
