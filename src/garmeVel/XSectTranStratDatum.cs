@@ -661,17 +661,17 @@ namespace garmeVel
         {
             // Clear out hang pionts that we create on this pass only
             currSlice.clearWellHangPoints();
-            IXSectSliceWellCurve[] wClrvs = currSlice.findWellCurves();
+            IXSectSliceWellCurve[] wCrvs = currSlice.findWellCurves();
             // If  there are well intersections look for ones that don't have a
             // surface intersection
-            if (wClrvs.Length > 0)
+            if (wCrvs.Length > 0)
             {
                 // Create a copy of the cache to compare the points to
                 List<Point3> pnts = null;
                 int surfId = Surface.getSystemId();
-                foreach (IXSectSliceWellCurve wClrvTemp in wClrvs)
+                foreach (IXSectSliceWellCurve wCrvTemp in wCrvs)
                 {
-                    XSectSliceWellCurve wCurv = (XSectSliceWellCurve)wClrvTemp;
+                    XSectSliceWellCurve wCurv = (XSectSliceWellCurve)wCrvTemp;
                     Well well = wCurv.WellPath;
                     // If this well has a surface curve intersection, skip it.  It will get
                     // handled in the transformSurfaceCurve 
