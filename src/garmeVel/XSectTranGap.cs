@@ -1346,11 +1346,11 @@ namespace garmeVel
 				Point3 nextPnt;
 				int fillPoly_length = fillPoly.Length;
 				
-				for (int patches = 0; patches < fillPoly_length; patches++)
+				for (int fillIdx = 0; fillIdx < fillPoly_length; fillIdx++)
 				{
-					int currIdx = patches;
-					int prevIdx = (patches == 0) ? fillPoly_length - 1 : patches - 1;
-					int nextIdx = (patches == fillPoly_length - 1) ? 0 : patches + 1;
+					int currIdx = fillIdx;
+					int prevIdx = (fillIdx == 0) ? fillPoly_length - 1 : fillIdx - 1;
+					int nextIdx = (fillIdx == fillPoly_length - 1) ? 0 : fillIdx + 1;
 					
 					fillPnt = fillVector[currIdx];
 					prevPnt = fillVector[prevIdx];
@@ -1379,7 +1379,7 @@ namespace garmeVel
 					
 					xFrom3 = distToMove * xFrom3;
 					
-					if (missingEndPnts.Contains(patches))
+					if (missingEndPnts.Contains(fillIdx))
 					{
 						xFrom3.x = 0;
 						xFrom3.y = 0;
@@ -1388,7 +1388,7 @@ namespace garmeVel
 					fillPnt = fillPnt + xFrom3;
 					
 					fillPnt = crdSys.transformFromModelSpace(fillPnt);
-					fillPoly[patches].z += _findZOffset(data, fillPnt);
+					fillPoly[fillIdx].z += _findZOffset(data, fillPnt);
 				}
 
 				// install the new fillpoly
