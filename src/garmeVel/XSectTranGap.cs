@@ -1534,7 +1534,7 @@ namespace garmeVel
 			}
 		}
 		#endregion
-		#region _transformExludedWellTops
+		#region _transformExcludedWellTops
 		/// <summary>
 		/// Well tops and projected well points that no earlier pass moved are shifted here and
 		/// recorded in tranPnts, so they are shifted only once.
