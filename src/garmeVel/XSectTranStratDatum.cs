@@ -359,7 +359,7 @@ namespace garmeVel
                         SurfTransformDataPoint dstPt = dataPnts[0];
                         // The cache stores squared distance from the slice start, so the square
                         // root is taken before adding sliceBase to get section distance.
-                        stPntDist = sliceBase + Math.Sqrt((double)(dstPt.DistSq));
+                        stPntDist = sliceBase + Math.Sqrt(dstPt.DistSq);
                         stPntOffset = dstPt.Offset;
                         stPntZ = dstPt.Coord.z;
                     }
@@ -417,7 +417,7 @@ namespace garmeVel
                     if (dataPnts.Count != 0)
                     {
                         SurfTransformDataPoint dstPt = dataPnts[dataPnts.Count - 1];
-                        stPntDist = sliceBase + Math.Sqrt((double)(dstPt.DistSq));
+                        stPntDist = sliceBase + Math.Sqrt(dstPt.DistSq);
                         stPntOffset = dstPt.Offset;
                         stPntZ = dstPt.Coord.z;
 
@@ -426,8 +426,8 @@ namespace garmeVel
                         // at sliceEnd. Example: last point at 200, neighbour at 260, sliceEnd 230
                         // gives t = 0.5.
                         double t = (sliceEnd - stPntDist) / (baseMDSlicebaseFirst - stPntDist);
-                        double newOffset = stPntOffset + t * ((double)(baseZFirst) - stPntOffset);
-                        double newZ = stPntZ + t * ((double)(firstBase) - stPntZ);
+                        double newOffset = stPntOffset + t * (baseZFirst - stPntOffset);
+                        double newZ = stPntZ + t * (firstBase - stPntZ);
                         Point3 hangPnt = new Point3(end.x, end.y, newZ);
                         stPntTSP = new SurfTransformDataPoint(sliceLength, newOffset, hangPnt, true);
                     }
@@ -624,7 +624,7 @@ namespace garmeVel
                 for (int i = 0; i < pointList.Count; i++)
                 {
                     // Determine Z to Hang to and z based on the original well distance
-                    IXSectTransformablePoint pnt = (IXSectTransformablePoint)pointList[i];
+                    IXSectTransformablePoint pnt = pointList[i];
                     // A point already hung by an earlier curve keeps its first offset.
                     if (tranPnts.contains(pnt))
                     {
@@ -736,8 +736,8 @@ namespace garmeVel
                         {
                             // First point found after gap, ensure its not on the surface
                             List<Point3> srfSegment = new List<Point3>();
-                            srfSegment.Add((Point3)CosmoExtensions.Clone(lastPnt));
-                            srfSegment.Add((Point3)CosmoExtensions.Clone(currPnt));
+                            srfSegment.Add(CosmoExtensions.Clone(lastPnt));
+                            srfSegment.Add(CosmoExtensions.Clone(currPnt));
                             IEnumerable<ClosePointPair3> closeToSrf = Section.Project.getMathUtils().polygonMinimumDistance(srfSegment, pnts, 0.001, 0.0, true);
                             foreach (ClosePointPair3 pair in closeToSrf)
                             {
