@@ -392,7 +392,7 @@ namespace garmeVel
             surfCrv.findMissingSectionCurves(orgIntSrfcCrvs);
 
             XSectSlice currSlice = surfCrv.Slice as XSectSlice;
-            Surface currSurface = surfCrv.Surface as Surface;
+            Surface currSurface = surfCrv.Surface;
             SurfCrvPnts surfCrvPnts = new SurfCrvPnts();
 
             List<XSectPoint> addedTransPnts = new List<XSectPoint>();
@@ -770,7 +770,7 @@ namespace garmeVel
 
                         // Distances here are true, unsquared distances from the slice start point
                         // and are used only to interpolate MD for inserted points.
-                        currDist = ((Point3)xsectPnt).ToPoint2().distance(startPnt);
+                        currDist = xsectPnt.ToPoint2().distance(startPnt);
 
                         if (index != 0)
                         {
