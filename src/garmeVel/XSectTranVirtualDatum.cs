@@ -376,7 +376,7 @@ namespace garmeVel
                         XSectPoint pnt = gapList[i];
                         // Gap points are checked against the cache but not added to it, so a gap
                         // point reached twice in this pass is shifted twice.
-                        if (!tranPnts.contains((IXSectTransformablePoint)pnt))
+                        if (!tranPnts.contains(pnt))
                         {
                             cosmo.Point3 pntCoords = pnt.getTransCoords();
                             pntCoords.z += _findZOffset(tData, pntCoords.ToPoint2());
@@ -465,7 +465,7 @@ namespace garmeVel
             {
                 XSectPointWelltop wellPnt = ifce as XSectPointWelltop;
 
-                if (!tranPnts.contains((IXSectTransformablePoint)wellPnt))
+                if (!tranPnts.contains(wellPnt))
                 {
                     cosmo.Point3 transCoords = wellPnt.getTransCoords();
                     double z = _findZOffset(tData, transCoords.ToPoint2());
@@ -483,7 +483,7 @@ namespace garmeVel
             {
                 XSectPoint pnt = ifce as XSectPoint;
 
-                if (!tranPnts.contains((IXSectTransformablePoint)pnt))
+                if (!tranPnts.contains(pnt))
                 {
                     // Transform the Floating points that indicate that need to project onto a WELL in the proper coordinate space
                     cosmo.Point3 floatCoords = pnt.getTransCoords();
