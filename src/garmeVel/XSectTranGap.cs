@@ -210,7 +210,7 @@ namespace garmeVel
 			{
 				foreach(double obj in dists)
 				{
-					double distObj = (double) obj;
+					double distObj = obj;
 
 					double diff = System.Math.Abs(distObj - testDist);
 					if (diff < 1e-3) return true;
