@@ -210,9 +210,7 @@ namespace garmeVel
 			{
 				foreach(double obj in dists)
 				{
-					double distObj = obj;
-
-					double diff = System.Math.Abs(distObj - testDist);
+					double diff = System.Math.Abs(obj - testDist);
 					if (diff < 1e-3) return true;
 				}
 				return false;
