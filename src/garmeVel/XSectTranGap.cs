@@ -210,9 +210,7 @@ namespace garmeVel
 			{
 				foreach(double obj in dists)
 				{
-					double distObj = (double) obj;
-
-					double diff = System.Math.Abs(distObj - testDist);
+					double diff = System.Math.Abs(obj - testDist);
 					if (diff < 1e-3) return true;
 				}
 				return false;
@@ -1346,11 +1344,11 @@ namespace garmeVel
 				Point3 nextPnt;
 				int fillPoly_length = fillPoly.Length;
 				
-				for (int patches = 0; patches < fillPoly_length; patches++)
+				for (int fillIdx = 0; fillIdx < fillPoly_length; fillIdx++)
 				{
-					int currIdx = patches;
-					int prevIdx = (patches == 0) ? fillPoly_length - 1 : patches - 1;
-					int nextIdx = (patches == fillPoly_length - 1) ? 0 : patches + 1;
+					int currIdx = fillIdx;
+					int prevIdx = (fillIdx == 0) ? fillPoly_length - 1 : fillIdx - 1;
+					int nextIdx = (fillIdx == fillPoly_length - 1) ? 0 : fillIdx + 1;
 					
 					fillPnt = fillVector[currIdx];
 					prevPnt = fillVector[prevIdx];
@@ -1379,7 +1377,7 @@ namespace garmeVel
 					
 					xFrom3 = distToMove * xFrom3;
 					
-					if (missingEndPnts.Contains(patches))
+					if (missingEndPnts.Contains(fillIdx))
 					{
 						xFrom3.x = 0;
 						xFrom3.y = 0;
@@ -1388,7 +1386,7 @@ namespace garmeVel
 					fillPnt = fillPnt + xFrom3;
 					
 					fillPnt = crdSys.transformFromModelSpace(fillPnt);
-					fillPoly[patches].z += _findZOffset(data, fillPnt);
+					fillPoly[fillIdx].z += _findZOffset(data, fillPnt);
 				}
 
 				// install the new fillpoly
@@ -1534,7 +1532,7 @@ namespace garmeVel
 			}
 		}
 		#endregion
-		#region _transformExludedWellTops
+		#region _transformExcludedWellTops
 		/// <summary>
 		/// Well tops and projected well points that no earlier pass moved are shifted here and
 		/// recorded in tranPnts, so they are shifted only once.
