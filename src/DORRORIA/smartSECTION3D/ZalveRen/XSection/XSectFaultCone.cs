@@ -11,7 +11,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         /// <summary>
         /// The listeners of the Notify event; add and remove are synchronized on this object.
         /// </summary>
-        private XSectEventHandler f;
+        private XSectEventHandler _notify;
 
         private XSection _section;
         private SS3DFaultCone _cone;
@@ -99,9 +99,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
         public void Dispose()
         {
-            if (f != null)
+            if (_notify != null)
             {
-                f.Invoke(this, new XSectEventRemovedArgs(_section, this));
+                _notify.Invoke(this, new XSectEventRemovedArgs(_section, this));
             }
             if (_cone != null)
             {
@@ -153,9 +153,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                     _slice = value;
                     // The value is assumed to be non-null; a null slice would throw here.
                     _slice.Notify += new XSectEventHandler(_slice_Notify);
-                    if (f != null)
+                    if (_notify != null)
                     {
-                        f.Invoke(this, new XSectEventChangedArgs(CrossSection, this));
+                        _notify.Invoke(this, new XSectEventChangedArgs(CrossSection, this));
                     }
                 }
             }
@@ -166,12 +166,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             [System.Runtime.CompilerServices.MethodImpl( System.Runtime.CompilerServices.MethodImplOptions.Synchronized )]
             add
             {
-                f += value;
+                _notify += value;
             }
             [System.Runtime.CompilerServices.MethodImpl( System.Runtime.CompilerServices.MethodImplOptions.Synchronized )]
             remove
             {
-                f -= value;
+                _notify -= value;
             }
         }
 
@@ -187,16 +187,16 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         internal bool notifyCommandDone()
         {
             bool shouldUpdatePoints = _changed;
-            if (_changed && f != null)
+            if (_changed && _notify != null)
             {
                 if (_objChanged)
                 {
                     // An object change takes priority over a plain change.
-                    f.Invoke(this, new XSectEventObjectChangedArgs(_section, this));
+                    _notify.Invoke(this, new XSectEventObjectChangedArgs(_section, this));
                 }
                 else
                 {
-                    f.Invoke(this, new XSectEventChangedArgs(_section, this));
+                    _notify.Invoke(this, new XSectEventChangedArgs(_section, this));
                 }
             }
 
