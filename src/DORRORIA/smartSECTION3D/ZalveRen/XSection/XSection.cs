@@ -1332,13 +1332,13 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
     ArrayList softTops = null;
     // Two soft points count as duplicates when they share well and surface and lie closer than the
     // square root of 0.001 (about 0.032) in model space. Only the first one found is kept, so the
-    // result depends on slice order. The flag named add really means "duplicate found".
+    // result depends on slice order.
     if (filterDuplicates)
     {
       softTops = new ArrayList();
       foreach (XSectPointSoft pnt1 in tmpArr)
       {
-        bool add = false;
+        bool dupWellAndSurfExists = false;
         foreach (XSectPointSoft pnt1b in softTops)
         {
           if (pnt1b.Well == pnt1.Well && pnt1b.Surface == pnt1.Surface)
@@ -1347,12 +1347,12 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
             double[] coords2 = pnt1b.getBaseCoordsMS();
             if (mbMathUtils.segLengthSq(3, coords1, coords2) < 1.0e-3)
             {
-              add = true;
+              dupWellAndSurfExists = true;
               break;
             }
           }
         }
-        if (!add)
+        if (!dupWellAndSurfExists)
           softTops.Add(pnt1);
       }
     }
