@@ -1632,10 +1632,10 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
   public IXSectCurve[] findSurfaceCurves(mbSurfaceFeature surf)
   {
     ArrayList list = new ArrayList();
-    foreach (XSectCurve pnt in this._curves)
+    foreach (XSectCurve curve in this._curves)
     {
-      if (surf == pnt.Surface)
-        list.Add( pnt );
+      if (surf == curve.Surface)
+        list.Add( curve );
     }
     IXSectCurve[] retArr = new IXSectCurve[ list.Count ];
     list.CopyTo( retArr );
@@ -1650,9 +1650,9 @@ public class XSection : IXSection, IDisposable, IDbgViewable, IMbObserver
   public IXSectPointPolyline[] findSurfaceCurvePntsForSlice(IXSectSlice slice)
   {
     ArrayList list = new ArrayList();
-    foreach (XSectCurve pnt in this._curves)
+    foreach (XSectCurve curve in this._curves)
     {
-      IXSectPoint[] curvePnts = pnt.findPoints();
+      IXSectPoint[] curvePnts = curve.findPoints();
       foreach (IXSectPoint pnt2 in curvePnts)
       {
         if (pnt2 is IXSectPointPolyline && pnt2.pntIsOnSlice(slice))
