@@ -175,14 +175,14 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 }
                 else
                 {
-                    mbDoubleVector losPts = new mbDoubleVector();
-                    _well.findWellPath(losPts);
+                    mbDoubleVector wellPath = new mbDoubleVector();
+                    _well.findWellPath(wellPath);
                     mbDoubleVector pntOnProjLine = new mbDoubleVector();
                     mbDoubleVector featureCrossPoints = new mbDoubleVector();
                     mbDoubleVector slopes = new mbDoubleVector();
                     // With no well top, the well path itself is intersected with the surface.
-                    _surface.intersectCurve(losPts, pntOnProjLine, featureCrossPoints, slopes);
-                    if (losPts.Count == 0)
+                    _surface.intersectCurve(wellPath, pntOnProjLine, featureCrossPoints, slopes);
+                    if (wellPath.Count == 0)
                     {
                         // A well with no path points gives no point.
                         path = new double[0];
@@ -198,12 +198,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                         _surface.findPntsRng(ref xmin, ref ymin, ref zmin,ref xmax, ref ymax, ref zmax);
                         // Fallback: a vertical ray cast from the top of the surface's Z range at
                         // the X,Y of the last path point, which is its final coordinate triple.
-                        _surface.intersectRay(losPts[losPts.Count-3],losPts[losPts.Count-2],zmax,0,0,1,pntOnProjLine);
+                        _surface.intersectRay(wellPath[wellPath.Count-3],wellPath[wellPath.Count-2],zmax,0,0,1,pntOnProjLine);
                         if (pntOnProjLine.Count == 0)
                         {
                             // Last resort is the surface boundary point closest to the well path;
                             // if even that fails the result is an empty array.
-                            if (!_surface.findClosestBndryPntToCurve(losPts, ref x, ref y, ref z))
+                            if (!_surface.findClosestBndryPntToCurve(wellPath, ref x, ref y, ref z))
                             {
                                 path = new double[0];
                             }
