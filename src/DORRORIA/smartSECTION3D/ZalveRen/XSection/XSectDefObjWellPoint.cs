@@ -107,15 +107,15 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 // several geometry edits in one command yield a single notification.
                 if (_losPnt == null)
                 {
-                    double[] prevPathPoint = _calcCurrentPathPoint();
+                    double[] currentPathPoint = _calcCurrentPathPoint();
                     // Notify when there is no earlier point, when found/not-found status differs
                     // (length 2 versus 0), or when X or Y differs exactly. If nothing changed,
                     // _losPnt stays null and getPath recomputes it later.
-                    if (_oldLosPnt == null || prevPathPoint.Length != _oldLosPnt.Length ||
-                        (prevPathPoint.Length == 2 && (prevPathPoint[0] != _oldLosPnt[0] ||
-                        prevPathPoint[1] != _oldLosPnt[1])))
+                    if (_oldLosPnt == null || currentPathPoint.Length != _oldLosPnt.Length ||
+                        (currentPathPoint.Length == 2 && (currentPathPoint[0] != _oldLosPnt[0] ||
+                        currentPathPoint[1] != _oldLosPnt[1])))
                     {
-                        _losPnt = prevPathPoint;
+                        _losPnt = currentPathPoint;
                         if (_handler != null)
                         {
                             _handler(this, new XSectEventObjectChangedArgs(null, this));
