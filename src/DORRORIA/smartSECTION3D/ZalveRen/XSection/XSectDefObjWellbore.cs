@@ -252,20 +252,20 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 mbCoordSystem.scale(ref begMD, mbUnitEnum.mbLENGTH_FEET, mbUnitEnum.mbLENGTH_METERS);
                 mbCoordSystem.scale(ref endMD, mbUnitEnum.mbLENGTH_FEET, mbUnitEnum.mbLENGTH_METERS);
             }
-            mbDeviationSurvey super = _well.getDevSurvey();
+            mbDeviationSurvey survey = _well.getDevSurvey();
 
             // The survey's own path is used only when a survey exists, only curve points are
             // wanted, and measured depth is not requested; every other case reads the full well
             // path.
-            if (!super.isNull() && !_useAllPnts && !includeMD)
+            if (!survey.isNull() && !_useAllPnts && !includeMD)
             {
                 if (ckRange)
                 {
-                    super.findPath(pathPoints, begMD, endMD);
+                    survey.findPath(pathPoints, begMD, endMD);
                 }
                 else
                 {
-                    super.findPath(pathPoints);
+                    survey.findPath(pathPoints);
                 }
             }
             else
