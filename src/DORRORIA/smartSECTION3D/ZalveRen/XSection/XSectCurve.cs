@@ -99,7 +99,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         {
             get
             {
-                return _section as IXSection;
+                return _section;
             }
         }
 
