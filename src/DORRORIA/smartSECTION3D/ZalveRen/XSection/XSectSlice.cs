@@ -20,7 +20,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         private ArrayList _annotations = new ArrayList();
         private ArrayList _projectedPoints = new ArrayList();
 
-        private XSectEventHandler h;
+        private XSectEventHandler _notifyHandler;
 
         private XSection _section;
         private int _sliceIdx;
@@ -77,9 +77,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             {
                 XSectSliceWellCurve sliceCrv = new XSectSliceWellCurve(this, defObjWell);
                 _wellCurves.Add(sliceCrv);
-                if (h != null)
+                if (_notifyHandler != null)
                 {
-                    h(this, new XSectEventNewArgs(this.CrossSection, sliceCrv));
+                    _notifyHandler(this, new XSectEventNewArgs(this.CrossSection, sliceCrv));
                 }
             }
             defObjWell = obj2 as XSectDefObjWellbore;
@@ -87,9 +87,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             {
                 XSectSliceWellCurve sliceCrv = new XSectSliceWellCurve(this, defObjWell);
                 _wellCurves.Add(sliceCrv);
-                if (h != null)
+                if (_notifyHandler != null)
                 {
-                    h(this, new XSectEventNewArgs(this.CrossSection, sliceCrv));
+                    _notifyHandler(this, new XSectEventNewArgs(this.CrossSection, sliceCrv));
                 }
             }
 
@@ -102,9 +102,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         {
             // Synchronized accessors serialize changes to the handler list.
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add { h += value; }
+            add { _notifyHandler += value; }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove { h -= value; }
+            remove { _notifyHandler -= value; }
         }
         #endregion
         #region IXSectSlice Members
@@ -414,9 +414,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 }
             }
 
-            if (h != null)
+            if (_notifyHandler != null)
             {
-                h(this, new XSectEventNewArgs(this.CrossSection, newPnt));
+                _notifyHandler(this, new XSectEventNewArgs(this.CrossSection, newPnt));
             }
             return newPnt;
         }
@@ -707,9 +707,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             {
                 XSectSliceFaultConeCurve crv = new XSectSliceFaultConeCurve(this, coneImp, curves);
                 _faultConeCurves.Add(crv);
-                if (h != null)
+                if (_notifyHandler != null)
                 {
-                    h(this, new XSectEventNewArgs(this.CrossSection, crv));
+                    _notifyHandler(this, new XSectEventNewArgs(this.CrossSection, crv));
                 }
                 return crv;
             }
@@ -911,9 +911,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             {
                 _surfIntPnts.Remove(pnt);
             }
-            if (h != null)
+            if (_notifyHandler != null)
             {
-                h(this, new XSectEventRemovedPointArgs(this.CrossSection, this, pnt));
+                _notifyHandler(this, new XSectEventRemovedPointArgs(this.CrossSection, this, pnt));
             }
         }
         internal void addPoint(IXSectPoint pnt)
@@ -934,9 +934,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             {
                 _surfIntPnts.Add(pnt);
             }
-            if (h != null)
+            if (_notifyHandler != null)
             {
-                h(this, new XSectEventAddedPointArgs(this.CrossSection, this, pnt));
+                _notifyHandler(this, new XSectEventAddedPointArgs(this.CrossSection, this, pnt));
             }
         }
         #endregion
@@ -950,9 +950,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
             // Listeners are told about the removal before any content is torn down, while the
             // cross-section reference is still set.
-            if (h != null)
+            if (_notifyHandler != null)
             {
-                h(this, new XSectEventRemovedArgs(this.CrossSection, this));
+                _notifyHandler(this, new XSectEventRemovedArgs(this.CrossSection, this));
             }
 
             // Well tops of both wellbores are told the slice is going away, whether or not they
@@ -1218,9 +1218,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 if (!unusedCrvs.Contains(idx))
                 {
                     crv = _surfIntCrvs[idx] as XSectSliceSurfCurve;
-                    if (h != null)
+                    if (_notifyHandler != null)
                     {
-                        h(this, new XSectEventRemovedArgs(this.CrossSection, crv));
+                        _notifyHandler(this, new XSectEventRemovedArgs(this.CrossSection, crv));
                     }
                     crv.Dispose();
                     _surfIntCrvs.RemoveAt(idx);
@@ -1247,9 +1247,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                     // this should actually be done after the surface is shifted.  Otherwise, it could be deleted prematurely
                     if (curve != null)
                     {
-                        if (h != null)
+                        if (_notifyHandler != null)
                         {
-                            h(this, new XSectEventRemovedArgs(this.CrossSection, curve));
+                            _notifyHandler(this, new XSectEventRemovedArgs(this.CrossSection, curve));
                         }
                         curve.Dispose();
                         _surfIntCrvs.Remove(curve);
@@ -1261,9 +1261,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                     curve = new XSectSliceSurfCurve(this, surf);
                     _surfIntCrvs.Add(curve);
                     newIntCrvs.Add(curve);
-                    if (h != null)
+                    if (_notifyHandler != null)
                     {
-                        h(this, new XSectEventNewArgs(this.CrossSection, curve));
+                        _notifyHandler(this, new XSectEventNewArgs(this.CrossSection, curve));
                     }
                 }
 
@@ -1309,9 +1309,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                         curve = new XSectSliceSurfCurve(this, surf);
                         _surfIntCrvs.Add(curve);
                         newIntCrvs.Add(curve);
-                        if (h != null)
+                        if (_notifyHandler != null)
                         {
-                            h(this, new XSectEventNewArgs(this.CrossSection, curve));
+                            _notifyHandler(this, new XSectEventNewArgs(this.CrossSection, curve));
                         }
                     }
                 }
@@ -1334,9 +1334,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 XSectSlicePatch patch = new XSectSlicePatch(this, rawPatch);
                 patch.findLayerForPatch(sortedSurfs);
                 _patches.Add(patch);
-                if (h != null)
+                if (_notifyHandler != null)
                 {
-                    h(this, new XSectEventNewArgs(this.CrossSection, patch));
+                    _notifyHandler(this, new XSectEventNewArgs(this.CrossSection, patch));
                 }
             }
         }
@@ -1427,18 +1427,18 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                     }
                     newPnts.Add(updatePnt);
                     _surfIntPnts.Add(updatePnt);
-                    if (h != null)
+                    if (_notifyHandler != null)
                     {
-                        h(this, new XSectEventNewArgs(this.CrossSection, updatePnt));
+                        _notifyHandler(this, new XSectEventNewArgs(this.CrossSection, updatePnt));
                     }
                 }
             }
             // The removed event is raised before Dispose so listeners still see a live point.
             foreach (XSectPointInt pnt in unusedPnts)
             {
-                if (h != null)
+                if (_notifyHandler != null)
                 {
-                    h(this, new XSectEventRemovedArgs(this.CrossSection, pnt));
+                    _notifyHandler(this, new XSectEventRemovedArgs(this.CrossSection, pnt));
                 }
                 pnt.Dispose();
                 _surfIntPnts.Remove(pnt);
@@ -1477,9 +1477,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 {
                     XSectSliceAnnotation sliceAnn = new XSectSliceAnnotation(this, ann);
                     _annotations.Add(sliceAnn);
-                    if (h != null)
+                    if (_notifyHandler != null)
                     {
-                        h(this, new XSectEventNewArgs(this.CrossSection, ann));
+                        _notifyHandler(this, new XSectEventNewArgs(this.CrossSection, ann));
                     }
                 }
             }
@@ -1992,9 +1992,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             // if any child asked to stop; annotations are notified but do not affect it.
             if (!this._upToDate)
             {
-                if (h != null)
+                if (_notifyHandler != null)
                 {
-                    h(this, new XSectEventChangedArgs(this.CrossSection, this));
+                    _notifyHandler(this, new XSectEventChangedArgs(this.CrossSection, this));
                 }
             }
             bool stopFlag = false;
@@ -2164,9 +2164,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 // Each point's removed event is raised before the point is disposed.
                 foreach (XSectPointSurf pnt in Points)
                 {
-                    if (Slice.h != null)
+                    if (Slice._notifyHandler != null)
                     {
-                        Slice.h(Slice, new XSectEventRemovedArgs(Slice.CrossSection, pnt));
+                        Slice._notifyHandler(Slice, new XSectEventRemovedArgs(Slice.CrossSection, pnt));
                     }
                     pnt.Dispose();
                 }
@@ -2198,9 +2198,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                             mbSurfacePoint mbPnt = new mbSurfacePoint(singlePnt);
                             surfPnt = new XSectPointSurf(Slice, mbPnt);
                             Points.Add(surfPnt);
-                            if (Slice.h != null)
+                            if (Slice._notifyHandler != null)
                             {
-                                Slice.h(Slice, new XSectEventNewArgs(Slice.CrossSection, surfPnt));
+                                Slice._notifyHandler(Slice, new XSectEventNewArgs(Slice.CrossSection, surfPnt));
                             }
                         }
                     }
