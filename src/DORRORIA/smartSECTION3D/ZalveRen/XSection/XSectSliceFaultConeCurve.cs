@@ -16,7 +16,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         /// <summary>
         /// Fires notification of changes.
         /// </summary>
-        private XSectEventHandler e;
+        private XSectEventHandler _notifyHandler;
 
         /// <summary>
         /// The cross-section slice the fault cone intersects with.
@@ -79,13 +79,13 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             [System.Runtime.CompilerServices.MethodImpl( System.Runtime.CompilerServices.MethodImplOptions.Synchronized )]
             add
             {
-                e += value;
+                _notifyHandler += value;
             }
 
             [System.Runtime.CompilerServices.MethodImpl( System.Runtime.CompilerServices.MethodImplOptions.Synchronized )]
             remove
             {
-                e -= value;
+                _notifyHandler -= value;
             }
         }
 
@@ -144,12 +144,12 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         /// </summary>
         public void Dispose()
         {
-            if( e != null )
+            if( _notifyHandler != null )
             {
                 // Listeners are notified while _slice and _cone are still set. The order of the
                 // steps matters: notify, detach from the cone, tell the slice, then clear the
                 // fields.
-                e( this, new XSectEventRemovedArgs( _slice.CrossSection, this ) );
+                _notifyHandler( this, new XSectEventRemovedArgs( _slice.CrossSection, this ) );
             }
 
             if( _cone != null )
@@ -278,9 +278,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			// A null transformed cache means the curves were invalidated since the last transform,
 			// so listeners are told the curve changed.
 			bool bRV = ( _transCrvs == null );
-            if( _transCrvs == null && e != null )
+            if( _transCrvs == null && _notifyHandler != null )
             {
-                e( this, new XSectEventChangedArgs( Slice.CrossSection, this ) );
+                _notifyHandler( this, new XSectEventChangedArgs( Slice.CrossSection, this ) );
             }
 			return bRV;
 		}
