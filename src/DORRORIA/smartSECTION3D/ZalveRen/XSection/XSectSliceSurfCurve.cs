@@ -1355,9 +1355,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             if (beginObj != null && endObj != null)
             {
                 if (beginWell != null)
-                    changed |= _addSoftWellPointsForExtreamWell(beginWell.Well, !beginWell.TraverseTopToBottom);
+                    changed |= _addSoftWellPointsForExtremeWell(beginWell.Well, !beginWell.TraverseTopToBottom);
                 if (endWell != null)
-                    changed |= _addSoftWellPointsForExtreamWell(endWell.Well, endWell.TraverseTopToBottom);
+                    changed |= _addSoftWellPointsForExtremeWell(endWell.Well, endWell.TraverseTopToBottom);
                 if (beginWellPnt != null)
                     changed |= _addSoftWellPointForWellPntObj(beginWellPnt);
                 if (endWellPnt != null)
@@ -1419,7 +1419,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             }
             return changed;
         }
-        unsafe private bool _addSoftWellPointsForExtreamWell(
+        unsafe private bool _addSoftWellPointsForExtremeWell(
             mbWell      well, 
             bool        useFirst)
         {
