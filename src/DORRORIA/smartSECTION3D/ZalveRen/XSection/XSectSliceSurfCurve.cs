@@ -1314,7 +1314,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             ref double  distSq)
         {
             distSq = 1e+38;
-            IXSectPoint  plist = null;
+            IXSectPoint  ret = null;
             foreach (XSectPoint pnt in pnts)
             {
                 double[] crdMS = pnt.getBaseCoordsMS();
@@ -1324,10 +1324,10 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 if (d < distSq)
                 {
                     distSq = d;
-                    plist = pnt;
+                    ret = pnt;
                 }
             }
-            return plist;
+            return ret;
         }
 
         /// <summary>
