@@ -108,16 +108,16 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
       // before _transCrvs is read.
       if (!_transformed) _slice.getCrossSection().getTransformEngine().transformModel();
       COCurveDouble[] coCrvs = new COCurveDouble[_transCrvs.Count];
-      for (int total = 0; total < _transCrvs.Count; total++)
+      for (int crvIdx = 0; crvIdx < _transCrvs.Count; crvIdx++)
       {
-        ArrayList sliceCurvePoints = _transCrvs[total] as ArrayList;
+        ArrayList sliceCurvePoints = _transCrvs[crvIdx] as ArrayList;
         double[] pnts = new double[sliceCurvePoints.Count * 3];
         for (int i = 0; i < sliceCurvePoints.Count; i++)
         {
           ((wellCrvPnt)sliceCurvePoints[i]).Coords.CopyTo(pnts, i * 3);
         }
         // The output copies the coordinates, so callers cannot alter the stored points.
-        coCrvs[total] = new COCurveDouble(3, pnts, false);
+        coCrvs[crvIdx] = new COCurveDouble(3, pnts, false);
       }
       return coCrvs;
     }
@@ -134,15 +134,15 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
       // with the returned curves.
       if (!_transformed) _slice.getCrossSection().getTransformEngine().transformModel();
       mbDoubleVector[] dblCrvs = new mbDoubleVector[_transCrvs.Count];
-      for (int total = 0; total < _transCrvs.Count; total++)
+      for (int crvIdx = 0; crvIdx < _transCrvs.Count; crvIdx++)
       {
-        ArrayList sliceCurvePoints = _transCrvs[total] as ArrayList;
+        ArrayList sliceCurvePoints = _transCrvs[crvIdx] as ArrayList;
         mbDoubleVector vals = new mbDoubleVector(sliceCurvePoints.Count);
         for (int i = 0; i < sliceCurvePoints.Count; i++)
         {
           vals.Add(((wellCrvPnt)sliceCurvePoints[i]).MD);
         }
-        dblCrvs[total] = vals;
+        dblCrvs[crvIdx] = vals;
       }
       return dblCrvs;
     }
