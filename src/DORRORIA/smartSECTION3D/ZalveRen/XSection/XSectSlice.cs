@@ -1195,9 +1195,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             // tops for surfaces that have no trimmed intersection on this slice.
             _unattachedTops.Clear();
             mbSurfaceFeature[] surfaces = model.getSurfaces();
-            ArrayList unusedCrvs = new ArrayList();
+            ArrayList keptCrvIdxs = new ArrayList();
             XSectSliceSurfCurve crv;
-            // Despite its name, unusedCrvs collects the indices of the curves to keep, meaning
+            // keptCrvIdxs collects the indices of the curves to keep, meaning
             // those whose surface is still in the model. The next loop removes every other curve.
             for (int idx = 0; idx < surfaces.Length; idx++)
             {
@@ -1207,7 +1207,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                     XSectSliceSurfCurve curve = _surfIntCrvs[idx2] as XSectSliceSurfCurve;
                     if (curve == crv)
                     {
-                        unusedCrvs.Add(idx2);
+                        keptCrvIdxs.Add(idx2);
                     }
                 }
             }
@@ -1215,7 +1215,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             // waiting to be checked.
             for (int idx = _surfIntCrvs.Count - 1; idx >= 0; idx--)
             {
-                if (!unusedCrvs.Contains(idx))
+                if (!keptCrvIdxs.Contains(idx))
                 {
                     crv = _surfIntCrvs[idx] as XSectSliceSurfCurve;
                     if (_notifyHandler != null)
@@ -1227,7 +1227,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 }
             }
 
-            unusedCrvs.Clear();
+            keptCrvIdxs.Clear();
 
             xSectSurfInscn[] surfInscns = model.getSurfIntersections();
 
