@@ -351,7 +351,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             mbCommonObjects.mbDoubleVector ipnts = new mbCommonObjects.mbDoubleVector(_transTriPnts);
             _slice.CrossSection.Project.getCoordSystem().toModelSpace(ipnts, 3);
 
-            double[] coverages = _slice.findEndsMS();
+            double[] sliceEndsMS = _slice.findEndsMS();
             int nPnts = ipnts.Count / 3;
 
 
@@ -360,7 +360,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             double[] tPoly = new double[nPnts * 2];
             for (int i = 0; i < nPnts; i++)
             {
-                double dist = Math.Sqrt(mbUtils.mbMathUtils.segLengthSq3D(coverages[0], coverages[1], 0.0, ipnts[i * 3], ipnts[(i * 3) + 1], 0.0));
+                double dist = Math.Sqrt(mbUtils.mbMathUtils.segLengthSq3D(sliceEndsMS[0], sliceEndsMS[1], 0.0, ipnts[i * 3], ipnts[(i * 3) + 1], 0.0));
                 tPoly[i * 2] = dist;
                 tPoly[i * 2 + 1] = ipnts[(i * 3) + 2];
             }
