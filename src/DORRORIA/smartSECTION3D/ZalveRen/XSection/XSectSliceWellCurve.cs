@@ -88,7 +88,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
       _well = well;
       ArrayList baseCrvCoords = new ArrayList();
       double[] coords = baseCoords.getCoords();
-      int nCoordPnts = (int)(coords.Length / 3);
+      int nCoordPnts = coords.Length / 3;
       for (int i = 0; i < nCoordPnts; i++)
       {
         baseCrvCoords.Add(new wellCrvPnt(coords[i * 3], coords[i * 3 + 1], coords[i * 3 + 2], mdVals[i]));
@@ -196,7 +196,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         }
       }
       int[] outInts = new int[ints.Count];
-      (ints as mbIntVector).CopyTo(outInts);
+      ints.CopyTo(outInts);
       return outInts;
     }
     /// <summary>
