@@ -778,8 +778,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
         internal double[] findEndsMS()
         {
-            double[] rtnVal = new double[] { _beginPntMS[0], _beginPntMS[1], _endPntMS[0], _endPntMS[1] };
-            return rtnVal;
+            return new double[] { _beginPntMS[0], _beginPntMS[1], _endPntMS[0], _endPntMS[1] };
         }
 
         public unsafe void projectPntToSlice(ref double x, ref double y, bool inModelSpace)

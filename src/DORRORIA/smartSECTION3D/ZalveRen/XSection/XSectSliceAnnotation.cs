@@ -220,13 +220,11 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
             if (idraw != -1 && iend != -1)
             {
-                int[] all = new int[2] { idraw, iend };
-                return all;
+                return new int[2] { idraw, iend };
             }
             if (idraw != -1)
             {
-                int[] all = new int[1] { idraw };
-                return all;
+                return new int[1] { idraw };
             }
             return new int[0];
         }

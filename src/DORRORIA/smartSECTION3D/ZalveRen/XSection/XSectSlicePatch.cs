@@ -203,8 +203,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 viewer.setObjectLogText(idraw, log);
 
 
-                int[] all = new int[1] { idraw };
-                return all;
+                return new int[1] { idraw };
             }
             return new int[0];
         }
