@@ -1314,7 +1314,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             ref double  distSq)
         {
             distSq = 1e+38;
-            IXSectPoint  plist = null;
+            IXSectPoint  ret = null;
             foreach (XSectPoint pnt in pnts)
             {
                 double[] crdMS = pnt.getBaseCoordsMS();
@@ -1324,10 +1324,10 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
                 if (d < distSq)
                 {
                     distSq = d;
-                    plist = pnt;
+                    ret = pnt;
                 }
             }
-            return plist;
+            return ret;
         }
 
         /// <summary>
@@ -1355,9 +1355,9 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             if (beginObj != null && endObj != null)
             {
                 if (beginWell != null)
-                    changed |= _addSoftWellPointsForExtreamWell(beginWell.Well, !beginWell.TraverseTopToBottom);
+                    changed |= _addSoftWellPointsForExtremeWell(beginWell.Well, !beginWell.TraverseTopToBottom);
                 if (endWell != null)
-                    changed |= _addSoftWellPointsForExtreamWell(endWell.Well, endWell.TraverseTopToBottom);
+                    changed |= _addSoftWellPointsForExtremeWell(endWell.Well, endWell.TraverseTopToBottom);
                 if (beginWellPnt != null)
                     changed |= _addSoftWellPointForWellPntObj(beginWellPnt);
                 if (endWellPnt != null)
@@ -1419,7 +1419,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
             }
             return changed;
         }
-        unsafe private bool _addSoftWellPointsForExtreamWell(
+        unsafe private bool _addSoftWellPointsForExtremeWell(
             mbWell      well, 
             bool        useFirst)
         {
