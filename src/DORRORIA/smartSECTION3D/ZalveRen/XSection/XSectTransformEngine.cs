@@ -195,7 +195,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         /// </summary>
         public IXSection CrossSection
         {
-            get { return (IXSection)_section; }
+            get { return _section; }
         }
 
         /// <summary>
