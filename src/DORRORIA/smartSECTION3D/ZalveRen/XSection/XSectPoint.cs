@@ -183,8 +183,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 
             if (ipnt != -1)
             {
-                int[] all = new int[1] { ipnt };
-                return all;
+                return new int[1] { ipnt };
             }
             return new int[0];
         }

@@ -142,8 +142,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
         {
             if (_slice != null)
             {
-                IXSectSlice[] intSlices = new IXSectSlice[1] { _slice };
-                return intSlices;
+                return new IXSectSlice[1] { _slice };
             }
             return new IXSectSlice[0] { };
         }
