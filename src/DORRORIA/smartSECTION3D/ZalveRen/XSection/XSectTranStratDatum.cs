@@ -544,7 +544,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 			{
 				ArrayList curves = new ArrayList();
 				surfCrv.findIntersectionCurves(curves);
-				bool isSeismic = surfCrv.getGapPolygons().Length > 0;
+				bool gapPolyFound = surfCrv.getGapPolygons().Length > 0;
 				foreach (ArrayList pnts in curves)
 				{
 					if (pnts.Count != 0)
@@ -564,7 +564,7 @@ namespace DORRORIA.smartSECTION3D.ZalveRen.XSection
 								_offsetAttachedMissingTops(pnt, offset, tranPnts);
 								// Soft points are not cached, so later steps can still recompute
 								// them.
-								if (isSeismic || !(pnt is XSectPointSoft))
+								if (gapPolyFound || !(pnt is XSectPointSoft))
 								{
 									tranPnts.addPoint(pnt, offset);
 								}
