@@ -64,7 +64,7 @@ namespace garmeVel
 
         public void handleMbEvent(Event evnt, ModelObject obj)
         {
-            if (!(obj == null))
+            if (obj != null)
             {
                 // In the measured-depth form _surface is null, so this call relies on EqualsCosmo
                 // accepting a null receiver.

@@ -141,7 +141,7 @@ namespace garmeVel
 
         public void handleMbEvent(Event evnt, ModelObject obj)
         {
-            if (!(obj == null))
+            if (obj != null)
             {
                 if (_well.EqualsCosmo(obj))
                 {
@@ -289,7 +289,7 @@ namespace garmeVel
             // Determine which path points match well tops.
             var wholePathIndices = new HashSet<int>();
             var eps = 0.001;
-            double dist = default(double);
+            double dist = 0;
 
             foreach (var top in _well.getWellTops().Select(p => p.getCoords().ToPoint2()))
             {
