@@ -307,7 +307,6 @@ namespace garmeVel
 
             var decimatedPath = path.decimatePolyline(wholePathIndices, _tol);
             var np = decimatedPath.Count;
-            var nc = wellPath.Count;
 
             // Reverse the path if not traverse TopToBottom.
             // Such happens from perf0 -> perf5 stipulation.

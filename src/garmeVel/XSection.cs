@@ -1733,10 +1733,9 @@ namespace garmeVel
 		        }
 		        else
 		        {
-			        WellTop tempWellTop = top;
-			        if (tempWellTop != null)
+			        if (top != null)
 			        {
-                        var newTop = new XSectPointWelltop(this, tempWellTop);
+                        var newTop = new XSectPointWelltop(this, top);
                         wps.addTop(newTop);
 			        }
 		        }
