@@ -8,8 +8,6 @@ namespace garmeVel
     using ClassLib;
     using cosmo;
     using gsSS3DCommon;
-    using ConvCommand = garmeVel.XSectEventHandler;
-    using ConvArguments = garmeVel.XSectEventArgs;
     using System.Collections;
 
     #endregion // include
@@ -36,7 +34,7 @@ namespace garmeVel
             }
         }
 
-        public event ConvCommand NotifySliceSurfCurve;
+        public event XSectEventHandler NotifySliceSurfCurve;
 
         public IXSectSlice Slice
         {
@@ -1094,7 +1092,7 @@ namespace garmeVel
             }
         }
 
-        private void pnt_Notify(object source, ConvArguments args)
+        private void pnt_Notify(object source, XSectEventArgs args)
         {
             // Only removed intersection points are dropped from the curves; other notices from
             // points are ignored.
