@@ -638,31 +638,31 @@ namespace garmeVel
 
         public override string ToString()
         {
-            string test = base.ToString();
+            string text = base.ToString();
             if (_wellTop != null)
             {
                 Well well = _wellTop.getWell();
                 if (well != null)
                 {
-                    if (!string.IsNullOrEmpty(test))
-                        test += ", ";
-                    test += well.getName();
+                    if (!string.IsNullOrEmpty(text))
+                        text += ", ";
+                    text += well.getName();
                 }
                 Surface surf = _wellTop.getSurface();
                 if (surf != null)
                 {
-                    if (!string.IsNullOrEmpty(test))
-                        test += ", ";
-                    test += surf.getName();
+                    if (!string.IsNullOrEmpty(text))
+                        text += ", ";
+                    text += surf.getName();
                 }
             }
             if (_baseCoords != null)
             {
-                if (!string.IsNullOrEmpty(test))
-                    test += ", ";
-                test += _baseCoords.ToStringExt();
+                if (!string.IsNullOrEmpty(text))
+                    text += ", ";
+                text += _baseCoords.ToStringExt();
             }
-            return "{" + test + "}";
+            return "{" + text + "}";
         }
 
     }

@@ -124,14 +124,14 @@ namespace garmeVel
                     foreach (IXSectTransformablePoint pnt in pointList)
                     {
                         // Create a new point and add it
-                        SurfTransformDataPoint dataPost = createCachePoint(tranPnts, slice,
+                        SurfTransformDataPoint dataPnt = createCachePoint(tranPnts, slice,
                             true, pnt, td.sliceStPnt, ref distSq);
                         // Keep only points that move strictly farther from the slice start, so the
                         // cache stays sorted by DistSq. Duplicates and points that double back are
                         // dropped.
-                        if( dataPost != null && distSq > prevMax)
+                        if( dataPnt != null && distSq > prevMax)
                         {
-                            td.cache.Add(dataPost);
+                            td.cache.Add(dataPnt);
                             prevMax = distSq;
                         }
                     }
@@ -187,9 +187,9 @@ namespace garmeVel
                 if (dataPnts.Count == 0 || (dataPnts.Count > 0 && dataPnts[0].DistSq > minDistToPnt ))
                 {
                     double dummy = 0.0;
-                    SurfTransformDataPoint dataPost = createCachePoint(tranPnts, slice,
+                    SurfTransformDataPoint dataPnt = createCachePoint(tranPnts, slice,
                         true, minTransformPoint, st, ref dummy);
-                    dataPnts.Insert(0, dataPost);
+                    dataPnts.Insert(0, dataPnt);
                 }
             }
             // The cache is not empty here because maxTransformPoint being set means
@@ -199,9 +199,9 @@ namespace garmeVel
             if( maxTransformPoint != null && dataPnts[dataPnts.Count - 1].DistSq < maxDistToPnt)
             {
                 double dummy1 = 0.0;
-                SurfTransformDataPoint dataPost = createCachePoint(tranPnts, slice,
+                SurfTransformDataPoint dataPnt = createCachePoint(tranPnts, slice,
                     true, maxTransformPoint, st, ref dummy1);
-                    dataPnts.Add(dataPost);
+                    dataPnts.Add(dataPnt);
             }
         }
 
